@@ -1,0 +1,570 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Ralvelix.RenraTec;
+using ResourceStrings;
+using Support;
+using Workers;
+using VXZ4brGXL0TwaqULWh;
+using SecsDecoding;
+using HexEncoding;
+using j8Ctfy9utd2xWCfOYMC;
+using App.ErrorMessages;
+
+[assembly: AssemblyVersion("3.6.0.1")]
+namespace App.ErrorMessages
+{
+	internal class ErrorMessages2
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static string GetErrorMessage(SECSErrors e)
+		{
+			// Unknown codes give an empty string, not an exception, so callers can format the
+			// result directly.
+			bool flag = ErrorMessages2.messages.ContainsKey(e);
+			string result;
+			if (flag)
+			{
+				result = ErrorMessages2.messages[e];
+			}
+			else
+			{
+				result = "";
+			}
+			return result;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static ErrorMessages2()
+		{
+			// Built once in the type initializer; lookups only read the dictionary, so concurrent
+			// reads are fine while nothing writes to it.
+			ErrorMessages2.messages = new Dictionary<SECSErrors, string>
+			{
+				{
+					SECSErrors.None,
+					""
+				},
+				{
+					SECSErrors.T1TimeOut,
+					StringTable.PZihEt3wPd(4968)
+				},
+				{
+					SECSErrors.T2TimeOut,
+					StringTable.PZihEt3wPd(4994)
+				},
+				{
+					SECSErrors.T3TimeOut,
+					StringTable.PZihEt3wPd(5020)
+				},
+				{
+					SECSErrors.T4TimeOut,
+					StringTable.PZihEt3wPd(5076)
+				},
+				{
+					SECSErrors.T5TimeOut,
+					StringTable.PZihEt3wPd(5102)
+				},
+				{
+					SECSErrors.T6TimeOut,
+					StringTable.PZihEt3wPd(5184)
+				},
+				{
+					SECSErrors.T7TimeOut,
+					StringTable.PZihEt3wPd(5244)
+				},
+				{
+					SECSErrors.T8TimeOut,
+					StringTable.PZihEt3wPd(5320)
+				},
+				{
+					SECSErrors.RcvdNAK,
+					StringTable.PZihEt3wPd(5346)
+				},
+				{
+					SECSErrors.RcvdAbortMessage,
+					StringTable.PZihEt3wPd(5368)
+				},
+				{
+					SECSErrors.RcvdUnknownMessage,
+					StringTable.PZihEt3wPd(5418)
+				},
+				{
+					SECSErrors.PortNotConnected,
+					StringTable.PZihEt3wPd(5474)
+				},
+				{
+					SECSErrors.PortNotOpen,
+					StringTable.PZihEt3wPd(5544)
+				},
+				{
+					SECSErrors.WriteError,
+					StringTable.PZihEt3wPd(5608)
+				},
+				{
+					SECSErrors.ReadError,
+					StringTable.PZihEt3wPd(5632)
+				},
+				{
+					SECSErrors.ParseError,
+					StringTable.PZihEt3wPd(5656)
+				},
+				{
+					SECSErrors.UnrecognizedDeviceID,
+					StringTable.PZihEt3wPd(5682)
+				},
+				{
+					SECSErrors.UnrecognizedStreamType,
+					StringTable.PZihEt3wPd(5786)
+				},
+				{
+					SECSErrors.UnrecognizedFunctionType,
+					StringTable.PZihEt3wPd(5892)
+				},
+				{
+					SECSErrors.IllegalData,
+					StringTable.PZihEt3wPd(6002)
+				},
+				{
+					SECSErrors.ConversationTimeout,
+					StringTable.PZihEt3wPd(6084)
+				}
+			};
+		}
+
+		private static Dictionary<SECSErrors, string> messages;
+	}
+}
+namespace App.Logging
+{
+	internal class LogSettings
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public LogSettings()
+		{
+			// Logs go to the application's base directory unless SetLogDirectory is called.
+			this.logDirectory = AppDomain.CurrentDomain.BaseDirectory;
+			this.logLevel = eLOG_LEVEL.SECSII;
+		}
+
+		public string Name
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return this.name;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				this.name = value;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetLogDirectory()
+		{
+			return this.logDirectory;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetLogDirectory(string e)
+		{
+			this.logDirectory = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public eLOG_LEVEL GetLogLevel()
+		{
+			return this.logLevel;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetLogLevel(eLOG_LEVEL e)
+		{
+			this.logLevel = e;
+		}
+
+		private string logDirectory;
+
+		private eLOG_LEVEL logLevel;
+
+		private string name;
+	}
+}
+namespace App.Licensing
+{
+	internal class LicensedPlaceholder
+	{
+	}
+}
+namespace App.Connection
+{
+	internal class ConnectionSettings : ICloneable
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public object Clone()
+		{
+			// Shallow copy: every field here is a value type or an immutable string, so the clone
+			// shares no mutable state with the original.
+			return base.MemberwiseClone() as ConnectionSettings;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int GetReplyTimeout()
+		{
+			return this.replyTimeout;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetReplyTimeout(int e)
+		{
+			this.replyTimeout = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public ConnectionState GetConnectionState()
+		{
+			return this.connectionState;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetConnectionState(ConnectionState e)
+		{
+			this.connectionState = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetIpAddress()
+		{
+			return this.ipAddress;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetIpAddress(string e)
+		{
+			this.ipAddress = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetDeviceName()
+		{
+			return this.deviceName;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetDeviceName(string e)
+		{
+			this.deviceName = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetDescription()
+		{
+			return this.description;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetDescription(string e)
+		{
+			this.description = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool IsDisconnected()
+		{
+			return this.GetConnectionState() == ConnectionState.Disconnected;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetLabel()
+		{
+			return this.label;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetLabel(string e)
+		{
+			this.label = e;
+		}
+
+		public int Timeout
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return this.timeout;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				this.timeout = value;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int GetRetryCount()
+		{
+			return this.retryCount;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetRetryCount(int e)
+		{
+			this.retryCount = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public long GetKeepAliveSeconds()
+		{
+			return this.keepAliveSeconds;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetKeepAliveSeconds(long e)
+		{
+			this.keepAliveSeconds = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public ConnectionSettings()
+		{
+			// These constructor assignments override the field initializers; replyTimeout ends up
+			// as 5000, not 0. Timeout and label are not set here, so they stay at 0 and null.
+			this.replyTimeout = 5000;
+			this.connectionState = ConnectionState.Disconnected;
+			this.ipAddress = "";
+			this.deviceName = "";
+			this.description = StringTable.PZihEt3wPd(6196);
+			this.retryCount = 1;
+			this.keepAliveSeconds = 60L;
+		}
+
+		private int replyTimeout = 0;
+
+		private ConnectionState connectionState = ConnectionState.Disconnected;
+
+		private string ipAddress = "";
+
+		private string deviceName = "";
+
+		private string description = "";
+
+		private string label;
+
+		private int timeout = 0;
+
+		private int retryCount = 1;
+
+		private long keepAliveSeconds = 60L;
+	}
+}
+namespace App.Sequencing
+{
+	internal class IdGenerator
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public long NextSequence()
+		{
+			// Sequence and counter use separate locks, so callers of one never wait on the other.
+			object obj = this.sequenceLock;
+			long result;
+			lock (obj)
+			{
+				// Values run from 1 to 4294967294. When the counter reaches 4294967295 (the 32-bit
+				// maximum), 1 is returned and stored, so the next call also returns 1.
+				bool flag2 = this.sequence >= 4294967295L;
+				if (flag2)
+				{
+					this.sequence = 1L;
+					result = 1L;
+				}
+				else
+				{
+					result = this.sequence++;
+				}
+			}
+			return result;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public long NextCounter()
+		{
+			object obj = this.counterLock;
+			long result;
+			lock (obj)
+			{
+				// Unlike NextSequence, the test is strictly greater, so 4294967295 is returned
+				// once; the next call resets to 2130706432 and returns it.
+				bool flag2 = this.counter > 4294967295L;
+				if (flag2)
+				{
+					this.counter = 2130706432L;
+				}
+				result = this.counter++;
+			}
+			return result;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public IdGenerator()
+		{
+			this.sequenceLock = new object();
+			this.counterLock = new object();
+			this.sequence = 1L;
+			this.counter = 2130706432L;
+		}
+
+		private object sequenceLock;
+
+		private object counterLock;
+
+		private long sequence = 1L;
+
+		private long counter = 2130706432L;
+	}
+}
+namespace App.Messaging
+{
+	internal class MessageDispatcher : ThreadedWorker
+	{
+		public event LicenseHolder.MessageReceivedHandler MessageReceived;
+
+		public event LicenseHolder.ErrorHandler ErrorOccurred;
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public MessageDispatcher(string e)
+		{
+			this.queueLock = new object();
+			this.queue = new Queue<MessageFragment>();
+			this.name = e;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Enqueue(MessageFragment e)
+		{
+			lock (this.queueLock)
+			{
+				this.queue.Enqueue(e);
+			}
+		}
+
+		/// <summary>
+		/// Decodes one fragment and hands it to listeners. Any exception, including one thrown by a
+		/// MessageReceived handler, is logged and raised as ErrorOccurred, and never propagates to
+		/// the worker loop.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void ProcessMessage(MessageFragment e)
+		{
+			try
+			{
+				SecsDecoder decoder = new SecsDecoder();
+				string headerHex = HexEncoder.ToLowerHex(e.HtDilNdOr);
+				string bodyHex = HexEncoder.ToLowerHex(e.vjyh7sNIY);
+				// The header bytes are parsed for stream, function, W-bit and system bytes, and
+				// then also stored raw, so a reply can copy them.
+				SECSMessage secsmessage = decoder.ParseHeader(e.HtDilNdOr);
+				secsmessage.Root = decoder.Decode(e.vjyh7sNIY);
+				secsmessage.SetRawSystemBytes(e.HtDilNdOr);
+				Logger.Info(string.Format(StringTable.PZihEt3wPd(6208), new object[]
+				{
+					secsmessage.Stream,
+					secsmessage.Function,
+					secsmessage.WBit ? StringTable.PZihEt3wPd(6300) : "",
+					secsmessage.SystemBytes,
+					headerHex,
+					bodyHex
+				}));
+				// ToString runs before the handlers, so the logged text shows the message as
+				// decoded, before any handler changes it.
+				string arg = secsmessage.ToString();
+				Logger.Warn(StringTable.PZihEt3wPd(6306) + arg);
+				// Checks the event before raising it; with no subscribers a decoded message is
+				// only logged.
+				bool flag = this.MessageReceived != null;
+				if (flag)
+				{
+					this.MessageReceived(secsmessage);
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error(StringTable.PZihEt3wPd(6324), ex);
+				bool flag2 = this.ErrorOccurred != null;
+				if (flag2)
+				{
+					this.ErrorOccurred(string.Format(StringTable.PZihEt3wPd(6352), ErrorMessages2.GetErrorMessage(SECSErrors.ParseError), ex.Message));
+				}
+			}
+		}
+
+		public override string Name
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				// The worker name is the name given to the constructor plus a fixed suffix.
+				return this.name + StringTable.PZihEt3wPd(6372);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		protected override void DoWork()
+		{
+			// Sleeps 5 ms only when the queue was empty or an error was caught; after each
+			// dequeued item the loop continues at once, so a backlog drains without pauses.
+			while (base.IsRunning)
+			{
+				try
+				{
+					// Count is read outside the lock. This is safe only because this loop is the
+					// sole consumer: Enqueue can only make the queue grow between this check and
+					// the Dequeue below.
+					bool flag = this.queue.Count >= 1;
+					if (flag)
+					{
+						MessageFragment fragment;
+						object queueLock = this.queueLock;
+						lock (queueLock)
+						{
+							// The lock is held only for the dequeue, so producers are not blocked
+							// while a message is decoded and dispatched.
+							fragment = this.queue.Dequeue();
+						}
+						// Enqueue accepts null, so a null fragment can appear here; it is logged
+						// and skipped instead of being decoded.
+						bool flag4 = fragment != null;
+						if (flag4)
+						{
+							this.ProcessMessage(fragment);
+						}
+						else
+						{
+							Logger.Debug(StringTable.PZihEt3wPd(6390));
+						}
+						continue;
+					}
+				}
+				catch (Exception ex)
+				{
+					Logger.Error(StringTable.PZihEt3wPd(6458), ex);
+					bool flag2 = this.ErrorOccurred != null;
+					if (flag2)
+					{
+						this.ErrorOccurred(string.Format(StringTable.PZihEt3wPd(6352), ErrorMessages2.GetErrorMessage(SECSErrors.ParseError), ex.Message));
+					}
+				}
+				Thread.Sleep(5);
+			}
+		}
+
+		private readonly object queueLock = null;
+
+		private readonly Queue<MessageFragment> queue = new Queue<MessageFragment>();
+
+		private readonly string name = "";
+	}
+}

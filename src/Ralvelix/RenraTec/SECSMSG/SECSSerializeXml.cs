@@ -1,0 +1,598 @@
+using Conversion;
+using System;
+using System.Linq;
+using System.Xml.Linq;
+using System.Globalization;
+using ArrayParsing;
+using System.ComponentModel;
+using ResourceStrings;
+using System.Runtime.CompilerServices;
+
+namespace Ralvelix.RenraTec.SECSMSG
+{
+    [LicenseProvider(typeof(LicenseSupport.LicenseKeyProvider))]
+    public static class SECSSerializeXml
+    {
+        /// <summary>
+        /// This is false by default (set in the static constructor). It selects the attribute names
+        /// used by WriteAttributes and SECSMessageToXElement. Reading accepts both layouts either
+        /// way.
+        /// </summary>
+        internal static bool UseAlternateAttributes;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static SECSSerializeXml()
+        {
+            // Runs once before any member is used. If validation throws, every later use of this
+            // class fails with a TypeInitializationException.
+            LicenseManager.Validate(typeof(SECSSerializeXml));
+            App.Startup.StartupHelper.Initialize();
+            UseAlternateAttributes = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static XElement ItemToXElement(SECSItem item)
+        {
+            XElement element = new XElement(ElementNames.FormatCodes.FormatName((Int32)item.Format));
+            WriteAttributes(element, item);
+            if (item.IsEmpty)
+            {
+                // Empty items still carry their attributes, so count, fixed flag and name survive
+                // even with no value text.
+                element.Value = "";
+            }
+            else
+            {
+                switch (item.Format)
+                {
+                    case eSECS_FORMAT.ASCII: element.Value = (String)item.Value; break;
+                    // Binary data is written as hex text and read back through ParseHexBytes in
+                    // XElementToItem.
+                    case eSECS_FORMAT.BINARY: element.Value = (item.Value as Byte[]).BinaryToHex(); break;
+                    case eSECS_FORMAT.BOOLEAN:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as Boolean[]).BoolArrayToText();
+                        }
+                        else
+                        {
+                            // A scalar is wrapped in a one-element array so that one formatter
+                            // serves both shapes. The reader turns a single value back into a
+                            // scalar.
+                            element.Value = new[] { (Boolean)item.Value }.BoolArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.F4:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as Single[]).FloatArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (Single)item.Value }.FloatArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.F8:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as Double[]).DoubleArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (Double)item.Value }.DoubleArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.U1:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as Byte[]).ByteArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (Byte)item.Value }.ByteArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.U2:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as UInt16[]).UShortArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (UInt16)item.Value }.UShortArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.U4:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as UInt32[]).UIntArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (UInt32)item.Value }.UIntArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.U8:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as UInt64[]).ULongArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (UInt64)item.Value }.ULongArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.I1:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as SByte[]).SByteArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (SByte)item.Value }.SByteArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.I2:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as Int16[]).ShortArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (Int16)item.Value }.ShortArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.I4:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as Int32[]).IntArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (Int32)item.Value }.IntArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.I8:
+                        if (item.IsArray)
+                        {
+                            element.Value = (item.Value as Int64[]).LongArrayToText();
+                        }
+                        else
+                        {
+                            element.Value = new[] { (Int64)item.Value }.LongArrayToText();
+                        }
+                        break;
+                    case eSECS_FORMAT.JIS8: element.Value = (String)item.Value; break;
+                    case eSECS_FORMAT.CHAR2: element.Value = (String)item.Value; break;
+                }
+            }
+            return element;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static XElement ListToXElement(SECSItem item)
+        {
+            XElement element = new XElement(21198.PZihEt3wPd());
+            WriteAttributes(element, item);
+            // SECSItem.Item is indexed from 1 here, so the loop runs 1..ItemCount inclusive.
+            // Nested lists recurse, and the depth is bounded only by the stack.
+            for (int index = 1; index <= item.ItemCount; index++)
+            {
+                eSECS_FORMAT format = item.Item(index).Format;
+                // The format is tested so that nested lists keep their child elements.
+                // ItemToXElement has no LIST case and would write only attributes.
+                element.Add(format == eSECS_FORMAT.LIST ? ListToXElement(item.Item(index)) : ItemToXElement(item.Item(index)));
+            }
+            return element;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void WriteAttributes(XElement element, SECSItem item)
+        {
+            // The alternate layout writes the name under a different attribute and adds a
+            // description. The default layout omits the description, so it is lost on a round trip
+            // in that mode.
+            if (UseAlternateAttributes)
+            {
+                // The count is written with the invariant culture so that Int32.Parse in
+                // ReadAttributes can read it back.
+                element.SetAttributeValue(23558.PZihEt3wPd(), item.ItemCount.ToString(CultureInfo.InvariantCulture));
+                element.SetAttributeValue(23572.PZihEt3wPd(), item.Fixed ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd());
+                element.SetAttributeValue(17756.PZihEt3wPd(), item.Name);
+                element.SetAttributeValue(17768.PZihEt3wPd(), item.Description);
+            }
+            else
+            {
+                element.SetAttributeValue(23558.PZihEt3wPd(), item.ItemCount.ToString(CultureInfo.InvariantCulture));
+                element.SetAttributeValue(23572.PZihEt3wPd(), item.Fixed ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd());
+                element.SetAttributeValue(23586.PZihEt3wPd(), item.Name);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static SECSItem XElementToItem(XElement element)
+        {
+            SECSItem item = null;
+            // Element names are trimmed and upper-cased before matching, so item tags match
+            // whatever case they were written in. Message and transaction child names are not
+            // normalised and must match exactly.
+            String name = element.Name.ToString().Trim().ToUpper();
+            String text = element.Value.Trim();
+            if (name == 21192.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.ASCII) { Value = text };
+            }
+            else if (name == 21204.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.BINARY) { Value = text.ParseHexBytes() };
+            }
+            else if (name == 19646.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.BOOLEAN);
+                Boolean[] boolValues = text.ParseBoolArray();
+                // A single parsed value is stored as a scalar and several as an array. An item
+                // written from a one-element array therefore loads back as a scalar, so IsArray
+                // does not round-trip for length one.
+                if (boolValues.Length == 1)
+                {
+                    item.Value = boolValues[0];
+                }
+                else
+                {
+                    item.Value = boolValues;
+                }
+            }
+            else if (name == 19514.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.U1);
+                Byte[] byteValues = text.ParseByteArray();
+                if (byteValues.Length == 1)
+                {
+                    item.Value = byteValues[0];
+                }
+                else
+                {
+                    item.Value = byteValues;
+                }
+            }
+            else if (name == 19522.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.U2);
+                UInt16[] ushortValues = text.ParseUShortArray();
+                if (ushortValues.Length == 1)
+                {
+                    item.Value = ushortValues[0];
+                }
+                else
+                {
+                    item.Value = ushortValues;
+                }
+            }
+            else if (name == 19530.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.U4);
+                UInt32[] uintValues = text.ParseUIntArray();
+                if (uintValues.Length == 1)
+                {
+                    item.Value = uintValues[0];
+                }
+                else
+                {
+                    item.Value = uintValues;
+                }
+            }
+            else if (name == 19538.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.U8);
+                UInt64[] ulongValues = text.dCip5Pid6F();
+                if (ulongValues.Length == 1)
+                {
+                    item.Value = ulongValues[0];
+                }
+                else
+                {
+                    item.Value = ulongValues;
+                }
+            }
+            else if (name == 19546.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.I1);
+                SByte[] sbyteValues = text.ParseSByteArray();
+                if (sbyteValues.Length == 1)
+                {
+                    item.Value = sbyteValues[0];
+                }
+                else
+                {
+                    item.Value = sbyteValues;
+                }
+            }
+            else if (name == 19554.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.I2);
+                Int16[] shortValues = text.ParseShortArray();
+                if (shortValues.Length == 1)
+                {
+                    item.Value = shortValues[0];
+                }
+                else
+                {
+                    item.Value = shortValues;
+                }
+            }
+            else if (name == 19562.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.I4);
+                Int32[] intValues = text.ParseIntArray();
+                if (intValues.Length == 1)
+                {
+                    item.Value = intValues[0];
+                }
+                else
+                {
+                    item.Value = intValues;
+                }
+            }
+            else if (name == 19570.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.I8);
+                Int64[] longValues = text.ParseLongArray();
+                if (longValues.Length == 1)
+                {
+                    item.Value = longValues[0];
+                }
+                else
+                {
+                    item.Value = longValues;
+                }
+            }
+            else if (name == 19590.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.CHAR2) { Value = text };
+            }
+            else if (name == 19578.PZihEt3wPd())
+            {
+                item = new SECSItem(eSECS_FORMAT.JIS8) { Value = text };
+            }
+            // Unrecognised element names leave item null. The name, description, length and fixed
+            // attributes are then not read, and callers receive null.
+            if (item != null)
+            {
+                ReadAttributes(item, element);
+            }
+            return item;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static SECSItem XElementToList(XElement element)
+        {
+            SECSItem list = new SECSItem(eSECS_FORMAT.LIST);
+            foreach (XElement child in element.Elements())
+            {
+                String name = child.Name.ToString().Trim().ToUpper();
+                SECSItem childItem = name == 21198.PZihEt3wPd() ? XElementToList(child) : XElementToItem(child);
+                // Children with unrecognised tags are dropped silently, so the loaded list can
+                // hold fewer items than the XML has elements.
+                if (childItem != null)
+                {
+                    list.Add(childItem);
+                }
+            }
+            ReadAttributes(list, element);
+            return list;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ReadAttributes(SECSItem item, XElement element)
+        {
+            // Both attribute layouts are read regardless of UseAlternateAttributes, so files
+            // written in either layout load. If both name attributes are present, the one checked
+            // second wins because it is assigned last.
+            if (element.Attribute(23586.PZihEt3wPd()) != null)
+            {
+                item.Name = element.Attribute(23586.PZihEt3wPd()).Value;
+            }
+            if (element.Attribute(17756.PZihEt3wPd()) != null)
+            {
+                item.Name = element.Attribute(17756.PZihEt3wPd()).Value;
+            }
+            if (element.Attribute(17768.PZihEt3wPd()) != null)
+            {
+                item.Description = element.Attribute(17768.PZihEt3wPd()).Value;
+            }
+            if (element.Attribute(23558.PZihEt3wPd()) != null)
+            {
+                // Int32.Parse throws on missing digits or on values outside Int32 range, and that
+                // aborts the whole load. The writer always emits invariant-culture digits.
+                item.Length = Int32.Parse(element.Attribute(23558.PZihEt3wPd()).Value);
+            }
+            if (element.Attribute(23572.PZihEt3wPd()) != null)
+            {
+                // Any value other than the accepted token, including an empty one, sets Fixed to
+                // false rather than failing.
+                item.Fixed = element.Attribute(23572.PZihEt3wPd()).Value.Trim().ToUpper() == 17898.PZihEt3wPd();
+            }
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static XElement SECSItemToXElement(SECSItem root)
+        {
+            // A null root gives null. The caller then adds null content, which leaves an empty
+            // body element.
+            if (root == null) return null; else return root.Format == eSECS_FORMAT.LIST ? ListToXElement(root) : ItemToXElement(root);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static SECSItem XElementToSECSItem(XElement element)
+        {
+            // The top-level element is dispatched the same way as list children, so a bare data
+            // item is accepted as a root, not only a list.
+            if (element == null) return null; else {
+                String name = element.Name.ToString().Trim().ToUpper();
+                SECSItem item = name == 21198.PZihEt3wPd() ? XElementToList(element) : XElementToItem(element);
+                return item;
+            }
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static SECSMessage XElementToSECSMessage(XElement element)
+        {
+            // Fields with no matching child element keep the values the constructor gives them, so
+            // missing elements are not errors.
+            SECSMessage message = new SECSMessage("", "");
+            foreach (XElement child in element.Elements())
+            {
+                String name = child.Name.ToString().Trim();
+                // Either name element is accepted, so messages written in either attribute layout
+                // load.
+                if (name == 23606.PZihEt3wPd() || name == 17756.PZihEt3wPd())
+                {
+                    message.Name = child.Value.Trim();
+                }
+                else if (name == 17768.PZihEt3wPd())
+                {
+                    message.Description = child.Value.Trim();
+                }
+                else if (name == 19390.PZihEt3wPd())
+                {
+                    // Stream and function must be plain integers. Parse throws on blank or
+                    // non-numeric text, for example when the element exists but is empty.
+                    message.Stream = Int32.Parse(child.Value.Trim());
+                }
+                else if (name == 19406.PZihEt3wPd())
+                {
+                    message.Function = Int32.Parse(child.Value.Trim());
+                }
+                else if (name == 23632.PZihEt3wPd())
+                {
+                    // Boolean flags are compared after upper-casing. Any other text, including
+                    // blank, reads as false and does not throw.
+                    message.WBit = child.Value.Trim().ToUpper() == 17898.PZihEt3wPd();
+                }
+                else if (name == 23644.PZihEt3wPd())
+                {
+                    // IsHost is compared against a different token from the other flags, matching
+                    // the token pair written for it in SECSMessageToXElement.
+                    message.IsHost = child.Value.Trim().ToUpper() == 20458.PZihEt3wPd();
+                }
+                else if (name == 23666.PZihEt3wPd())
+                {
+                    message.IsAutoReply = child.Value.Trim().ToUpper() == 17898.PZihEt3wPd();
+                }
+                else if (name == 23688.PZihEt3wPd())
+                {
+                    message.AutoReplyMessageName = child.Value.Trim();
+                }
+                else if (name == 23732.PZihEt3wPd())
+                {
+                    // An empty body element leaves Root as set by the SECSMessage constructor.
+                    // This is the case written for a message with no root.
+                    if (child.HasElements)
+                    {
+                        // Only the first child of the body is used, and any further children are
+                        // ignored.
+                        SECSItem root = XElementToSECSItem(child.Elements().First());
+                        if (root != null)
+                        {
+                            message.Root = root;
+                        }
+                    }
+                }
+            }
+            return message;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static XElement SECSMessageToXElement(SECSMessage msg)
+        {
+            XElement element = new XElement(17910.PZihEt3wPd());
+            if (!UseAlternateAttributes)
+            {
+                // The default layout stores the name both as an attribute and as a child element.
+                // The reader uses only the child element.
+                element.SetAttributeValue(17756.PZihEt3wPd(), msg.Name);
+                element.Add(new XElement(23606.PZihEt3wPd(), msg.Name));
+            }
+            else
+            {
+                element.Add(new XElement(17756.PZihEt3wPd(), msg.Name));
+            }
+            element.Add(new XElement(17768.PZihEt3wPd(), msg.Description));
+            element.Add(new XElement(19390.PZihEt3wPd(), msg.Stream.ToString(CultureInfo.InvariantCulture)));
+            element.Add(new XElement(19406.PZihEt3wPd(), msg.Function.ToString(CultureInfo.InvariantCulture)));
+            // Flags are written as fixed text tokens rather than bool.ToString, so the output does
+            // not depend on culture or .NET formatting.
+            element.Add(new XElement(23644.PZihEt3wPd(), msg.IsHost ? 20458.PZihEt3wPd() : 20470.PZihEt3wPd()));
+            element.Add(new XElement(23632.PZihEt3wPd(), msg.WBit ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd()));
+            element.Add(new XElement(23666.PZihEt3wPd(), msg.IsAutoReply ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd()));
+            element.Add(new XElement(23688.PZihEt3wPd(), msg.AutoReplyMessageName));
+            // The item tree is nested inside a wrapper element. The reader expects exactly this:
+            // one child under the wrapper.
+            element.Add(new XElement(23732.PZihEt3wPd(), SECSItemToXElement(msg.Root)));
+            return element;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static SECSTransaction XElementToSECSTransaction(XElement element)
+        {
+            // Unknown child elements are skipped, and fields not present keep their constructor
+            // values.
+            SECSTransaction transaction = new SECSTransaction("", "");
+            foreach (XElement child in element.Elements())
+            {
+                String name = child.Name.ToString().Trim();
+                if (name == 17756.PZihEt3wPd())
+                {
+                    transaction.Name = child.Value.Trim();
+                }
+                else if (name == 17768.PZihEt3wPd())
+                {
+                    transaction.Description = child.Value.Trim();
+                }
+                else if (name == 23752.PZihEt3wPd())
+                {
+                    // Int16.Parse throws on values outside −32768..32767. For example, 40000 fails
+                    // with an OverflowException and the transaction does not load.
+                    transaction.DeviceID = Int16.Parse(child.Value.Trim());
+                }
+                else if (name == 23772.PZihEt3wPd())
+                {
+                    transaction.ExpectReply = child.Value.Trim().ToUpper() == 17898.PZihEt3wPd();
+                }
+                else if (name == 23798.PZihEt3wPd())
+                {
+                    // System bytes are parsed as Int64, and the writer emits them with XElement's
+                    // own number formatting.
+                    transaction.SystemBytes = Int64.Parse(child.Value.Trim());
+                }
+                else if (name == 23824.PZihEt3wPd())
+                {
+                    transaction.Tag = child.Value.Trim();
+                }
+                else if (name == 17858.PZihEt3wPd())
+                {
+                    transaction.Primary = XElementToSECSMessage(child);
+                }
+                else if (name == 17876.PZihEt3wPd())
+                {
+                    transaction.Secondary = XElementToSECSMessage(child);
+                }
+            }
+            return transaction;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static XElement SECSTransactionToElement(SECSTransaction trans)
+        {
+            XElement element = new XElement(17794.PZihEt3wPd());
+            // The name is written both as an attribute and as a child element. Only the child
+            // element is read back.
+            element.SetAttributeValue(17756.PZihEt3wPd(), trans.Name);
+            element.Add(new XElement(17756.PZihEt3wPd(), trans.Name));
+            element.Add(new XElement(17768.PZihEt3wPd(), trans.Description));
+            element.Add(new XElement(23752.PZihEt3wPd(), trans.DeviceID));
+            element.Add(new XElement(23772.PZihEt3wPd(), trans.ExpectReply ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd()));
+            element.Add(new XElement(23798.PZihEt3wPd(), trans.SystemBytes));
+            // Tag is called with ToString, so a null Tag throws here.
+            element.Add(new XElement(23824.PZihEt3wPd(), trans.Tag.ToString()));
+            element.Add(new XElement(17858.PZihEt3wPd(), SECSMessageToXElement(trans.Primary)));
+            element.Add(new XElement(17876.PZihEt3wPd(), SECSMessageToXElement(trans.Secondary)));
+            return element;
+        }
+    }
+
+}

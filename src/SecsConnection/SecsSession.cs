@@ -1,0 +1,375 @@
+using System;
+using System.ComponentModel;
+using System.Threading;
+using Ralvelix.RenraTec;
+using HexEncoding;
+using LicensedComponents;
+using LicenseSupport;
+using ResourceStrings;
+using SecsBlockTransfer;
+using SecsHsmsDriver;
+using SecsTransactions;
+using App.Sequencing;
+using ai5Sw60CVvJUK3D8bx;
+using SecsStates;
+using SecsSignals;
+using SecsEvents;
+
+namespace SecsConnection
+{
+    [LicenseProvider(typeof(LicenseKeyProvider))]
+    internal partial class SecsSession
+    {
+        private ConnectionState state;
+        private LicensedComponent port;
+        private TransactionMonitor monitor;
+        private IdGenerator idGenerator;
+        private SecsEventDispatcher dispatcher;
+        private SecsMessageSender sender;
+        private SecsMessageHandler handler;
+        private log4net.ILog logger;
+        private SECS1Parameters settings;
+        private object stateLock;
+
+        internal event MessageEventHandler MessageReceived;
+
+        internal string Name { get; set; }
+
+        static SecsSession()
+        {
+            LicenseManager.Validate(typeof(SecsSession));
+        }
+
+        public SecsSession()
+        {
+            port = null;
+            idGenerator = new IdGenerator();
+            stateLock = new object();
+        }
+
+        internal log4net.ILog GetLogger()
+        {
+            return logger;
+        }
+
+        internal void SetLogger(log4net.ILog value)
+        {
+            logger = value;
+        }
+
+        internal SECS1Parameters GetSettings()
+        {
+            return settings;
+        }
+
+        internal void SetSettings(SECS1Parameters value)
+        {
+            settings = value;
+        }
+
+        internal ConnectionState GetState()
+        {
+            return state;
+        }
+
+        private void OnByteReceived(byte value)
+        {
+            handler.ProcessByte(value);
+        }
+
+        /// <summary>
+        /// Raised by the transaction monitor. Any signal other than T1, T2 or T3 falls through to
+        /// the T4 handler.
+        /// </summary>
+        private void OnTimerElapsed(Secs1EventArgs e)
+        {
+            if (e.Signal == LayerSignal.T2)
+                HandleT2Timeout();
+            else if (e.Signal == LayerSignal.T3)
+                HandleT3Timeout(e);
+            else if (e.Signal == LayerSignal.T1)
+                HandleT1Timeout();
+            else
+                HandleT4Timeout();
+        }
+
+        /// <summary>
+        /// Handlers are detached before the workers stop so that no late byte or timer event
+        /// reaches a component that is shutting down. The port is closed last, after every worker
+        /// has stopped.
+        /// </summary>
+        internal void Shutdown()
+        {
+            port.DataReceived -= new LicensedComponent.ByteEventHandler(OnByteReceived);
+            monitor.EventRaised -= new TransactionMonitor.MessageEventHandler(OnTimerElapsed);
+            dispatcher.EventRaised -= new MessageEventHandler(OnEventRaised);
+            sender.Stop();
+            monitor.Stop();
+            dispatcher.Stop();
+            port.Close();
+        }
+
+        /// <summary>
+        /// The monitor, dispatcher, sender and handler must exist before the port is opened,
+        /// because opening the port can deliver bytes to OnByteReceived, which uses the handler at
+        /// once.
+        /// </summary>
+        internal void Start()
+        {
+            monitor = new TransactionMonitor(GetSettings().T1, GetSettings().T2, GetSettings().T3, GetSettings().T4, GetSettings().SerialPort);
+            monitor.EventRaised += new TransactionMonitor.MessageEventHandler(OnTimerElapsed);
+            monitor.SetLogger(GetLogger());
+
+            dispatcher = new SecsEventDispatcher(GetSettings().SerialPort, this);
+            dispatcher.EventRaised += new MessageEventHandler(OnEventRaised);
+            dispatcher.SetLogger(GetLogger());
+
+            sender = new SecsMessageSender(GetSettings().SerialPort, this);
+            sender.SetLogger(GetLogger());
+
+            handler = new SecsMessageHandler(GetSettings().SerialPort, this, sender, dispatcher);
+            handler.SetLogger(GetLogger());
+
+            port = new LicensedComponent();
+            port.CurrentStatus().BaudRate = GetSettings().Baudrate;
+            port.CurrentStatus().PortName = GetSettings().SerialPort;
+            port.DataReceived += new LicensedComponent.ByteEventHandler(OnByteReceived);
+
+            // The state is set to Idle before any worker starts, so the first state transition
+            // always begins from a known value.
+            state = ConnectionState.Idle;
+
+            sender.Start();
+            monitor.Start();
+            dispatcher.Start();
+            port.Open();
+        }
+
+        private void OnEventRaised(SECSEventType eventType, SECSTransaction transaction, SECSErrors error, string text)
+        {
+            if (MessageReceived != null)
+            {
+                MessageReceived(eventType, transaction, error, text);
+            }
+        }
+
+        /// <summary>
+        /// Only T1, T2 and T4 map to timers here. T3 is tracked per transaction through
+        /// TrackTransaction, so passing it throws.
+        /// </summary>
+        internal void HandleLayerSignal(LayerSignal signal)
+        {
+            if (signal == LayerSignal.T1)
+                monitor.StartFirstTimer();
+            else if (signal == LayerSignal.T2)
+                monitor.StartSecondTimer();
+            else if (signal == LayerSignal.T4)
+                monitor.StartThirdTimer();
+            else
+                throw new ArgumentException(string.Format(StringTable.Get(12846), signal));
+        }
+
+        internal void SendSecs1Message(SECSMessage message)
+        {
+            monitor.TrackTransaction(message);
+        }
+
+        /// <summary>
+        /// Mirror of HandleLayerSignal: each signal stops the timer that the matching call started.
+        /// </summary>
+        internal void DispatchLayerSignal(LayerSignal signal)
+        {
+            if (signal == LayerSignal.T1)
+                monitor.StopFirstTimer();
+            else if (signal == LayerSignal.T2)
+                monitor.StopSecondTimer();
+            else if (signal == LayerSignal.T4)
+                monitor.StopThirdTimer();
+            else
+                throw new ArgumentException(string.Format(StringTable.Get(12846), signal));
+        }
+
+        internal void SendReply(SECSMessage message)
+        {
+            monitor.UntrackTransaction(message);
+        }
+
+        internal void RejectBusy()
+        {
+            // Each reject writes a single handshake byte to the port and logs it. Busy and
+            // not-ready also restart T2 to wait for the peer's next handshake.
+            port.Write(5);
+            GetLogger().Info(StringTable.Get(12952));
+            HandleLayerSignal(LayerSignal.T2);
+        }
+
+        internal void RejectNotReady()
+        {
+            port.Write(4);
+            GetLogger().Info(StringTable.Get(12986));
+            HandleLayerSignal(LayerSignal.T2);
+        }
+
+        internal void RejectUnknown()
+        {
+            port.Write(6);
+            GetLogger().Info(StringTable.Get(13020));
+        }
+
+        /// <summary>
+        /// A block goes out as a length byte, then the header, then the data if there is any, then
+        /// the checksum. A block with empty data sends only the length, header and checksum.
+        /// </summary>
+        internal void SendQueuedMessage()
+        {
+            SECSMessage message = sender.GetCurrentMessage();
+            var block = sender.GetCurrentBlock();
+
+            // The cast keeps only the low 8 bits of the length, so a block length above 255 would
+            // wrap. For example, 10 header bytes plus 20 data bytes gives a length byte of 30.
+            port.Write((byte)block.Length);
+            port.WriteBytes(block.Header);
+            if (block.Data.Length != 0)
+                port.WriteBytes(block.Data);
+            port.WriteBytes(block.Checksum);
+
+            GetLogger().Info(string.Format(StringTable.Get(13056), new object[]
+            {
+                message.Stream,
+                message.Function,
+                message.WBit ? StringTable.Get(6300) : "",
+                message.SystemBytes,
+                block.Length,
+                HexEncoder.ToLowerHex(block.Header),
+                HexEncoder.ToLowerHex(block.Data),
+                HexEncoder.ToLowerHex(block.Checksum)
+            }));
+        }
+
+        internal void RejectUnsupported()
+        {
+            port.Write(21);
+            GetLogger().Info(StringTable.Get(13224));
+        }
+
+        /// <summary>
+        /// Compare-and-set under the lock. It returns 0 when the state matched and changed, and 1
+        /// when it was left unchanged.
+        /// </summary>
+        internal int TrySetState(ConnectionState expected, ConnectionState next)
+        {
+            lock (stateLock)
+            {
+                if (state == expected)
+                {
+                    GetLogger().Debug(string.Format(StringTable.Get(13260), expected, next));
+                    state = next;
+                    return 0;
+                }
+                GetLogger().Debug(string.Format(StringTable.Get(13332), expected, next, state));
+                return 1;
+            }
+        }
+
+        private void HandleT1Timeout()
+        {
+            DispatchLayerSignal(LayerSignal.T1);
+            // A T1 timeout only matters while a block is being received. In any other state it is
+            // logged and ignored.
+            if (state == ConnectionState.Completion || state == ConnectionState.Receive)
+            {
+                handler.ClearReceiveBuffer();
+                RejectUnsupported();
+                TrySetState(ConnectionState.Completion, ConnectionState.Idle);
+                GetLogger().Error(StringTable.Get(13438));
+                dispatcher.OnError(SECSErrors.T1TimeOut, null);
+            }
+            else
+            {
+                GetLogger().Debug(StringTable.Get(13532));
+            }
+        }
+
+        private void HandleT2Timeout()
+        {
+            DispatchLayerSignal(LayerSignal.T2);
+            if (state == ConnectionState.LineControl || state == ConnectionState.Completion)
+            {
+                // While retries remain, the session goes back to LineControl and the handshake is
+                // sent again, spending one retry each time.
+                if (sender.GetRetryCount() > 0)
+                {
+                    if (state == ConnectionState.Completion)
+                        TrySetState(ConnectionState.Completion, ConnectionState.LineControl);
+                    RejectBusy();
+                    GetLogger().Debug(StringTable.Get(13606));
+                    sender.SetRetryCount(sender.GetRetryCount() - 1);
+                }
+                else
+                {
+                    // Once retries run out, every pending block of the current message is dropped
+                    // so that none of it is sent later.
+                    while (sender.GetBlockQueue().Count > 0)
+                        sender.GetBlockQueue().Dequeue();
+
+                    if (state == ConnectionState.LineControl)
+                        GetLogger().Error(StringTable.Get(13668));
+                    else
+                        GetLogger().Error(StringTable.Get(13770));
+
+                    // Passing the current state as the expected value makes this transition always
+                    // succeed. The session then rests in Completion for 50 ms before returning to
+                    // Idle.
+                    TrySetState(state, ConnectionState.Completion);
+                    Thread.Sleep(50);
+                    TrySetState(ConnectionState.Completion, ConnectionState.Idle);
+                    // The error is reported with the message before the current message is
+                    // cleared, so the host still receives the message that failed.
+                    dispatcher.OnError(SECSErrors.T2TimeOut, sender.GetCurrentMessage());
+                    sender.SetCurrentMessage(null);
+                }
+            }
+            // This is checked separately after the send branch, so it sees the state as that
+            // branch left it.
+            if (state == ConnectionState.Receive)
+            {
+                handler.ClearReceiveBuffer();
+                TrySetState(ConnectionState.Receive, ConnectionState.Completion);
+                RejectUnsupported();
+                TrySetState(ConnectionState.Completion, ConnectionState.Idle);
+                GetLogger().Error(StringTable.Get(13866));
+                dispatcher.OnError(SECSErrors.T2TimeOut, null);
+            }
+        }
+
+        private void HandleT3Timeout(Secs1EventArgs e)
+        {
+            // A message with a T3 timeout is first untracked, so it no longer takes part in
+            // timeout monitoring, and is then reported to the host as a secondary carrying a T3
+            // error.
+            if (e.Message != null)
+            {
+                SendReply(e.Message);
+            }
+            GetLogger().Debug(StringTable.Get(13960));
+            dispatcher.EnqueueEvent(SECSEventType.SecondaryRcvd, e.Message.Transaction, SECSErrors.T3TimeOut);
+        }
+
+        private void HandleT4Timeout()
+        {
+            handler.AbortBlockWait();
+            GetLogger().Debug(string.Format(StringTable.Get(14056), state));
+            GetLogger().Error(StringTable.Get(14174));
+            dispatcher.OnError(SECSErrors.T4TimeOut, null);
+        }
+
+        internal void EnqueueMessage(SECSMessage message)
+        {
+            message.SetDeviceId(GetSettings().DeviceID);
+            // Each queued message gets the configured device id and a fresh system-bytes value
+            // from the generator before it joins the send queue.
+            message.SystemBytes = idGenerator.NextSequence();
+            sender.EnqueueMessage(message);
+        }
+    }
+}

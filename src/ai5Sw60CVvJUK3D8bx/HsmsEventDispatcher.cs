@@ -1,0 +1,254 @@
+using aQWmxg2muBrqtUeUuE;
+using App.ErrorMessages;
+using Conversion;
+using Workers;
+using Ralvelix.RenraTec;
+using LicenseSupport;
+using SecsConnection;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Threading;
+using ResourceStrings;
+
+namespace ai5Sw60CVvJUK3D8bx
+{
+    /// <summary>
+    /// HSMS 驱动的事件队列,在工作线程中记录并分发收发消息事件
+    /// </summary>
+    [LicenseProvider(typeof(LicenseKeyProvider))]
+    internal class HsmsEventDispatcher : ThreadedWorker
+    {
+        private object syncRoot;
+
+        private Queue<SecsEventArgs> eventQueue;
+
+        private Dictionary<long, SECSMessage> pendingReplies;
+
+        private string id;
+
+        private SecsSession session;
+
+        public event SecsSession.MessageEventHandler EventRaised;
+
+        static HsmsEventDispatcher()
+        {
+            // The license check runs once, before the first use of the type. If it fails, every
+            // later use of the type throws.
+            LicenseManager.Validate(typeof(HsmsEventDispatcher));
+        }
+
+        /// <summary>
+        /// The ID is used as the prefix of the worker Name, and Driver is the session that matched
+        /// requests are sent through.
+        /// </summary>
+        internal HsmsEventDispatcher(string ID, SecsSession Driver)
+        {
+            syncRoot = new object();
+            eventQueue = new Queue<SecsEventArgs>();
+            pendingReplies = new Dictionary<long, SECSMessage>();
+            id = ID;
+            session = Driver;
+        }
+
+        protected override void DoWork()
+        {
+           
+            while (IsRunning)
+            {
+                try
+                {
+                    if (eventQueue.Count > 0)
+                    {
+                        // Dispatch runs inside the lock, so the OnX producers block until every
+                        // EventRaised handler has returned.
+                        lock (syncRoot)
+                        {
+                            SecsEventArgs outChangeEvent = eventQueue.Dequeue();
+                            DispatchEvent(outChangeEvent);
+                        }
+                    }
+                    else
+                    {
+                        // An empty queue is polled every 50 ms, so an event may wait up to about
+                        // 50 ms before it is dispatched.
+                        Thread.Sleep(50);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(StringTable.GetString(12558), ex);
+                }
+            }
+        }
+
+        public override string Name => id + StringTable.GetString(12604);
+
+        /// <summary>
+        /// Logs one event by type and then raises EventRaised on the worker thread. Any type other
+        /// than the four message types is logged as an error.
+        /// </summary>
+        private void DispatchEvent(SecsEventArgs outChangeEvent)
+        {
+            switch (outChangeEvent.EventType)
+            {
+                case SECSEventType.PrimaryRcvd:
+                    Logger.Warn(string.Format(StringTable.GetString(12644), SecsMessageFormatter.FormatMessage(outChangeEvent.Transaction.Primary)));
+                    break;
+                case SECSEventType.SecondaryRcvd:
+                    Logger.Warn(string.Format(StringTable.GetString(12644), SecsMessageFormatter.FormatMessage(outChangeEvent.Transaction.Secondary)));
+                    break;
+                case SECSEventType.PrimarySent:
+                    Logger.Warn(string.Format(StringTable.GetString(12668), SecsMessageFormatter.FormatMessage(outChangeEvent.Transaction.Primary)));
+                    break;
+                case SECSEventType.SecondarySent:
+                    Logger.Warn(string.Format(StringTable.GetString(12668), SecsMessageFormatter.FormatMessage(outChangeEvent.Transaction.Secondary)));
+                    break;
+                default:
+                    Logger.Warn(string.Format(StringTable.GetString(12692), outChangeEvent.Error, outChangeEvent.ErrorText));
+                    // Error events may carry no transaction, for example from OnError with a null
+                    // message, so both parts are checked before they are logged.
+                    if (outChangeEvent.Transaction != null && outChangeEvent.Transaction.Primary != null)
+                        Logger.Debug(string.Format(StringTable.GetString(12778), SecsMessageFormatter.FormatMessage(outChangeEvent.Transaction.Primary)));
+                    if (outChangeEvent.Transaction != null &&outChangeEvent.Transaction.Secondary != null)
+                        Logger.Debug(string.Format(StringTable.GetString(12778), SecsMessageFormatter.FormatMessage(outChangeEvent.Transaction.Secondary)));
+                 
+                    break;
+            }
+            if (this.EventRaised != null)
+            {
+                this.EventRaised(outChangeEvent.EventType, outChangeEvent.Transaction, outChangeEvent.Error, outChangeEvent.ErrorText);
+            }
+        }
+
+        internal void OnMessageReceived(SECSMessage Message)
+        {
+            lock (syncRoot)
+            {
+                SecsEventArgs eventArgs = new SecsEventArgs();
+                eventArgs.Error = SECSErrors.None;
+                eventArgs.ErrorText = "";
+                SECSTransaction transaction = null;
+                // Odd function numbers are primaries and even ones are replies, so only even
+                // functions are looked up against the stored requests by system bytes.
+                if (Message.Function % 2 == 0)
+                {
+                    if (pendingReplies.ContainsKey(Message.SystemBytes))
+                    {
+                        SECSMessage pending = pendingReplies[Message.SystemBytes];
+                        session.SendReply(pending);
+                        // The entry is removed on the first match, so a second reply with the same
+                        // system bytes falls to the unknown-message branch.
+                        pendingReplies.Remove(Message.SystemBytes);
+                        // A matched reply whose stream or function is below 1 is reported as an
+                        // abort error, but it still completes the stored transaction as its
+                        // secondary.
+                        if (Message.Stream < 1 || Message.Function < 1)
+                        {
+                            transaction = pending.Transaction;
+                            transaction.Secondary = (Message);
+                            eventArgs.EventType = (SECSEventType.Error);
+                            eventArgs.Error = (SECSErrors.RcvdAbortMessage);
+                            eventArgs.ErrorText = (ErrorMessages2.GetErrorMessage(SECSErrors.RcvdAbortMessage));
+                            eventArgs.Transaction = (transaction);
+                        }
+                        else
+                        {
+                            transaction = pending.Transaction;
+                            transaction.Secondary = (Message);
+                            eventArgs.EventType = (SECSEventType.SecondaryRcvd);
+                            eventArgs.Transaction = (transaction);
+                        }
+                    }
+                    else
+                    {
+                        // A reply with no stored request becomes an RcvdUnknownMessage error with
+                        // a null primary, so consumers must not assume Primary is set.
+                        transaction = new SECSTransaction();
+                        transaction.Primary = null;
+                        transaction.Secondary = (Message);
+                        eventArgs.EventType = (SECSEventType.Error);
+                        eventArgs.Error = (SECSErrors.RcvdUnknownMessage);
+                        eventArgs.ErrorText = (ErrorMessages2.GetErrorMessage(eventArgs.Error));
+                        eventArgs.Transaction = (transaction);
+                    }
+                }
+                else
+                {
+                    // An incoming primary starts a new transaction, keeping its system bytes,
+                    // W-bit and device id so a later reply can be tied to it.
+                    transaction = new SECSTransaction();
+                    transaction.Primary = (Message);
+                    transaction.SystemBytes = (Message.SystemBytes);
+                    transaction.Secondary = null;
+                    transaction.ExpectReply = (Message.WBit);
+                    transaction.DeviceID = Message.GetDeviceId();
+                    eventArgs.EventType = (SECSEventType.PrimaryRcvd);
+                    eventArgs.Transaction = (transaction);
+                }
+                eventQueue.Enqueue(eventArgs);
+            }
+        }
+
+        internal void OnMessageSent(bool isPrimary, SECSMessage Message)
+        {
+            lock (syncRoot)
+            {
+                SecsEventArgs eventArgs = new SecsEventArgs();
+                eventArgs.Error = SECSErrors.None;
+                eventArgs.ErrorText = "";
+                eventArgs.Transaction = Message.Transaction;
+                // Only primaries fill in device id, system bytes and W-bit on the message's
+                // transaction, which must be non-null here; replies reuse the transaction as it
+                // stands.
+                if (isPrimary)
+                {
+                    eventArgs.Transaction.DeviceID = Message.GetDeviceId();
+                    eventArgs.Transaction.SystemBytes = Message.SystemBytes;
+                    eventArgs.Transaction.ExpectReply = Message.WBit;
+                    eventArgs.EventType = SECSEventType.PrimarySent;
+                }
+                else
+                {
+                    eventArgs.EventType = SECSEventType.SecondarySent;
+                }
+                eventQueue.Enqueue(eventArgs);
+            }
+        }
+
+        /// <summary>
+        /// Message may be null, and the event then carries no transaction.
+        /// </summary>
+        internal void OnError(SECSErrors Error, SECSMessage Message)
+        {
+            lock (syncRoot)
+            {
+                SecsEventArgs eventArgs = new SecsEventArgs();
+                eventArgs.EventType = SECSEventType.Error;
+                eventArgs.Error = Error;
+                eventArgs.ErrorText = ErrorMessages2.GetErrorMessage(Error);
+                if (Message != null)
+                    eventArgs.Transaction = Message.Transaction;
+                else
+                    eventArgs.Transaction = null;
+                eventQueue.Enqueue(eventArgs);
+            }
+        }
+
+        /// <summary>
+        /// Queues an event built by the caller, with the error text taken from the error code.
+        /// </summary>
+        internal void EnqueueEvent(SECSEventType eventType, SECSTransaction Transaction, SECSErrors Error)
+        {
+            lock (syncRoot)
+            {
+                SecsEventArgs eventArgs = new SecsEventArgs();
+                eventArgs.EventType = (eventType);
+                eventArgs.Error = (Error);
+                eventArgs.ErrorText = (ErrorMessages2.GetErrorMessage(Error));
+                eventArgs.Transaction = (Transaction);
+                eventQueue.Enqueue(eventArgs);
+            }
+        }
+    }
+}
