@@ -105,7 +105,7 @@ namespace Extensions
             // let through.
             if (_port.Library != null && msg != null)
             {
-                if (_port.Library.FindStream(msg.Stream) == false)
+                if (_port.Library.HasStream(msg.Stream) == false)
                 {
                     SendS9Message(3, msg.GetRawSystemBytes());
                     _port.JnBCmOZGeI(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedStreamType,
@@ -113,7 +113,7 @@ namespace Extensions
                     return false;
                 }
 
-                if (_port.Library.FindFunction(msg.Stream, msg.Function) == false)
+                if (_port.Library.HasStreamFunction(msg.Stream, msg.Function) == false)
                 {
                     SendS9Message(5, msg.GetRawSystemBytes());
                     _port.JnBCmOZGeI(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedFunctionType,
@@ -123,7 +123,7 @@ namespace Extensions
 
                 // The format is accepted if it matches any one of the library's definitions for
                 // this stream and function, and the first match names the message.
-                List<Ralvelix.RenraTec.SECSMessage> list = _port.Library.FindMessage(msg.Stream, msg.Function);
+                List<Ralvelix.RenraTec.SECSMessage> list = _port.Library.ReadMessagesByStreamFunction(msg.Stream, msg.Function);
                 if (MatchMessage(msg, list) == false)
                 {
                     SendS9Message(7, msg.GetRawSystemBytes());
@@ -249,7 +249,7 @@ namespace Extensions
                 _pending.RemoveAt(v);
                 // This assumes the library defines S9F9; a missing definition throws, and DoWork
                 // swallows it and retries the same entries after 200 ms.
-                var tran = _port.Library.FindTransaction("S9F9");
+                var tran = _port.Library.ReadTransaction("S9F9");
                 // The S9F9 report carries the joined expected follow-ups, e.g. "S2F18" or
                 // "S1F2,S1F14,S1F59,S1F60", plus the owner string built in RegisterConversation.
                 tran.Primary.Root.Item(1).Value = bb.JoinTransactionKeys();
@@ -267,7 +267,7 @@ namespace Extensions
             // attached.
             if (e == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd && o != null && o.Primary != null && _port.Library != null && o.Primary.WBit)
             {
-                var s = _port.Library.FindTransaction(string.Format("S{0}F{1}", o.Primary.Stream, o.Primary.Function));
+                var s = _port.Library.ReadTransaction(string.Format("S{0}F{1}", o.Primary.Stream, o.Primary.Function));
                 if (s != null)
                     o.Secondary = s.Secondary;
             }
@@ -277,7 +277,7 @@ namespace Extensions
         {
             // An HSMS port reads its host flag from the HSMS parameters; any other port type uses
             // the SECS-I parameters.
-            var b = _port.PortType == Ralvelix.RenraTec.eSECS_PORT_TYPE.HSMS ? _port.HsmsParameters.IsHost : _port.Secs1Parameters.zTQ05MEBJ;
+            var b = _port.PortType == Ralvelix.RenraTec.eSECS_PORT_TYPE.HSMS ? _port.HsmsParameters.IsHost : _port.Secs1Parameters.IsHost;
             return b;
         }
 
@@ -319,7 +319,7 @@ namespace Extensions
                 if (msg.Root == null || v.Root == null) return false;
                 Ralvelix.RenraTec.SECSItem si = msg.Root;
                 Ralvelix.RenraTec.SECSItem si2 = v.Root;
-                if (_port.Library.CheckSecsItemFormat(ref si, ref si2))
+                if (_port.Library.MatchItems(ref si, ref si2))
                 {
                     msg.Name = v.Name;
                     msg.Description = v.Description;

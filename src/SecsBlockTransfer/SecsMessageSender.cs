@@ -65,7 +65,7 @@ namespace SecsBlockTransfer
                             byte[] array = serializer.SerializeMessage(this.GetCurrentMessage().GetDeviceId(), this.GetCurrentMessage().WBit, this.GetCurrentMessage().SystemBytes);
                             this.SetBlockQueue(this.createBlockMessages(array));
                             this.SetCurrentBlock(this.GetBlockQueue().Dequeue());
-                            while (this.session.TrySetState(ConnectionState.Idle, ConnectionState.Sending) != ConnectionState.Idle)
+                            while (this.session.TrySetState(ConnectionState.Idle, ConnectionState.LineControl) != 0)
                             {
                                 Thread.Sleep(50);
                             }

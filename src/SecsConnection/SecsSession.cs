@@ -11,9 +11,9 @@ using SecsHsmsDriver;
 using SecsTransactions;
 using App.Sequencing;
 using ai5Sw60CVvJUK3D8bx;
-using SecsStates;
-using SecsSignals;
-using SecsEvents;
+using lulMul9gLArWixdD62h;
+using KZs1um90feDTnOKgHvp;
+using OVZSjSDhttP93pFBD4;
 
 namespace SecsConnection
 {
@@ -24,12 +24,14 @@ namespace SecsConnection
         private LicensedComponent port;
         private TransactionMonitor monitor;
         private IdGenerator idGenerator;
-        private SecsEventDispatcher dispatcher;
+        private HsmsEventDispatcher dispatcher;
         private SecsMessageSender sender;
         private SecsMessageHandler handler;
         private log4net.ILog logger;
         private SECS1Parameters settings;
         private object stateLock;
+
+        internal delegate void MessageEventHandler(SECSEventType eventType, SECSTransaction transaction, SECSErrors error, string text);
 
         internal event MessageEventHandler MessageReceived;
 
@@ -120,7 +122,7 @@ namespace SecsConnection
             monitor.EventRaised += new TransactionMonitor.MessageEventHandler(OnTimerElapsed);
             monitor.SetLogger(GetLogger());
 
-            dispatcher = new SecsEventDispatcher(GetSettings().SerialPort, this);
+            dispatcher = new HsmsEventDispatcher(GetSettings().SerialPort, this);
             dispatcher.EventRaised += new MessageEventHandler(OnEventRaised);
             dispatcher.SetLogger(GetLogger());
 
@@ -229,8 +231,8 @@ namespace SecsConnection
             // wrap. For example, 10 header bytes plus 20 data bytes gives a length byte of 30.
             port.Write((byte)block.Length);
             port.WriteBytes(block.Header);
-            if (block.Data.Length != 0)
-                port.WriteBytes(block.Data);
+            if (block.Body.Length != 0)
+                port.WriteBytes(block.Body);
             port.WriteBytes(block.Checksum);
 
             GetLogger().Info(string.Format(StringTable.Get(13056), new object[]
@@ -241,7 +243,7 @@ namespace SecsConnection
                 message.SystemBytes,
                 block.Length,
                 HexEncoder.ToLowerHex(block.Header),
-                HexEncoder.ToLowerHex(block.Data),
+                HexEncoder.ToLowerHex(block.Body),
                 HexEncoder.ToLowerHex(block.Checksum)
             }));
         }
@@ -278,7 +280,7 @@ namespace SecsConnection
             // logged and ignored.
             if (state == ConnectionState.Completion || state == ConnectionState.Receive)
             {
-                handler.ClearReceiveBuffer();
+                handler.ResetReceiveBuffer();
                 RejectUnsupported();
                 TrySetState(ConnectionState.Completion, ConnectionState.Idle);
                 GetLogger().Error(StringTable.Get(13438));
@@ -333,7 +335,7 @@ namespace SecsConnection
             // branch left it.
             if (state == ConnectionState.Receive)
             {
-                handler.ClearReceiveBuffer();
+                handler.ResetReceiveBuffer();
                 TrySetState(ConnectionState.Receive, ConnectionState.Completion);
                 RejectUnsupported();
                 TrySetState(ConnectionState.Completion, ConnectionState.Idle);
@@ -357,7 +359,7 @@ namespace SecsConnection
 
         private void HandleT4Timeout()
         {
-            handler.AbortBlockWait();
+            handler.Reset();
             GetLogger().Debug(string.Format(StringTable.Get(14056), state));
             GetLogger().Error(StringTable.Get(14174));
             dispatcher.OnError(SECSErrors.T4TimeOut, null);
@@ -369,7 +371,7 @@ namespace SecsConnection
             // Each queued message gets the configured device id and a fresh system-bytes value
             // from the generator before it joins the send queue.
             message.SystemBytes = idGenerator.NextSequence();
-            sender.EnqueueMessage(message);
+            sender.sendMessage(message);
         }
     }
 }

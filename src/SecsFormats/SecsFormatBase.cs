@@ -107,7 +107,7 @@ namespace SecsFormats
             System.Xml.Linq.XElement root = document.Element((System.Xml.Linq.XName)ResourceStrings.StringTable.GetString(20482));
             if (root != null)
             {
-                SecsStorage.XmlSecsStore xmlSecsStore = new SecsStorage.XmlSecsStore();
+                SecsStorage.XmlSecsStore xmlSecsStore = new SecsStorage.XmlSecsStore("", "");
                 // IsValidFile reads the path again, so the file is parsed twice and may change
                 // between the two reads.
                 if (xmlSecsStore.IsValidFile(path)) return xmlSecsStore; else return null;
@@ -119,7 +119,7 @@ namespace SecsFormats
                 root = document.Element((System.Xml.Linq.XName)ResourceStrings.StringTable.GetString(19346));
                 if (root != null)
                 {
-                    ap7nfR9bPwnMEy9r8o3.XmlTransactionStore xmlTransactionStore = new ap7nfR9bPwnMEy9r8o3.XmlTransactionStore();
+                    XmlTransactionStore xmlTransactionStore = new XmlTransactionStore("", "");
                     if (xmlTransactionStore.IsValidFile(path)) return xmlTransactionStore; else return null;
                 }
                 else
@@ -127,7 +127,7 @@ namespace SecsFormats
                     root = document.Element((System.Xml.Linq.XName)ResourceStrings.StringTable.GetString(17722));
                     if (root != null)
                     {
-                        SecsTransactionStore.TransactionStore transactionStore = new SecsTransactionStore.TransactionStore();
+                        SecsTransactionStore.TransactionStore transactionStore = new SecsTransactionStore.TransactionStore("", "");
                         if (transactionStore.IsValidFile(path)) return transactionStore; else return null;
                     }
                     else return null;

@@ -420,6 +420,16 @@ namespace SecsFormats
             return xElementSecsTransaction.ToString();
         }
 
+        public override XElement MessageToXml(SECSMessage message)
+        {
+            return Ralvelix.RenraTec.SECSMSG.SECSSerializeXml.SECSMessageToXElement(message);
+        }
+
+        public override SECSMessage XmlToMessage(XElement element)
+        {
+            return Ralvelix.RenraTec.SECSMSG.SECSSerializeXml.XElementToSECSMessage(element);
+        }
+
         public override XElement ItemToXml(SECSItem secsItem)
         {
             if (secsItem == null) return null;

@@ -21,14 +21,14 @@ namespace SecsHsmsDriver
         private string name;
         private SecsConnection.SecsSession session;
         private SecsMessageSender sender;
-        private SecsEventHub events;
+        private HsmsEventDispatcher events;
 
         static SecsMessageHandler()
         {
             LicenseManager.Validate(typeof(SecsMessageHandler));
         }
         
-        internal SecsMessageHandler(string e, SecsConnection.SecsSession o, SecsMessageSender r, SecsEventHub s)
+        internal SecsMessageHandler(string e, SecsConnection.SecsSession o, SecsMessageSender r, HsmsEventDispatcher s)
         {
             syncRoot = new object();
             fragments = new List<MessageFragment>();

@@ -44,10 +44,10 @@ namespace SecsLogging
 
             // The five elements are appended after the root element made in the constructor, so
             // each new log adds to the end of the node.
-            log4netNode.AppendChild(CreateAppender(settings.Name, settings.GetLogDirectory(), GetLevelName(settings.NmmI3cdupK()))); 
+            log4netNode.AppendChild(CreateAppender(settings.Name, settings.GetLogDirectory(), GetLevelName(settings.GetLogLevel()))); 
             log4netNode.AppendChild(CreateSecsILogger(settings.Name, settings.GetLogDirectory()));
             log4netNode.AppendChild(CreateSecsIILogger(settings.Name, settings.GetLogDirectory()));
-            log4netNode.AppendChild(CreateDebugLogger(settings.Name, settings.GetLogDirectory(), settings.NmmI3cdupK()));
+            log4netNode.AppendChild(CreateDebugLogger(settings.Name, settings.GetLogDirectory(), settings.GetLogLevel()));
             log4netNode.AppendChild(CreateErrorLogger(settings.Name, settings.GetLogDirectory()));
 
             // Each call re-applies the whole log4net node, including the entries from earlier

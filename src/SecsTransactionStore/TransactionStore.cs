@@ -19,6 +19,14 @@ namespace SecsTransactionStore
     {
         private readonly Dictionary<string, SECSTransaction> _SECSTransactions;
         private XDocument _SECSDoc = null;
+        private static readonly string XML_ROOT = ResourceStrings.StringTable.GetString(17722);
+        private static readonly string XML_MESSAGE = ResourceStrings.StringTable.GetString(17910);
+        private const string XML_NAME = "Name";
+        private const string XML_DESCRIPTION = "Description";
+        private const string XML_SECSTRANSACTION = "SECSTransaction";
+        private const string XML_EXPECTREPLY = "ExpectReply";
+        private const string XML_PRIMARY = "Primary";
+        private const string XML_SECONDARY = "Secondary";
 
         static TransactionStore()
         {

@@ -35,6 +35,8 @@ namespace SecsTransactions
 
         private Dictionary<LayerSignal, TransactionMonitor.PendingTransaction> timers;
 
+        internal delegate void MessageEventHandler(Secs1EventArgs e);
+
         public event TransactionMonitor.MessageEventHandler EventRaised;
 
         public TransactionMonitor(double t1, double t2, long t3, long t4, string name)

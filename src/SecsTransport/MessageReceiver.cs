@@ -8,7 +8,7 @@ using DataConversion;
 using HexEncoding;
 using LicenseSupport;
 using ResourceStrings;
-using SecsMessages;
+using VXZ4brGXL0TwaqULWh;
 using Support;
 using TransactionTimeouts;
 
@@ -25,7 +25,7 @@ namespace SecsTransport
 
         public event LicenseHolder.MessageLoggedHandler ErrorRaised;
 
-        public event LicenseHolder.MessageReceivedHandler MessageReceived;
+        public event LicenseHolder.FragmentReceivedHandler MessageReceived;
 
         public event LicenseHolder.ReadFailedHandler ReadFailed;
 

@@ -3,6 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using Ralvelix.RenraTec;
+using KZs1um90feDTnOKgHvp;
+using LicenseSupport;
+using OVZSjSDhttP93pFBD4;
+using ResourceStrings;
+using Support;
 
 namespace TransactionTimeouts
 {

@@ -462,13 +462,13 @@ namespace App.Messaging
 			try
 			{
 				SecsDecoder decoder = new SecsDecoder();
-				string headerHex = HexEncoder.ToLowerHex(e.HtDilNdOr);
-				string bodyHex = HexEncoder.ToLowerHex(e.vjyh7sNIY);
+				string headerHex = HexEncoder.ToLowerHex(e.Header);
+				string bodyHex = HexEncoder.ToLowerHex(e.Body);
 				// The header bytes are parsed for stream, function, W-bit and system bytes, and
 				// then also stored raw, so a reply can copy them.
-				SECSMessage secsmessage = decoder.ParseHeader(e.HtDilNdOr);
-				secsmessage.Root = decoder.Decode(e.vjyh7sNIY);
-				secsmessage.SetRawSystemBytes(e.HtDilNdOr);
+				SECSMessage secsmessage = decoder.ParseHeader(e.Header);
+				secsmessage.Root = decoder.Decode(e.Body);
+				secsmessage.SetRawSystemBytes(e.Header);
 				Logger.Info(string.Format(StringTable.PZihEt3wPd(6208), new object[]
 				{
 					secsmessage.Stream,

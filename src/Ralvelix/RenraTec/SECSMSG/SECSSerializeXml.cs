@@ -48,118 +48,118 @@ namespace Ralvelix.RenraTec.SECSMSG
                     case eSECS_FORMAT.ASCII: element.Value = (String)item.Value; break;
                     // Binary data is written as hex text and read back through ParseHexBytes in
                     // XElementToItem.
-                    case eSECS_FORMAT.BINARY: element.Value = (item.Value as Byte[]).BinaryToHex(); break;
+                    case eSECS_FORMAT.BINARY: element.Value = SecsMessageFormatter.BinaryToHex((item.Value as Byte[])); break;
                     case eSECS_FORMAT.BOOLEAN:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as Boolean[]).BoolArrayToText();
+                            element.Value = SecsMessageFormatter.BoolArrayToText((item.Value as Boolean[]));
                         }
                         else
                         {
                             // A scalar is wrapped in a one-element array so that one formatter
                             // serves both shapes. The reader turns a single value back into a
                             // scalar.
-                            element.Value = new[] { (Boolean)item.Value }.BoolArrayToText();
+                            element.Value = SecsMessageFormatter.BoolArrayToText(new[] { (Boolean)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.F4:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as Single[]).FloatArrayToText();
+                            element.Value = SecsMessageFormatter.FloatArrayToText((item.Value as Single[]));
                         }
                         else
                         {
-                            element.Value = new[] { (Single)item.Value }.FloatArrayToText();
+                            element.Value = SecsMessageFormatter.FloatArrayToText(new[] { (Single)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.F8:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as Double[]).DoubleArrayToText();
+                            element.Value = SecsMessageFormatter.DoubleArrayToText((item.Value as Double[]));
                         }
                         else
                         {
-                            element.Value = new[] { (Double)item.Value }.DoubleArrayToText();
+                            element.Value = SecsMessageFormatter.DoubleArrayToText(new[] { (Double)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.U1:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as Byte[]).ByteArrayToText();
+                            element.Value = SecsMessageFormatter.ByteArrayToText((item.Value as Byte[]));
                         }
                         else
                         {
-                            element.Value = new[] { (Byte)item.Value }.ByteArrayToText();
+                            element.Value = SecsMessageFormatter.ByteArrayToText(new[] { (Byte)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.U2:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as UInt16[]).UShortArrayToText();
+                            element.Value = SecsMessageFormatter.UShortArrayToText((item.Value as UInt16[]));
                         }
                         else
                         {
-                            element.Value = new[] { (UInt16)item.Value }.UShortArrayToText();
+                            element.Value = SecsMessageFormatter.UShortArrayToText(new[] { (UInt16)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.U4:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as UInt32[]).UIntArrayToText();
+                            element.Value = SecsMessageFormatter.UIntArrayToText((item.Value as UInt32[]));
                         }
                         else
                         {
-                            element.Value = new[] { (UInt32)item.Value }.UIntArrayToText();
+                            element.Value = SecsMessageFormatter.UIntArrayToText(new[] { (UInt32)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.U8:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as UInt64[]).ULongArrayToText();
+                            element.Value = SecsMessageFormatter.ULongArrayToText((item.Value as UInt64[]));
                         }
                         else
                         {
-                            element.Value = new[] { (UInt64)item.Value }.ULongArrayToText();
+                            element.Value = SecsMessageFormatter.ULongArrayToText(new[] { (UInt64)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.I1:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as SByte[]).SByteArrayToText();
+                            element.Value = SecsMessageFormatter.SByteArrayToText((item.Value as SByte[]));
                         }
                         else
                         {
-                            element.Value = new[] { (SByte)item.Value }.SByteArrayToText();
+                            element.Value = SecsMessageFormatter.SByteArrayToText(new[] { (SByte)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.I2:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as Int16[]).ShortArrayToText();
+                            element.Value = SecsMessageFormatter.ShortArrayToText((item.Value as Int16[]));
                         }
                         else
                         {
-                            element.Value = new[] { (Int16)item.Value }.ShortArrayToText();
+                            element.Value = SecsMessageFormatter.ShortArrayToText(new[] { (Int16)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.I4:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as Int32[]).IntArrayToText();
+                            element.Value = SecsMessageFormatter.IntArrayToText((item.Value as Int32[]));
                         }
                         else
                         {
-                            element.Value = new[] { (Int32)item.Value }.IntArrayToText();
+                            element.Value = SecsMessageFormatter.IntArrayToText(new[] { (Int32)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.I8:
                         if (item.IsArray)
                         {
-                            element.Value = (item.Value as Int64[]).LongArrayToText();
+                            element.Value = SecsMessageFormatter.LongArrayToText((item.Value as Int64[]));
                         }
                         else
                         {
-                            element.Value = new[] { (Int64)item.Value }.LongArrayToText();
+                            element.Value = SecsMessageFormatter.LongArrayToText(new[] { (Int64)item.Value });
                         }
                         break;
                     case eSECS_FORMAT.JIS8: element.Value = (String)item.Value; break;
@@ -224,12 +224,12 @@ namespace Ralvelix.RenraTec.SECSMSG
             }
             else if (name == 21204.PZihEt3wPd())
             {
-                item = new SECSItem(eSECS_FORMAT.BINARY) { Value = text.ParseHexBytes() };
+                item = new SECSItem(eSECS_FORMAT.BINARY) { Value = ArrayStringParser.ParseHexBytes(text) };
             }
             else if (name == 19646.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.BOOLEAN);
-                Boolean[] boolValues = text.ParseBoolArray();
+                Boolean[] boolValues = ArrayStringParser.ParseBoolArray(text);
                 // A single parsed value is stored as a scalar and several as an array. An item
                 // written from a one-element array therefore loads back as a scalar, so IsArray
                 // does not round-trip for length one.
@@ -245,7 +245,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             else if (name == 19514.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.U1);
-                Byte[] byteValues = text.ParseByteArray();
+                Byte[] byteValues = ArrayStringParser.ParseByteArray(text);
                 if (byteValues.Length == 1)
                 {
                     item.Value = byteValues[0];
@@ -258,7 +258,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             else if (name == 19522.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.U2);
-                UInt16[] ushortValues = text.ParseUShortArray();
+                UInt16[] ushortValues = ArrayStringParser.ParseUShortArray(text);
                 if (ushortValues.Length == 1)
                 {
                     item.Value = ushortValues[0];
@@ -271,7 +271,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             else if (name == 19530.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.U4);
-                UInt32[] uintValues = text.ParseUIntArray();
+                UInt32[] uintValues = ArrayStringParser.ParseUIntArray(text);
                 if (uintValues.Length == 1)
                 {
                     item.Value = uintValues[0];
@@ -284,7 +284,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             else if (name == 19538.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.U8);
-                UInt64[] ulongValues = text.dCip5Pid6F();
+                UInt64[] ulongValues = ArrayStringParser.ParseULongArray(text);
                 if (ulongValues.Length == 1)
                 {
                     item.Value = ulongValues[0];
@@ -297,7 +297,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             else if (name == 19546.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.I1);
-                SByte[] sbyteValues = text.ParseSByteArray();
+                SByte[] sbyteValues = ArrayStringParser.ParseSByteArray(text);
                 if (sbyteValues.Length == 1)
                 {
                     item.Value = sbyteValues[0];
@@ -310,7 +310,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             else if (name == 19554.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.I2);
-                Int16[] shortValues = text.ParseShortArray();
+                Int16[] shortValues = ArrayStringParser.ParseShortArray(text);
                 if (shortValues.Length == 1)
                 {
                     item.Value = shortValues[0];
@@ -323,7 +323,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             else if (name == 19562.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.I4);
-                Int32[] intValues = text.ParseIntArray();
+                Int32[] intValues = ArrayStringParser.ParseIntArray(text);
                 if (intValues.Length == 1)
                 {
                     item.Value = intValues[0];
@@ -336,7 +336,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             else if (name == 19570.PZihEt3wPd())
             {
                 item = new SECSItem(eSECS_FORMAT.I8);
-                Int64[] longValues = text.ParseLongArray();
+                Int64[] longValues = ArrayStringParser.ParseLongArray(text);
                 if (longValues.Length == 1)
                 {
                     item.Value = longValues[0];

@@ -1,0 +1,10 @@
+namespace aQWmxg2muBrqtUeUuE
+{
+    internal class SecsEventArgs
+    {
+        public Ralvelix.RenraTec.SECSEventType EventType { get; set; }
+        public Ralvelix.RenraTec.SECSTransaction Transaction { get; set; }
+        public Ralvelix.RenraTec.SECSErrors Error { get; set; }
+        public string ErrorText { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace jmsGBS9Ti3gm7Hofqg2
+{
+    /// <summary>State of an HSMS link.</summary>
+    internal enum ConnectionState
+    {
+        INITIAL,
+        UNKNOWN,
+        DISCONNECTED,
+        NOT_CONNECTED,
+        CONNECTED,
+        CONNECTING
+    }
+}

@@ -1,0 +1,12 @@
+namespace lulMul9gLArWixdD62h
+{
+    /// <summary>State of the SECS-I line protocol.</summary>
+    internal enum ConnectionState
+    {
+        Idle,
+        LineControl,
+        Send,
+        Receive,
+        Completion
+    }
+}
