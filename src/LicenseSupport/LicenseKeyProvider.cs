@@ -16,7 +16,7 @@ namespace LicenseSupport
             if (!string.IsNullOrEmpty(key))
                 return new KeyLicense(key);
             if (allowExceptions)
-                throw new LicenseException(type, instance);
+                throw new LicenseException(type);
             return null;
         }
 
