@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace Ralvelix.RenraTec.Tests
+{
+    /// <summary>Two SECSPorts over loopback: one passive (equipment), one active (host).</summary>
+    public class HsmsTests : LicensedTest
+    {
+        internal sealed class Events
+        {
+            private readonly BlockingCollection<(SECSEventType Type, SECSTransaction Transaction, SECSErrors Error)> queue =
+                new BlockingCollection<(SECSEventType, SECSTransaction, SECSErrors)>();
+
+            public Events(SECSPort port)
+            {
+                port.StatusChanged += (type, transaction, error, text) => queue.Add((type, transaction, error));
+            }
+
+            /// <summary>Waits for the next event of the type, skipping others.</summary>
+            public (SECSEventType Type, SECSTransaction Transaction, SECSErrors Error) Next(SECSEventType type, int seconds = 10)
+            {
+                DateTime until = DateTime.Now.AddSeconds(seconds);
+                while (queue.TryTake(out var e, until - DateTime.Now > TimeSpan.Zero ? until - DateTime.Now : TimeSpan.Zero))
+                {
+                    if (e.Type == type)
+                        return e;
+                }
+                throw new TimeoutException("no " + type + " event");
+            }
+
+            public bool Any(Func<(SECSEventType Type, SECSTransaction Transaction, SECSErrors Error), bool> match, int seconds)
+            {
+                DateTime until = DateTime.Now.AddSeconds(seconds);
+                while (queue.TryTake(out var e, until - DateTime.Now > TimeSpan.Zero ? until - DateTime.Now : TimeSpan.Zero))
+                {
+                    if (match(e))
+                        return true;
+                }
+                return false;
+            }
+        }
+
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        internal static SECSPort Port(string name, eHSMS_CONNECT_MODE mode, int tcpPort, bool isHost, int t3 = 45, int linkTest = 0)
+        {
+            return new SECSPort(name)
+            {
+                PortType = eSECS_PORT_TYPE.HSMS,
+                HsmsParameters = new HSMSParameters
+                {
+                    ConnectionMode = mode,
+                    LocalIP = "127.0.0.1",
+                    LocalPort = tcpPort,
+                    RemoteIP = "127.0.0.1",
+                    RemotePort = tcpPort,
+                    DeviceID = 1,
+                    T3 = t3,
+                    T5 = 1,
+                    LinkTest = linkTest,
+                    IsHost = isHost
+                }
+            };
+        }
+
+        internal static SECSTransaction Primary(int stream, int function, bool wbit, SECSItem root = null)
+        {
+            var transaction = new SECSTransaction();
+            transaction.Primary = new SECSMessage { Stream = stream, Function = function, WBit = wbit, Root = root };
+            return transaction;
+        }
+
+        internal static SECSItem List(params SECSItem[] children)
+        {
+            var list = new SECSItem(eSECS_FORMAT.LIST);
+            foreach (var child in children)
+                list.Add(child);
+            return list;
+        }
+
+        internal static SECSItem Ascii(string text) => new SECSItem(eSECS_FORMAT.ASCII) { Value = text };
+
+        [Fact]
+        public void SelectMessagesT3LinkTestAndSeparate()
+        {
+            int tcpPort = FreePort();
+            var equipment = Port("EQP" + tcpPort, eHSMS_CONNECT_MODE.PASSIVE, tcpPort, false);
+            var host = Port("HOST" + tcpPort, eHSMS_CONNECT_MODE.ACTIVE, tcpPort, true, t3: 2, linkTest: 1);
+            var eqpEvents = new Events(equipment);
+            var hostEvents = new Events(host);
+            equipment.Open();
+            host.Open();
+            try
+            {
+                // 1. Select.req and Select.rsp went over the wire.
+                hostEvents.Next(SECSEventType.HSMSConnected);
+                eqpEvents.Next(SECSEventType.HSMSConnected);
+
+                // 2. S1F1 W is answered with S1F2 <L <A "MDLN"> <A "1.0">>.
+                host.Send(Primary(1, 1, true));
+                var received = eqpEvents.Next(SECSEventType.PrimaryRcvd).Transaction;
+                Assert.Equal(1, received.Primary.Stream);
+                Assert.Equal(1, received.Primary.Function);
+                Assert.True(received.Primary.WBit);
+                Assert.Equal(received.Primary.SystemBytes, received.SystemBytes);
+                received.Secondary = new SECSMessage { Stream = 1, Function = 2, Root = List(Ascii("MDLN"), Ascii("1.0")) };
+                equipment.Reply(received);
+                var sent = hostEvents.Next(SECSEventType.PrimarySent).Transaction;
+                var answered = hostEvents.Next(SECSEventType.SecondaryRcvd).Transaction;
+                Assert.Same(sent, answered);
+                Assert.Equal(2, answered.Secondary.Function);
+                Assert.Equal("MDLN", answered.Secondary.Root.Item(1).Value);
+                Assert.Equal("1.0", answered.Secondary.Root.Item(2).Value);
+                Assert.Equal(received.SystemBytes, answered.Secondary.SystemBytes);
+                Assert.Equal(sent.SystemBytes, answered.Secondary.SystemBytes);
+
+                // 3. A W-bit primary the equipment never answers ends in T3.
+                var unanswered = Primary(1, 3, true);
+                host.Send(unanswered);
+                eqpEvents.Next(SECSEventType.PrimaryRcvd);
+                var timeout = hostEvents.Next(SECSEventType.Error);
+                Assert.Equal(SECSErrors.T3TimeOut, timeout.Error);
+                Assert.Same(unanswered, timeout.Transaction);
+
+                // 4. Link tests every second are answered: no T6 error follows.
+                Assert.False(hostEvents.Any(e => e.Error == SECSErrors.T6TimeOut || e.Type == SECSEventType.HSMSDisconnected, 8));
+
+                // 5. Close on the host sends Separate.req: the equipment disconnects.
+                host.Close();
+                eqpEvents.Next(SECSEventType.HSMSDisconnected);
+            }
+            finally
+            {
+                host.Close();
+                equipment.Close();
+            }
+        }
+    }
+}
