@@ -172,7 +172,7 @@ namespace SecsBlockTransfer
                     num += array2[k] & 255;
                 }
                 byte[] array3 = ByteArrayEncoder.FromInt32Value(num, 4);
-                block.Checksum = new byte[4];
+                block.Checksum = new byte[2];
                 Array.Copy(array3, 2, block.Checksum, 0, 2);
                 queue.Enqueue(block);
             }

@@ -347,14 +347,13 @@ namespace SecsConnection
         private void HandleT3Timeout(Secs1EventArgs e)
         {
             // A message with a T3 timeout is first untracked, so it no longer takes part in
-            // timeout monitoring, and is then reported to the host as a secondary carrying a T3
-            // error.
+            // timeout monitoring, and is then reported as an error carrying T3.
             if (e.Message != null)
             {
                 SendReply(e.Message);
             }
             GetLogger().Debug(StringTable.Get(13960));
-            dispatcher.EnqueueEvent(SECSEventType.SecondaryRcvd, e.Message.Transaction, SECSErrors.T3TimeOut);
+            dispatcher.EnqueueEvent(SECSEventType.Error, e.Message.Transaction, SECSErrors.T3TimeOut);
         }
 
         private void HandleT4Timeout()
@@ -368,9 +367,10 @@ namespace SecsConnection
         internal void EnqueueMessage(SECSMessage message)
         {
             message.SetDeviceId(GetSettings().DeviceID);
-            // Each queued message gets the configured device id and a fresh system-bytes value
-            // from the generator before it joins the send queue.
-            message.SystemBytes = idGenerator.NextSequence();
+            // Each queued message gets the configured device id, and a fresh system-bytes value
+            // from the generator unless it keeps its own (a reply keeps its primary's).
+            if (message.IsGenSysBytes)
+                message.SystemBytes = idGenerator.NextSequence();
             sender.sendMessage(message);
         }
     }

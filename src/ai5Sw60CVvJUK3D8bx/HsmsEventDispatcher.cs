@@ -207,6 +207,12 @@ namespace ai5Sw60CVvJUK3D8bx
                     eventArgs.Transaction.SystemBytes = Message.SystemBytes;
                     eventArgs.Transaction.ExpectReply = Message.WBit;
                     eventArgs.EventType = SECSEventType.PrimarySent;
+                    // A sent W-bit primary waits here for its reply, and its T3 runs from now.
+                    if (Message.WBit)
+                    {
+                        pendingReplies[Message.SystemBytes] = Message;
+                        session.SendSecs1Message(Message);
+                    }
                 }
                 else
                 {
