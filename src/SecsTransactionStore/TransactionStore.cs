@@ -173,8 +173,8 @@ namespace SecsTransactionStore
                 // not rejected. A transaction that fails to parse comes back as null and is
                 // skipped.
                 _SECSTransactions.Clear();
-                if (root.Attribute(XML_NAME) != null) Name = (string)root.Attribute(XML_NAME);
-                if (root.Attribute(XML_DESCRIPTION) != null) Description = (string)root.Attribute(XML_DESCRIPTION);
+                if (root.Element(XML_NAME) != null) Name = (string)root.Element(XML_NAME);
+                if (root.Element(XML_DESCRIPTION) != null) Description = (string)root.Element(XML_DESCRIPTION);
 
                 IEnumerable<XElement> Transactions = root.Elements(XML_SECSTRANSACTION);
                 foreach (var item in Transactions)
@@ -268,10 +268,10 @@ namespace SecsTransactionStore
             {
                 if (element == null) return null;
                 SECSTransaction transaction = new SECSTransaction();
-                if (element.Attribute(XML_NAME) != null) transaction.Name = (string)element.Attribute(XML_NAME);
-                if (element.Attribute(XML_DESCRIPTION) != null) transaction.Description = (string)element.Attribute(XML_DESCRIPTION);
+                if (element.Element(XML_NAME) != null) transaction.Name = (string)element.Element(XML_NAME);
+                if (element.Element(XML_DESCRIPTION) != null) transaction.Description = (string)element.Element(XML_DESCRIPTION);
                 String expectReply = null;
-                if (element.Attribute(XML_EXPECTREPLY) != null) expectReply = (string)element.Attribute(XML_EXPECTREPLY);
+                if (element.Element(XML_EXPECTREPLY) != null) expectReply = (string)element.Element(XML_EXPECTREPLY);
                 // Only the text "true", ignoring case and outer spaces, sets ExpectReply. A
                 // missing or other value means false.
                 if ((expectReply != null) && (expectReply.Trim().ToUpper(CultureInfo.InvariantCulture) == "TRUE"))
