@@ -566,11 +566,11 @@ namespace Ralvelix.RenraTec.SECSMSG
                 }
                 else if (name == 17858.PZihEt3wPd())
                 {
-                    transaction.Primary = XElementToSECSMessage(child);
+                    transaction.Primary = XElementToSECSMessage(child.Element(17910.PZihEt3wPd()));
                 }
                 else if (name == 17876.PZihEt3wPd())
                 {
-                    transaction.Secondary = XElementToSECSMessage(child);
+                    transaction.Secondary = XElementToSECSMessage(child.Element(17910.PZihEt3wPd()));
                 }
             }
             return transaction;
