@@ -219,9 +219,9 @@ namespace SecsHsmsDriver
                     // and reported as RcvdNAK.
                     if (sender.GetRetryCount() > 0)
                     {
-                        // These transitions start from Send, so they take effect only if the
-                        // session is still in Send at this point.
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Send, lulMul9gLArWixdD62h.ConnectionState.LineControl);
+                        // The NAK arrives in Completion: the line goes back to LineControl and
+                        // the same block is bid for again.
+                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Completion, lulMul9gLArWixdD62h.ConnectionState.LineControl);
                         session.RejectBusy();
                         sender.SetRetryCount(sender.GetRetryCount() - 1);
 
@@ -229,7 +229,7 @@ namespace SecsHsmsDriver
                     }
                     else
                     {
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Send, lulMul9gLArWixdD62h.ConnectionState.Idle);
+                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Completion, lulMul9gLArWixdD62h.ConnectionState.Idle);
 
                         GetLogger().Debug(StringTable.GetString(15052));
                         // The current message is read before being cleared, since the error event

@@ -105,7 +105,7 @@ namespace Ralvelix.RenraTec.Tests
         }
 
         [Fact]
-        public void RawPeerGetsWholeBlocksAndRefusesNoneButABadChecksum()
+        public void RawPeerGetsWholeBlocksRetriesOnNakAndRefusesABadChecksum()
         {
             using (var line = new Line())
             {
@@ -132,6 +132,24 @@ namespace Ralvelix.RenraTec.Tests
                         Assert.Equal(n, block[5]);
                         raw.Write(new byte[] { 6 }, 0, 1);
                     }
+                    eqpEvents.Next(SECSEventType.PrimarySent);
+
+                    // A NAKed block is bid for and sent again while retries (3) remain; the
+                    // fourth NAK ends the message in RcvdNAK and frees the line for the next one.
+                    equipment.Send(Primary(1, 1, false));
+                    for (int attempt = 0; attempt <= 3; attempt++)
+                    {
+                        Assert.Equal(5, raw.ReadByte());
+                        raw.Write(new byte[] { 4 }, 0, 1);
+                        ReadBlock(raw);
+                        raw.Write(new byte[] { 21 }, 0, 1);
+                    }
+                    Assert.Equal(SECSErrors.RcvdNAK, eqpEvents.Next(SECSEventType.Error).Error);
+                    equipment.Send(Primary(1, 1, false));
+                    Assert.Equal(5, raw.ReadByte());
+                    raw.Write(new byte[] { 4 }, 0, 1);
+                    ReadBlock(raw);
+                    raw.Write(new byte[] { 6 }, 0, 1);
                     eqpEvents.Next(SECSEventType.PrimarySent);
 
                     // A block with a wrong checksum (S1F1 W, header sum 0x0105, sent as 00 00).
