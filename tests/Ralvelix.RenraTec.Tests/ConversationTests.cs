@@ -75,6 +75,11 @@ namespace Ralvelix.RenraTec.Tests
                 host.Send(Primary(1, 3, false));
                 Assert.Equal(SECSErrors.UnrecognizedFunctionType, eqpEvents.Next(SECSEventType.Error).Error);
                 Assert.Equal(5, hostEvents.Next(SECSEventType.PrimaryRcvd).Transaction.Primary.Function);
+
+                // A body the library's S1F1 does not define: S9F7.
+                host.Send(Primary(1, 1, false, Ascii("unexpected")));
+                Assert.Equal(SECSErrors.IllegalData, eqpEvents.Next(SECSEventType.Error).Error);
+                Assert.Equal(7, hostEvents.Next(SECSEventType.PrimaryRcvd).Transaction.Primary.Function);
                 Assert.False(eqpEvents.Any(e => e.Type == SECSEventType.PrimaryRcvd, 1));
 
                 // The equipment's own W-bit primary left unanswered: T3, reported by S9F9.

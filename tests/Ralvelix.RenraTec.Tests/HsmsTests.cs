@@ -92,15 +92,19 @@ namespace Ralvelix.RenraTec.Tests
         internal static SECSItem Ascii(string text) => new SECSItem(eSECS_FORMAT.ASCII) { Value = text };
 
         [Fact]
-        public void SelectMessagesT3LinkTestAndSeparate()
+        public void ConnectRetrySelectMessagesT3LinkTestSeparateAndReconnect()
         {
             int tcpPort = FreePort();
             var equipment = Port("EQP" + tcpPort, eHSMS_CONNECT_MODE.PASSIVE, tcpPort, false);
             var host = Port("HOST" + tcpPort, eHSMS_CONNECT_MODE.ACTIVE, tcpPort, true, t3: 2, linkTest: 1);
             var eqpEvents = new Events(equipment);
             var hostEvents = new Events(host);
-            equipment.Open();
+            var again = Port("AGAIN" + tcpPort, eHSMS_CONNECT_MODE.ACTIVE, tcpPort, true);
+            var againEvents = new Events(again);
+            // The host starts first: it retries every T5 (1 s) until the equipment listens.
             host.Open();
+            Thread.Sleep(300);
+            equipment.Open();
             try
             {
                 // 1. Select.req and Select.rsp went over the wire.
@@ -139,6 +143,18 @@ namespace Ralvelix.RenraTec.Tests
                 // 5. Close on the host sends Separate.req: the equipment disconnects.
                 host.Close();
                 eqpEvents.Next(SECSEventType.HSMSDisconnected);
+
+                // The equipment listens again after the drop: a new host is selected.
+                again.Open();
+                try
+                {
+                    againEvents.Next(SECSEventType.HSMSConnected);
+                    eqpEvents.Next(SECSEventType.HSMSConnected);
+                }
+                finally
+                {
+                    again.Close();
+                }
             }
             finally
             {
