@@ -241,5 +241,54 @@ namespace Ralvelix.RenraTec.Tests
                 Assert.NotNull(log4net.LogManager.Exists("RenraTec", "LOGTEST" + suffix));
             Assert.Equal(4, log4net.LogManager.GetCurrentLoggers("RenraTec").Count(l => l.Logger.Name.StartsWith("LOGTEST")));
         }
+
+        [Fact]
+        public void ItemTreeRules()
+        {
+            var inner = List(Item(eSECS_FORMAT.U1, (byte)1));
+            inner.Item(1).Name = "ID";
+            var root = List(inner, Ascii("a"));
+            root.Item(2).Name = "ID";
+            Assert.Same(root.Item(2), root.Item("ID"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => root.Item(3));
+            Assert.ThrowsAny<Exception>(() => root.Item(2).Add(Ascii("b")));
+
+            var copy = (SECSItem)root.Clone();
+            copy.Item(1).Item(1).Value = (byte)9;
+            Assert.Equal((byte)1, root.Item(1).Item(1).Value);
+
+            root.Item(2).Parent = inner;
+            Assert.Equal(1, root.ItemCount);
+            Assert.Equal(2, inner.ItemCount);
+            Assert.ThrowsAny<Exception>(() => root.Parent = inner);
+        }
+
+        [Fact]
+        public void LibraryTemplatesAcceptOnlyTheFormsTheyDefine()
+        {
+            var transactionStore = new TransactionStore("", "");
+            var fixedList = List(Ascii(""), Ascii(""));
+            fixedList.Fixed = true;
+            fixedList.Length = 2;
+            fixedList.Item(1).Length = 3;
+            fixedList.Item(2).Length = 3;
+            SECSItem two = List(Ascii("a"), Ascii("abc"));
+            SECSItem three = List(Ascii("a"), Ascii("b"), Ascii("c"));
+            SECSItem tooLong = List(Ascii("a"), Ascii("abcd"));
+            Assert.True(transactionStore.MatchItems(ref two, ref fixedList));
+            Assert.False(transactionStore.MatchItems(ref three, ref fixedList));
+            Assert.False(transactionStore.MatchItems(ref tooLong, ref fixedList));
+
+            // A non-fixed template checks items past its own members against its last member.
+            var xmlSecsStore = new XmlSecsStore("", "");
+            var open = List(Item(eSECS_FORMAT.U4, 0u), Ascii(""));
+            open.Length = 4;
+            open.Name = "REPORT";
+            SECSItem fits = List(Item(eSECS_FORMAT.U4, 1u), Ascii("x"), Ascii("y"));
+            SECSItem misfit = List(Item(eSECS_FORMAT.U4, 1u), Ascii("x"), Item(eSECS_FORMAT.U4, 2u));
+            Assert.True(xmlSecsStore.MatchItems(ref fits, ref open));
+            Assert.Equal("REPORT", fits.Name);
+            Assert.False(xmlSecsStore.MatchItems(ref misfit, ref open));
+        }
     }
 }

@@ -132,10 +132,19 @@ namespace Ralvelix.RenraTec.Tests
                 // 3. A W-bit primary the equipment never answers ends in T3.
                 var unanswered = Primary(1, 3, true);
                 host.Send(unanswered);
-                eqpEvents.Next(SECSEventType.PrimaryRcvd);
+                var late = eqpEvents.Next(SECSEventType.PrimaryRcvd).Transaction;
                 var timeout = hostEvents.Next(SECSEventType.Error);
                 Assert.Equal(SECSErrors.T3TimeOut, timeout.Error);
                 Assert.Same(unanswered, timeout.Transaction);
+                // A reply after T3 matches nothing; a reply with function 0 aborts its primary.
+                late.Secondary = new SECSMessage { Stream = 1, Function = 4 };
+                equipment.Reply(late);
+                Assert.Equal(SECSErrors.RcvdUnknownMessage, hostEvents.Next(SECSEventType.Error).Error);
+                host.Send(Primary(1, 5, true));
+                var aborted = eqpEvents.Next(SECSEventType.PrimaryRcvd).Transaction;
+                aborted.Secondary = new SECSMessage { Stream = 1, Function = 0 };
+                equipment.Reply(aborted);
+                Assert.Equal(SECSErrors.RcvdAbortMessage, hostEvents.Next(SECSEventType.Error).Error);
 
                 // 4. Link tests every second are answered: no T6 error follows.
                 Assert.False(hostEvents.Any(e => e.Error == SECSErrors.T6TimeOut || e.Type == SECSEventType.HSMSDisconnected, 8));
