@@ -128,6 +128,8 @@ namespace rHnSojrjAwSVdyADP5
             {
                 Logger.Error(string.Format("listen on {0}:{1} failed", settings.GetDeviceName(), settings.GetDescription()), e);
                 ReadError?.Invoke(e.Message);
+                if (listener != null)
+                    listener.Stop();
                 listener = null;
                 WaitRetry();
                 return null;
