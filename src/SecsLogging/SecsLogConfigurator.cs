@@ -33,10 +33,12 @@ namespace SecsLogging
         /// 增加log
         /// </summary>
         /// <param name="settings">log配置信息</param>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void AddLogEntry(LogSettings settings)
         {
             // Names are compared case-sensitively. Each log is added to the shared log4net node
-            // only once, so a repeated name leaves the node and the repository unchanged.
+            // only once, so a repeated name leaves the node and the repository unchanged. Calls
+            // run one at a time, so ports opened at once never both create the repository.
             if (logNames.Contains(settings.Name))
                 return;
             else
