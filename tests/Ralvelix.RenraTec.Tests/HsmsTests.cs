@@ -23,15 +23,13 @@ namespace Ralvelix.RenraTec.Tests
             /// <summary>Waits for the next event of the type, skipping others.</summary>
             public (SECSEventType Type, SECSTransaction Transaction, SECSErrors Error) Next(SECSEventType type, int seconds = 10)
             {
-                DateTime until = DateTime.Now.AddSeconds(seconds);
-                while (queue.TryTake(out var e, until - DateTime.Now > TimeSpan.Zero ? until - DateTime.Now : TimeSpan.Zero))
-                {
-                    if (e.Type == type)
-                        return e;
-                }
+                (SECSEventType Type, SECSTransaction Transaction, SECSErrors Error) found = default;
+                if (Any(e => (found = e).Type == type, seconds))
+                    return found;
                 throw new TimeoutException("no " + type + " event");
             }
 
+            /// <summary>Takes events until one matches or the time is up.</summary>
             public bool Any(Func<(SECSEventType Type, SECSTransaction Transaction, SECSErrors Error), bool> match, int seconds)
             {
                 DateTime until = DateTime.Now.AddSeconds(seconds);
