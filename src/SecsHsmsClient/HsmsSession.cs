@@ -506,6 +506,10 @@ namespace SecsHsmsClient
                     this.Init_Hsms_ReadWrite_Thread();
                     this.Init_Hsms_Send_Thread();
                     this.HsmsMessage_Trans.StartOperationTimer();
+                    // A passive side waits T7 for the peer's select request. Starting the timer under
+                    // the lock keeps a select request that arrives at once from stopping it first.
+                    if (this.Hsms_Paras.ConnectionMode == eHSMS_CONNECT_MODE.PASSIVE)
+                        this.HsmsMessage_Trans.StartSelectTimer();
                 }
                 // Only the active side opens the select handshake; a passive side waits for the
                 // peer's select request.
@@ -558,6 +562,7 @@ namespace SecsHsmsClient
 
                     this.HsmsMessage_Trans.StopOperationTimer();
                     this.HsmsMessage_Trans.StopConnectionTimer();
+                    this.HsmsMessage_Trans.StopSelectTimer();
                     // Stop the timers, wait briefly, then drain pending timer events, so stale
                     // timeouts from the old link do not fire against the new one.
                     Thread.Sleep(20);

@@ -169,5 +169,47 @@ namespace Ralvelix.RenraTec.Tests
                 equipment.Close();
             }
         }
+
+        [Fact]
+        public void APeerThatNeverSelectsIsDroppedAfterT7AndAHostIsAcceptedAfterIt()
+        {
+            int tcpPort = FreePort();
+            var equipment = Port("EQP" + tcpPort, eHSMS_CONNECT_MODE.PASSIVE, tcpPort, false);
+            equipment.HsmsParameters.T7 = 2;
+            var eqpEvents = new Events(equipment);
+            var host = Port("HOST" + tcpPort, eHSMS_CONNECT_MODE.ACTIVE, tcpPort, true);
+            var hostEvents = new Events(host);
+            equipment.Open();
+            TcpClient mute = null;
+            try
+            {
+                // A bare TCP peer connects once the equipment listens, and never sends Select.req.
+                for (int i = 0; mute == null; i++)
+                {
+                    try { mute = new TcpClient("127.0.0.1", tcpPort); }
+                    catch (SocketException) when (i < 50) { Thread.Sleep(100); }
+                }
+                mute.ReceiveTimeout = 10000;
+                Assert.Equal(SECSErrors.T7TimeOut, eqpEvents.Next(SECSEventType.Error).Error);
+                eqpEvents.Next(SECSEventType.HSMSDisconnected);
+                Assert.Equal(0, mute.GetStream().Read(new byte[1], 0, 1));
+
+                host.Open();
+                try
+                {
+                    hostEvents.Next(SECSEventType.HSMSConnected);
+                    eqpEvents.Next(SECSEventType.HSMSConnected);
+                }
+                finally
+                {
+                    host.Close();
+                }
+            }
+            finally
+            {
+                mute?.Close();
+                equipment.Close();
+            }
+        }
     }
 }
