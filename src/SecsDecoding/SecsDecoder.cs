@@ -274,7 +274,7 @@ namespace SecsDecoding
 		private string ReadChar2(int e)
 		{
 			byte[] array = this.ReadRaw(e);
-			string result = Encoding.GetEncoding("euc-kr").GetString(array);
+			string result = Encoding.GetEncoding(950).GetString(array);
 			return result;
 		}
 

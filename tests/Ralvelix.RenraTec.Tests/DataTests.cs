@@ -27,7 +27,7 @@ namespace Ralvelix.RenraTec.Tests
                 new object[] { eSECS_FORMAT.BOOLEAN, new[] { true, false } },
                 new object[] { eSECS_FORMAT.ASCII, "LOT-01" },
                 new object[] { eSECS_FORMAT.JIS8, "JIS text" },
-                new object[] { eSECS_FORMAT.CHAR2, "C2 text" },
+                new object[] { eSECS_FORMAT.CHAR2, "機台狀態" },
                 new object[] { eSECS_FORMAT.I1, (sbyte)-5 },
                 new object[] { eSECS_FORMAT.I1, new sbyte[] { -128, 127 } },
                 new object[] { eSECS_FORMAT.I2, (short)-300 },
