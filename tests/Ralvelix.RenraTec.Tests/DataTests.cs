@@ -114,14 +114,14 @@ namespace Ralvelix.RenraTec.Tests
             Assert.Equal(2, back.Root.ItemCount);
             Assert.Equal(eSECS_FORMAT.LIST, back.Root.Item(2).Format);
 
-            var transaction = new SECSTransaction("S1F1", "are you there") { DeviceID = 3, SystemBytes = 99, Tag = "tag", Primary = message };
+            var transaction = new SECSTransaction("S1F1", "are you there") { DeviceID = 3, SystemBytes = 99, Primary = message };
             transaction.Secondary = new SECSMessage("On Line Data", "") { Stream = 1, Function = 2 };
             SECSTransaction loaded = SECSSerializeXml.XElementToSECSTransaction(SECSSerializeXml.SECSTransactionToElement(transaction));
             Assert.Equal("S1F1", loaded.Name);
             Assert.Equal("are you there", loaded.Description);
             Assert.Equal(3, loaded.DeviceID);
             Assert.Equal(99, loaded.SystemBytes);
-            Assert.Equal("tag", loaded.Tag);
+            Assert.Equal("", loaded.Tag);
             Assert.Equal("Are You There", loaded.Primary.Name);
             Assert.Equal(1, loaded.Primary.Function);
             Assert.Equal(2, loaded.Secondary.Function);

@@ -587,8 +587,8 @@ namespace Ralvelix.RenraTec.SECSMSG
             element.Add(new XElement(23752.PZihEt3wPd(), trans.DeviceID));
             element.Add(new XElement(23772.PZihEt3wPd(), trans.ExpectReply ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd()));
             element.Add(new XElement(23798.PZihEt3wPd(), trans.SystemBytes));
-            // Tag is called with ToString, so a null Tag throws here.
-            element.Add(new XElement(23824.PZihEt3wPd(), trans.Tag.ToString()));
+            // A null Tag is written as an empty element.
+            element.Add(new XElement(23824.PZihEt3wPd(), trans.Tag?.ToString()));
             element.Add(new XElement(17858.PZihEt3wPd(), SECSMessageToXElement(trans.Primary)));
             element.Add(new XElement(17876.PZihEt3wPd(), SECSMessageToXElement(trans.Secondary)));
             return element;
