@@ -39,7 +39,7 @@ static class Program
             };
             equipment.Open();
             host.Open();
-            bool done = replied.WaitOne(TimeSpan.FromSeconds(10));
+            bool done = replied.WaitOne(TimeSpan.FromSeconds(30));
             host.Close();
             equipment.Close();
             return done ? 0 : 1;
