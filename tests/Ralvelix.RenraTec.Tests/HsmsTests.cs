@@ -211,5 +211,11 @@ namespace Ralvelix.RenraTec.Tests
                 equipment.Close();
             }
         }
+
+        [Fact]
+        public void APortThatWasNeverOpenedClosesWithoutAnException()
+        {
+            new SECSPort("EQP").Close();
+        }
     }
 }

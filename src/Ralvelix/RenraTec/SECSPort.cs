@@ -82,7 +82,8 @@ namespace Ralvelix.RenraTec
                 hsmsSession.Stop();
             if (secsSession != null)
                 secsSession.Shutdown();
-            conversationHandler.Stop();
+            if (conversationHandler != null)
+                conversationHandler.Stop();
         }
 
         public void Send(SECSTransaction transaction)
