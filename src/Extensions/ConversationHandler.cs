@@ -149,12 +149,13 @@ namespace Extensions
                     #region See if Set succeed
                     if (key == "S2F42")
                     {
-                        // For an S2F42 reply only item 2 is checked, and a conversation is tracked
-                        // only when that byte equals 2; any other value or an empty item ends here
-                        // with nothing registered. An empty or missing item 2 may throw instead of
+                        // For an S2F42 reply only item 1, the HCACK byte, is checked, and a
+                        // conversation is tracked only when it equals 4 (the command will finish
+                        // later, signalled by an event); any other value or an empty item ends here
+                        // with nothing registered. An empty or missing item 1 may throw instead of
                         // returning.
-                        if (o.Secondary.Root.Item(2).IsEmpty) return;
-                        else if ((byte)o.Secondary.Root.Item(2).Value != 2) return;
+                        if (o.Secondary.Root.Item(1).IsEmpty) return;
+                        else if ((byte)o.Secondary.Root.Item(1).Value != 4) return;
                     }
                     else
                     {
@@ -314,9 +315,9 @@ namespace Extensions
                     return true;
                 }
 
-                // Exactly one side lacking a body rejects at once, without trying the remaining
-                // candidate definitions.
-                if (msg.Root == null || v.Root == null) return false;
+                // Exactly one side lacking a body does not match this definition; the remaining
+                // candidate definitions are still tried.
+                if (msg.Root == null || v.Root == null) continue;
                 Ralvelix.RenraTec.SECSItem si = msg.Root;
                 Ralvelix.RenraTec.SECSItem si2 = v.Root;
                 if (_port.Library.MatchItems(ref si, ref si2))

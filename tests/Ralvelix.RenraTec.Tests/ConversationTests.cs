@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using SecsTransactionStore;
 using Xunit;
 using static Ralvelix.RenraTec.Tests.HsmsTests;
@@ -81,6 +82,10 @@ namespace Ralvelix.RenraTec.Tests
                 Assert.Equal(SECSErrors.IllegalData, eqpEvents.Next(SECSEventType.Error).Error);
                 Assert.Equal(7, hostEvents.Next(SECSEventType.PrimaryRcvd).Transaction.Primary.Function);
                 Assert.False(eqpEvents.Any(e => e.Type == SECSEventType.PrimaryRcvd, 1));
+                // A later S1F1 definition with a body is tried after the first one without.
+                equipment.Library.WriteTransaction(Definition(1, 1, List()));
+                host.Send(Primary(1, 1, false, List()));
+                Assert.Equal(1, eqpEvents.Next(SECSEventType.PrimaryRcvd).Transaction.Primary.Function);
 
                 // The equipment's own W-bit primary left unanswered: T3, reported by S9F9.
                 var unanswered = Primary(1, 1, true);
@@ -106,6 +111,7 @@ namespace Ralvelix.RenraTec.Tests
             // element names), and S9F9 needs its two items.
             var store = new TransactionStore("library", "");
             store.WriteTransaction(Definition(2, 15));
+            store.WriteTransaction(Definition(2, 41));
             var s9f9 = Definition(9, 9, List(Ascii(""), Ascii("")));
             s9f9.Primary.WBit = false;
             store.WriteTransaction(s9f9);
@@ -121,14 +127,20 @@ namespace Ralvelix.RenraTec.Tests
                 set.Secondary = new SECSMessage { Stream = 2, Function = 16, Root = new SECSItem(eSECS_FORMAT.BINARY) { Value = (byte)0 } };
                 equipment.Reply(set);
                 hostEvents.Next(SECSEventType.SecondaryRcvd);
+                // An S2F42 whose HCACK (item 1) is 4, done later by an event, waits for S6F11.
+                host.Send(Primary(2, 41, true));
+                var command = eqpEvents.Next(SECSEventType.PrimaryRcvd).Transaction;
+                command.Secondary = new SECSMessage { Stream = 2, Function = 42, Root = List(new SECSItem(eSECS_FORMAT.BINARY) { Value = (byte)4 }, List()) };
+                equipment.Reply(command);
+                hostEvents.Next(SECSEventType.SecondaryRcvd);
 
-                var report = hostEvents.Next(SECSEventType.PrimaryRcvd, 55).Transaction.Primary;
-                Assert.Equal(9, report.Stream);
-                Assert.Equal(9, report.Function);
-                Assert.Equal("S2F18", report.Root.Item(1).Value);
-                var timeout = eqpEvents.Next(SECSEventType.Error, 5);
-                Assert.Equal(SECSErrors.ConversationTimeout, timeout.Error);
-                Assert.Same(set, timeout.Transaction);
+                var reports = new[] { hostEvents.Next(SECSEventType.PrimaryRcvd, 55), hostEvents.Next(SECSEventType.PrimaryRcvd, 5) }.Select(e => e.Transaction.Primary);
+                Assert.All(reports, report => Assert.Equal((9, 9), (report.Stream, report.Function)));
+                Assert.Equal(new[] { "S2F18", "S6F11" }, reports.Select(report => (string)report.Root.Item(1).Value).OrderBy(keys => keys));
+                var timeouts = new[] { eqpEvents.Next(SECSEventType.Error, 5), eqpEvents.Next(SECSEventType.Error, 5) };
+                Assert.All(timeouts, timeout => Assert.Equal(SECSErrors.ConversationTimeout, timeout.Error));
+                Assert.Contains(timeouts, timeout => timeout.Transaction == set);
+                Assert.Contains(timeouts, timeout => timeout.Transaction == command);
             }
             finally
             {
