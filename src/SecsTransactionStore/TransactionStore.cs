@@ -394,7 +394,7 @@ namespace SecsTransactionStore
                     string str = (oriItem.Value as string) ?? "";
                     if (newItem.Fixed)
                     {
-                        if (str.Length > newItem.Length) return false;
+                        if (str.Length != newItem.Length) return false;
                         return true;
                     }
                     else

@@ -251,6 +251,9 @@ namespace Ralvelix.RenraTec.Tests
             root.Item(2).Name = "ID";
             Assert.Same(root.Item(2), root.Item("ID"));
             Assert.Throws<ArgumentOutOfRangeException>(() => root.Item(3));
+            var deep = List(List(), List(Ascii("z")));
+            deep.Item(2).Item(1).Name = "Z";
+            Assert.Same(deep.Item(2).Item(1), deep.Item("Z"));
             Assert.ThrowsAny<Exception>(() => root.Item(2).Add(Ascii("b")));
 
             var copy = (SECSItem)root.Clone();
@@ -278,6 +281,10 @@ namespace Ralvelix.RenraTec.Tests
             Assert.True(transactionStore.MatchItems(ref two, ref fixedList));
             Assert.False(transactionStore.MatchItems(ref three, ref fixedList));
             Assert.False(transactionStore.MatchItems(ref tooLong, ref fixedList));
+            fixedList.Item(2).Fixed = true;
+            SECSItem tooShort = List(Ascii("a"), Ascii("ab"));
+            Assert.False(transactionStore.MatchItems(ref tooShort, ref fixedList));
+            Assert.True(transactionStore.MatchItems(ref two, ref fixedList));
 
             // A non-fixed template checks items past its own members against its last member.
             var xmlSecsStore = new XmlSecsStore("", "");

@@ -169,7 +169,7 @@ namespace Ralvelix.RenraTec
             // descendant has the name.
             return (from item in this.mChilds
                     where item.Format == eSECS_FORMAT.LIST
-                    select item.Item(itemName)).FirstOrDefault();
+                    select item.Item(itemName)).FirstOrDefault(found => found != null);
         }
 
         public string Description
