@@ -155,8 +155,8 @@ namespace ArrayParsing
 		}
 		
 		/// <summary>
-		/// The accepted tokens are exactly "ON", "on", "False" and "false". Any other token throws,
-		/// and matching is case-sensitive beyond those spellings.
+		/// The accepted tokens are exactly "ON", "on", "OFF", "off", "False" and "false". Any other
+		/// token throws, and matching is case-sensitive beyond those spellings.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool[] ParseBoolArray(string e)
@@ -171,7 +171,7 @@ namespace ArrayParsing
 				{
 					r[s] = true;
 				}
-				else if ((o[s] == "False" || o[s] == "false"))
+				else if ((o[s] == "OFF" || o[s] == "off" || o[s] == "False" || o[s] == "false"))
 				{
 					r[s] = false;
 				}

@@ -524,7 +524,7 @@ namespace SecsFormats
                             }
                             else
                             {
-                                xValueText = new XText(secsItem.Value.ToString().Trim());
+                                xValueText = new XText(SecsMessageFormatter.BinaryToHex(new byte[] { (byte)secsItem.Value }));
                             }
                             break;
                         case eSECS_FORMAT.BOOLEAN:

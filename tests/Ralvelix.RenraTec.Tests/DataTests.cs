@@ -141,7 +141,7 @@ namespace Ralvelix.RenraTec.Tests
             var s1f3 = new SECSTransaction("S1F3", "status") { ExpectReply = true };
             s1f3.Primary = new SECSMessage { Stream = 1, Function = 3, Root = List(Item(eSECS_FORMAT.U4, new uint[] { 1, 2 })) };
             s1f3.Primary.Root.Item(1).Name = "SVID";
-            s1f3.Secondary = new SECSMessage { Stream = 1, Function = 4, Root = List(Item(eSECS_FORMAT.BINARY, new byte[] { 0x0a, 0xff }), Ascii("ok"), Item(eSECS_FORMAT.F8, 0.5), Item(eSECS_FORMAT.BOOLEAN, true)) };
+            s1f3.Secondary = new SECSMessage { Stream = 1, Function = 4, Root = List(Item(eSECS_FORMAT.BINARY, new byte[] { 0x0a, 0xff }), Ascii("ok"), Item(eSECS_FORMAT.F8, 0.5), Item(eSECS_FORMAT.BOOLEAN, true), Item(eSECS_FORMAT.BINARY, (byte)0x10), Item(eSECS_FORMAT.BOOLEAN, false)) };
             store.WriteTransaction(s1f3);
             string path = Save(store);
             try
@@ -158,6 +158,8 @@ namespace Ralvelix.RenraTec.Tests
                 Assert.Equal("ok", t.Secondary.Root.Item(2).Value);
                 Assert.Equal(0.5, t.Secondary.Root.Item(3).Value);
                 Assert.Equal(true, t.Secondary.Root.Item(4).Value);
+                Assert.Equal((byte)0x10, t.Secondary.Root.Item(5).Value);
+                Assert.Equal(false, t.Secondary.Root.Item(6).Value);
                 Assert.Null(loaded.ReadTransaction("S1F5"));
 
                 Assert.True(loaded.HasStream(1));

@@ -46,9 +46,9 @@ namespace Ralvelix.RenraTec.SECSMSG
                 switch (item.Format)
                 {
                     case eSECS_FORMAT.ASCII: element.Value = (String)item.Value; break;
-                    // Binary data is written as hex text and read back through ParseHexBytes in
-                    // XElementToItem.
-                    case eSECS_FORMAT.BINARY: element.Value = SecsMessageFormatter.BinaryToHex((item.Value as Byte[])); break;
+                    // Binary data, a single byte too, is written as hex text and read back through
+                    // ParseHexBytes in XElementToItem.
+                    case eSECS_FORMAT.BINARY: element.Value = SecsMessageFormatter.BinaryToHex((item.Value as Byte[]) ?? new[] { (Byte)item.Value }); break;
                     case eSECS_FORMAT.BOOLEAN:
                         if (item.IsArray)
                         {
