@@ -150,7 +150,7 @@ namespace SecsLogging
             e2.Attributes.Append(CreateAttribute("name", name + "StringToMatch"));
             e2.Attributes.Append(CreateAttribute("additivity", "false"));
             
-            AddLoggerRules(e2, Path.Combine(path, "DEBUG_Log"), "SECSI", "SECSI");
+            AddLoggerRules(e2, Path.Combine(path, "SECSI_Log"), "SECSI", "SECSI");
             return e2;
         }
         /// <summary>

@@ -20,9 +20,9 @@ namespace TimeStamping
 		{
 			//year,month,day,hour,minute,second
 			DateTime now = DateTime.Now;
-			// Fields are not zero-padded, so the length varies. Hour 9, minute 5, second 7 gives
-			// "957" at the end.
-			return String.Format("{0}{1}{2}{3}{4}{5}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
+			// Fields are zero-padded to a fixed width, so hour 9, minute 5, second 7 gives "090507"
+			// at the end and the stamps sort in time order.
+			return String.Format("{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -30,8 +30,8 @@ namespace TimeStamping
 		{
 			//year,month,day,hour,minute,second,millisecond
 			DateTime now = DateTime.Now;
-			// Milliseconds are appended unpadded too, so 7 ms adds "7" rather than "007".
-			return String.Format("{0}{1}{2}{3}{4}{5}{6}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
+			// Milliseconds are padded too, so 7 ms adds "007".
+			return String.Format("{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}{6:D3}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
