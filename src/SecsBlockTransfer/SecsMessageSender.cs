@@ -78,6 +78,10 @@ namespace SecsBlockTransfer
                 catch (Exception ex)
                 {
                     Logger.Error("发送信息时异常", ex);
+                    // A message that fails before the line is bid for (serializing or splitting
+                    // it) is dropped, so the queued messages behind it still go out.
+                    if (this.session.GetState() == ConnectionState.Idle)
+                        this.SetCurrentMessage(null);
                 }
                 Thread.Sleep(50);
             }
@@ -149,7 +153,9 @@ namespace SecsBlockTransfer
         {
             Queue<MessageFragment> queue = new Queue<MessageFragment>();
             int num = 0;
-            int num2 = (b.Length - 14) / 244;
+            // Full blocks before the last one; a body of exactly n * 244 bytes ends with a full
+            // last block, not an empty one.
+            int num2 = (b.Length - 15) / 244;
             for (int i = 0; i < num2; i++)
             {
                 num = 0;
@@ -160,6 +166,7 @@ namespace SecsBlockTransfer
                 Array.Copy(b, 4, array, 0, 10);
                 byte[] array2 = new byte[244];
                 Array.Copy(b, 14 + i * 244, array2, 0, 244);
+                array[4] = (byte)((i + 1) >> 8);
                 array[5] = (byte)(i + 1);
                 block.Header = array;
                 block.Body = array2;
@@ -181,7 +188,7 @@ namespace SecsBlockTransfer
             MessageFragment lastBlock = new MessageFragment();
             byte[] array4 = new byte[10];
             Array.Copy(b, 4, array4, 0, 10);
-            array4[4] = 128;
+            array4[4] = (byte)(128 | (num2 + 1) >> 8);
             array4[5] = (byte)(num2 + 1);
             byte[] array5 = new byte[b.Length - 14 - num2 * 244];
             Array.Copy(b, 14 + num2 * 244, array5, 0, array5.Length);

@@ -281,6 +281,7 @@ namespace SecsConnection
             if (state == ConnectionState.Completion || state == ConnectionState.Receive)
             {
                 handler.ResetReceiveBuffer();
+                TrySetState(ConnectionState.Receive, ConnectionState.Completion);
                 RejectUnsupported();
                 TrySetState(ConnectionState.Completion, ConnectionState.Idle);
                 GetLogger().Error(StringTable.Get(13438));
@@ -353,7 +354,7 @@ namespace SecsConnection
                 SendReply(e.Message);
             }
             GetLogger().Debug(StringTable.Get(13960));
-            dispatcher.EnqueueEvent(SECSEventType.Error, e.Message.Transaction, SECSErrors.T3TimeOut);
+            dispatcher.EnqueueEvent(SECSEventType.Error, e.Message?.Transaction, SECSErrors.T3TimeOut);
         }
 
         private void HandleT4Timeout()

@@ -116,9 +116,10 @@ namespace Ralvelix.RenraTec.Tests
                 raw.Open();
                 try
                 {
-                    // A two-block message: each block is its length, header and data, and exactly
-                    // two checksum bytes; the next thing on the line is the bid for block 2.
-                    equipment.Send(Primary(10, 3, false, Ascii(new string('x', 300))));
+                    // A two-block message whose body is exactly 2 * 244 bytes: each block is its
+                    // length, header and data, and exactly two checksum bytes; the next thing on
+                    // the line is the bid for block 2, the last one.
+                    equipment.Send(Primary(10, 3, false, Ascii(new string('x', 485))));
                     for (int n = 1; n <= 2; n++)
                     {
                         Assert.Equal(5, raw.ReadByte());
@@ -159,6 +160,15 @@ namespace Ralvelix.RenraTec.Tests
                     raw.Write(bad, 0, bad.Length);
                     Assert.Equal(21, raw.ReadByte());
                     Assert.False(eqpEvents.Any(e => e.Type == SECSEventType.PrimaryRcvd, 1));
+
+                    // A block cut short: T1 answers it with NAK and the line is free again.
+                    raw.Write(new byte[] { 5 }, 0, 1);
+                    Assert.Equal(4, raw.ReadByte());
+                    raw.Write(bad, 0, 3);
+                    Assert.Equal(21, raw.ReadByte());
+                    Assert.Equal(SECSErrors.T1TimeOut, eqpEvents.Next(SECSEventType.Error).Error);
+                    raw.Write(new byte[] { 5 }, 0, 1);
+                    Assert.Equal(4, raw.ReadByte());
                 }
                 finally
                 {
