@@ -32,7 +32,7 @@ namespace SecsDecoding
 			sECSMessage.SetDeviceId(ByteArrayDecoder.DecodeSignFlippedInt16((short)ByteArrayDecoder.ToIntegerValue(bytes)));
 			sECSMessage.Stream = (int)(e[2] & byte.MaxValue);
 			int stream = sECSMessage.Stream;
-			if (stream > 128)
+			if (stream >= 128)
 			{
 				sECSMessage.Stream = stream - 128;
 				sECSMessage.WBit = true;
@@ -285,7 +285,8 @@ namespace SecsDecoding
 			try
 			{
 				byte[] array = this.ReadRaw(e);
-				result = Encoding.Unicode.GetString(array);
+				// JIS-8 text is one byte per character; code page 932 reads it, as SECSItem writes it.
+				result = Encoding.GetEncoding(932).GetString(array);
 			}
 			catch (Exception)
 			{

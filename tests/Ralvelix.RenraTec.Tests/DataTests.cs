@@ -26,7 +26,7 @@ namespace Ralvelix.RenraTec.Tests
                 new object[] { eSECS_FORMAT.BOOLEAN, true },
                 new object[] { eSECS_FORMAT.BOOLEAN, new[] { true, false } },
                 new object[] { eSECS_FORMAT.ASCII, "LOT-01" },
-                new object[] { eSECS_FORMAT.JIS8, "JIS text" },
+                new object[] { eSECS_FORMAT.JIS8, "JIS ｶﾅ" },
                 new object[] { eSECS_FORMAT.CHAR2, "機台狀態" },
                 new object[] { eSECS_FORMAT.I1, (sbyte)-5 },
                 new object[] { eSECS_FORMAT.I1, new sbyte[] { -128, 127 } },
@@ -85,9 +85,10 @@ namespace Ralvelix.RenraTec.Tests
             Assert.Equal((short)7, i2.Value);
             Assert.False(i2.IsArray);
             Assert.Equal(new byte[] { 0x69, 2, 0, 7 }, i2.GetEncodedBytes());
-            var jis8 = Item(eSECS_FORMAT.JIS8, "x");
+            var jis8 = Item(eSECS_FORMAT.JIS8, "xｱ");
+            Assert.Equal(new byte[] { 0x45, 2, (byte)'x', 0xb1 }, jis8.GetEncodedBytes());
             Assert.Throws<InvalidOperationException>(() => jis8.Value = 5);
-            Assert.Equal("x", jis8.Value);
+            Assert.Equal("xｱ", jis8.Value);
         }
 
         [Fact]

@@ -777,9 +777,9 @@ namespace Ralvelix.RenraTec
             this.mIsArray = false;
             string ws = (string)obj;
             this.mValue = ws;
-            // The payload is UTF-16 little-endian, two bytes per character, so ItemCount (the
-            // character count) is half the encoded length.
-            this.mByte = Encoding.Unicode.GetBytes(ws);
+            // The payload is JIS-8, one byte per character, written with code page 932 whose
+            // single-byte half is JIS-8; SecsDecoder reads it back the same way.
+            this.mByte = Encoding.GetEncoding(932).GetBytes(ws);
         }
         //CHAR2
         private void setCHAR2(object obj)
