@@ -33,6 +33,8 @@ namespace SecsSerialization
             long num = 0L;
             byte[] bodybyte = null;
             SECSItem root = null;
+            // Each call builds a fresh frame, so a second call does not append to the first.
+            buffer.Clear();
             if (message == null)
             {
                 num = 10L;
@@ -117,7 +119,7 @@ namespace SecsSerialization
             bytes[7] = numArray[1];
             bytes[8] = numArray[2];
             bytes[9] = numArray[3];
-            message.SetRawSystemBytes(bytes);
+            message?.SetRawSystemBytes(bytes);
             AddEnqByteArray(bytes);
         }
     }

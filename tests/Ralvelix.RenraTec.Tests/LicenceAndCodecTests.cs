@@ -54,6 +54,9 @@ namespace Ralvelix.RenraTec.Tests
             Assert.Equal(2.5, received.Root.Item(3).Item(1).Value);
             Assert.Equal(new byte[] { 0, 255 }, received.Root.Item(3).Item(2).Value);
             Assert.Equal((short)-7, received.Root.Item(4).Value);
+
+            // With no message the frame is the length 10 and a header only.
+            Assert.Equal(new byte[] { 0, 0, 0, 10, 0, 5, 0, 0, 0, 0, 0, 0, 0, 77 }, new SecsMessageSerializer(null).SerializeMessage(5, false, 77));
         }
     }
 }

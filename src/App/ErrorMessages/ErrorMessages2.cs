@@ -374,11 +374,11 @@ namespace App.Sequencing
 			lock (obj)
 			{
 				// Values run from 1 to 4294967294. When the counter reaches 4294967295 (the 32-bit
-				// maximum), 1 is returned and stored, so the next call also returns 1.
+				// maximum), 1 is returned and 2 is stored for the next call.
 				bool flag2 = this.sequence >= 4294967295L;
 				if (flag2)
 				{
-					this.sequence = 1L;
+					this.sequence = 2L;
 					result = 1L;
 				}
 				else
