@@ -187,8 +187,13 @@ namespace SecsDriver
                         _monitor.StartConnectionTimer();
                     }
                     Logger.Debug(string.Format("Control Message SystemBytes:{0} Data:{1} SType:{2}", systemBytes, HexEncoder.ToLowerHex(control), sType));
-                    writer.Write(control);
-                    writer.Flush();
+                    // Control frames come from other threads than the queued messages; the writer
+                    // is locked so that two frames never interleave on the socket.
+                    lock (writer)
+                    {
+                        writer.Write(control);
+                        writer.Flush();
+                    }
                     LogControlMessage(sType, control);
                 }
                 catch (System.Exception ex)
@@ -278,8 +283,11 @@ namespace SecsDriver
                 // An empty or null buffer writes nothing and raises no MessageSent.
                 if (totalBuffer != null && totalBuffer.Length > 0)
                 {
-                    writer.Write(totalBuffer);
-                    writer.Flush();
+                    lock (writer)
+                    {
+                        writer.Write(totalBuffer);
+                        writer.Flush();
+                    }
                     Logger.Info(string.Format("SECSII TX:  S{0}F{1}  {2} [SystemBytes]:{3} Data:{4}", msg.Stream, msg.Function, (msg.WBit == true) ? "W" : "", msg.SystemBytes, HexEncoder.ToLowerHex(totalBuffer)));
                     string s = SecsMessageFormatter.FormatMessage(msg);
                     Logger.Warn("MSG:" + s);
@@ -344,8 +352,11 @@ namespace SecsDriver
             {
                 try
                 {
-                    writer.Write(totalBuffer);
-                    writer.Flush();
+                    lock (writer)
+                    {
+                        writer.Write(totalBuffer);
+                        writer.Flush();
+                    }
                     Logger.Info(string.Format("SECSII TX:  S{0}F{1}  {2} [SystemBytes]:{3} Data:{4}", msg.Stream, msg.Function, (msg.WBit == true) ? "W" : "", msg.SystemBytes, HexEncoder.ToLowerHex(totalBuffer)));
                     Logger.Warn("MSG:" + SecsMessageFormatter.FormatMessage(msg));
                     if (MessageSent != null) MessageSent(false, msg);
