@@ -351,9 +351,9 @@ namespace SecsHsmsClient
                 {
                     // Removing the timed-out message from the pending queue means a late reply to
                     // it is later reported as unknown.
-                    if (primary_queue.ContainsKey(evnt.Message.SystemBytes))
+                    lock (primary_queue_lock)
                     {
-                        lock (primary_queue_lock)
+                        if (primary_queue.ContainsKey(evnt.Message.SystemBytes))
                         {
                             primary_queue.Remove(evnt.Message.SystemBytes);
                         }
@@ -536,43 +536,48 @@ namespace SecsHsmsClient
                 // The 2 s pause lets a drop already in progress update the connection manager's
                 // status, so the check below can tell this call is a duplicate and return early.
                 Thread.Sleep(2000);
-                // When the connection manager is already connecting or disconnected, another path
-                // has handled this drop, so the event and teardown are skipped.
-                if (this.Tcp_Manager.GetConnectionStatus() == eConnectionStatus.CONNECTING ||
-                    this.Tcp_Manager.GetConnectionStatus() == eConnectionStatus.DISCONNECTED)
-                {
-                    this.logger.Error(string.Format(@"the CURRENT_CONNECTION_STATUS is {0}, but it had already changed so passed this!", this.Tcp_Manager.GetConnectionStatus()));
-                    return;
-                }
-
-                if (this.StatusChanged != null)
-                {
-                    this.logger.Debug("Tigger SERVER_EVENT and trans value is hsmsdisconnected");
-                    this.StatusChanged(SECSEventType.HSMSDisconnected, null, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
-                }
-                this.logger.Error("Try to lock Main_Connect_Lock");
+                // The check and the whole drop hold Main_Connect_Lock, so of two drops at once
+                // (reader and sender both failing) the second waits and then sees CONNECTING.
                 lock (Main_Connect_Lock)
                 {
-                    this.logger.Error("fail to lock Main_Connect_Lock");
-                    // CONNECTING is set before the threads are torn down, so the state shows a
-                    // reconnect is in progress.
-                    this.set_connection_status_manager(HsmsLinkState.CONNECTING);
-                    this.Destroy_Hsms_ReadWrite_Thread();
-                    this.Destroy_Hsms_Send_Thread();
+                    // When the connection manager is already connecting or disconnected, another path
+                    // has handled this drop, so the event and teardown are skipped.
+                    if (this.Tcp_Manager.GetConnectionStatus() == eConnectionStatus.CONNECTING ||
+                        this.Tcp_Manager.GetConnectionStatus() == eConnectionStatus.DISCONNECTED)
+                    {
+                        this.logger.Error(string.Format(@"the CURRENT_CONNECTION_STATUS is {0}, but it had already changed so passed this!", this.Tcp_Manager.GetConnectionStatus()));
+                        return;
+                    }
 
-                    this.HsmsMessage_Trans.StopOperationTimer();
-                    this.HsmsMessage_Trans.StopConnectionTimer();
-                    this.HsmsMessage_Trans.StopSelectTimer();
-                    // Stop the timers, wait briefly, then drain pending timer events, so stale
-                    // timeouts from the old link do not fire against the new one.
-                    Thread.Sleep(20);
-                    this.HsmsMessage_Trans.DrainEventQueue();
-                    this.destroy_tcp();
-                    // Reconnect comes after the old socket is closed, so update_connection
-                    // installs a fresh client rather than racing the old one.
-                    this.Tcp_Manager.Reconnect();
-                    this.logger.Error("destroyed the tcp resources");
+                    if (this.StatusChanged != null)
+                    {
+                        this.logger.Debug("Tigger SERVER_EVENT and trans value is hsmsdisconnected");
+                        this.StatusChanged(SECSEventType.HSMSDisconnected, null, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
+                    }
+                    this.logger.Error("Try to lock Main_Connect_Lock");
+                    lock (Main_Connect_Lock)
+                    {
+                        this.logger.Error("fail to lock Main_Connect_Lock");
+                        // CONNECTING is set before the threads are torn down, so the state shows a
+                        // reconnect is in progress.
+                        this.set_connection_status_manager(HsmsLinkState.CONNECTING);
+                        this.Destroy_Hsms_ReadWrite_Thread();
+                        this.Destroy_Hsms_Send_Thread();
 
+                        this.HsmsMessage_Trans.StopOperationTimer();
+                        this.HsmsMessage_Trans.StopConnectionTimer();
+                        this.HsmsMessage_Trans.StopSelectTimer();
+                        // Stop the timers, wait briefly, then drain pending timer events, so stale
+                        // timeouts from the old link do not fire against the new one.
+                        Thread.Sleep(20);
+                        this.HsmsMessage_Trans.DrainEventQueue();
+                        this.destroy_tcp();
+                        // Reconnect comes after the old socket is closed, so update_connection
+                        // installs a fresh client rather than racing the old one.
+                        this.Tcp_Manager.Reconnect();
+                        this.logger.Error("destroyed the tcp resources");
+
+                    }
                 }
             }
             catch (Exception e)
@@ -839,7 +844,7 @@ namespace SecsHsmsClient
                 // fits the 4-byte system-bytes field.
                 if (this.primary_message_id >= SYSTEM_BYTE_MAX)
                 {
-                    this.primary_message_id = 1;
+                    this.primary_message_id = 2;
 
                     return 1;
                 }
@@ -900,9 +905,14 @@ namespace SecsHsmsClient
                 if (msg.Function % 2 == 0)
                 {
                     SECSMessage message = null;
-                    if (this.primary_queue.ContainsKey(msg.SystemBytes))
+                    // The lookup is locked, as every change to the queue is, so a T3 removal or a
+                    // new entry on another thread cannot break it.
+                    lock (primary_queue_lock)
                     {
-                        message = primary_queue[msg.SystemBytes];
+                        this.primary_queue.TryGetValue(msg.SystemBytes, out message);
+                    }
+                    if (message != null)
+                    {
                         // Complete the transaction before removing the queue entry, so its reply
                         // timer stops while the primary is still known.
                         this.HsmsMessage_Trans.CompleteTransaction(message);
