@@ -46,8 +46,8 @@ namespace TransactionTimeouts
             pendingReplies = new ConcurrentDictionary<long, TransactionMonitor.PendingTransaction>();
             pendingSignals = new ConcurrentDictionary<LayerSignal, TransactionMonitor.PendingTransaction>();
             eventQueue = new ConcurrentQueue<Secs1EventArgs>();
-            // All five limits are in seconds and are compared against elapsed wall-clock time
-            // measured with DateTime.Now.
+            // All five limits are in seconds and are compared against elapsed time measured with
+            // DateTime.UtcNow, which a daylight-saving change does not move.
             replyTimeout = replyTimeoutSeconds;
             connectionTimeout = connectionTimeoutSeconds;
             selectTimeout = selectTimeoutSeconds;
@@ -131,7 +131,7 @@ namespace TransactionTimeouts
                 {
                     Id = (int)timeoutType, // 将枚举转换为int存储在Id中
                     Message = null,
-                    SentAt = DateTime.Now
+                    SentAt = DateTime.UtcNow
                 };
                 // Indexer assignment overwrites an existing entry, so starting an already running
                 // timer restarts its clock from now.
@@ -211,7 +211,7 @@ namespace TransactionTimeouts
                 {
                     Id = secsMessage.SystemBytes,
                     Message = secsMessage,
-                    SentAt = DateTime.Now
+                    SentAt = DateTime.UtcNow
                 };
                 // Entries are keyed by SystemBytes, so tracking a second message with the same
                 // value replaces the first and restarts its clock.
@@ -316,10 +316,10 @@ namespace TransactionTimeouts
                 for (int i = 0; i < keysToCheck.Count; i++)
                 {
                     // The key list is a snapshot, so another thread may have removed this key
-                    // since; the indexer then throws KeyNotFoundException, which the catch below
-                    // logs, and every key still to be checked waits for the next pass.
-                    var timeoutInfo = pendingReplies[keysToCheck[i]];
-                    DateTime currentTime = DateTime.Now;
+                    // since; such a key is skipped and the pass goes on with the others.
+                    TransactionMonitor.PendingTransaction timeoutInfo;
+                    if (!pendingReplies.TryGetValue(keysToCheck[i], out timeoutInfo)) continue;
+                    DateTime currentTime = DateTime.UtcNow;
                     TimeSpan timeSpan = currentTime - timeoutInfo.SentAt;
                     double seconds = timeSpan.TotalMilliseconds / 1000.0;
                     // Comparison is in fractional seconds against whole-second limits, e.g. a
@@ -330,12 +330,12 @@ namespace TransactionTimeouts
                         Logger.Debug(string.Format(StringTable.Get(9836), seconds, timeoutInfo.Id));
                         Logger.Warn(string.Format(StringTable.Get(9910), timeoutInfo.Id));
                         TransactionMonitor.PendingTransaction removedItem;
-                        // A failed removal means a concurrent CompleteTransaction won the race;
-                        // the event is still queued, so a reply may arrive and still be reported
-                        // as timed out.
+                        // A failed removal means a concurrent CompleteTransaction won the race: the
+                        // reply came, so no timeout is queued.
                         if (!pendingReplies.TryRemove(keysToCheck[i], out removedItem))
                         {
                             Logger.Debug(string.Format(StringTable.Get(9970), seconds, timeoutInfo.Id));
+                            continue;
                         }
                         // 创建超时事件数据
                         var timeoutEventData = new Secs1EventArgs
@@ -367,11 +367,11 @@ namespace TransactionTimeouts
                 }
                 for (int i = 0; i < keysToCheck.Count; i++)
                 {
-                    DateTime currentTime = DateTime.Now;
+                    DateTime currentTime = DateTime.UtcNow;
                     var timeoutType = keysToCheck[i];
-                    // Same race as for replies: a StopXxxTimer call after the snapshot makes this
-                    // indexer throw, ending the pass early until the next loop.
-                    var timeoutInfo = pendingSignals[timeoutType];
+                    // Same race as for replies: a timer stopped after the snapshot is skipped.
+                    TransactionMonitor.PendingTransaction timeoutInfo;
+                    if (!pendingSignals.TryGetValue(timeoutType, out timeoutInfo)) continue;
                     TimeSpan timeSpan = currentTime - timeoutInfo.SentAt;
                     double seconds = timeSpan.TotalMilliseconds / 1000.0;
                     // Each signal kind is compared only against its own limit; a key of any other
@@ -384,11 +384,13 @@ namespace TransactionTimeouts
                     if (timedOut)
                     {
                         Logger.Debug(string.Format(StringTable.Get(10108), seconds, timeoutType));
-                        // 从字典中移除超时项
+                        // 从字典中移除超时项; a failed removal means the timer was just stopped,
+                        // so it does not fire.
                         TransactionMonitor.PendingTransaction removedItem;
                         if (!pendingSignals.TryRemove(timeoutType, out removedItem))
                         {
                             Logger.Debug(string.Format(StringTable.Get(10188), seconds, timeoutType));
+                            continue;
                         }
                         // 创建超时事件数据
                         if (IsRunning)
