@@ -555,29 +555,26 @@ namespace SecsHsmsClient
                         this.StatusChanged(SECSEventType.HSMSDisconnected, null, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
                     }
                     this.logger.Error("Try to lock Main_Connect_Lock");
-                    lock (Main_Connect_Lock)
-                    {
-                        this.logger.Error("fail to lock Main_Connect_Lock");
-                        // CONNECTING is set before the threads are torn down, so the state shows a
-                        // reconnect is in progress.
-                        this.set_connection_status_manager(HsmsLinkState.CONNECTING);
-                        this.Destroy_Hsms_ReadWrite_Thread();
-                        this.Destroy_Hsms_Send_Thread();
+                    this.logger.Error("fail to lock Main_Connect_Lock");
+                    // CONNECTING is set before the threads are torn down, so the state shows a
+                    // reconnect is in progress.
+                    this.set_connection_status_manager(HsmsLinkState.CONNECTING);
+                    this.Destroy_Hsms_ReadWrite_Thread();
+                    this.Destroy_Hsms_Send_Thread();
 
-                        this.HsmsMessage_Trans.StopOperationTimer();
-                        this.HsmsMessage_Trans.StopConnectionTimer();
-                        this.HsmsMessage_Trans.StopSelectTimer();
-                        // Stop the timers, wait briefly, then drain pending timer events, so stale
-                        // timeouts from the old link do not fire against the new one.
-                        Thread.Sleep(20);
-                        this.HsmsMessage_Trans.DrainEventQueue();
-                        this.destroy_tcp();
-                        // Reconnect comes after the old socket is closed, so update_connection
-                        // installs a fresh client rather than racing the old one.
-                        this.Tcp_Manager.Reconnect();
-                        this.logger.Error("destroyed the tcp resources");
+                    this.HsmsMessage_Trans.StopOperationTimer();
+                    this.HsmsMessage_Trans.StopConnectionTimer();
+                    this.HsmsMessage_Trans.StopSelectTimer();
+                    // Stop the timers, wait briefly, then drain pending timer events, so stale
+                    // timeouts from the old link do not fire against the new one.
+                    Thread.Sleep(20);
+                    this.HsmsMessage_Trans.DrainEventQueue();
+                    this.destroy_tcp();
+                    // Reconnect comes after the old socket is closed, so update_connection
+                    // installs a fresh client rather than racing the old one.
+                    this.Tcp_Manager.Reconnect();
+                    this.logger.Error("destroyed the tcp resources");
 
-                    }
                 }
             }
             catch (Exception e)
