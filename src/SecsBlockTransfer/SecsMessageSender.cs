@@ -5,13 +5,13 @@ using System.Threading;
 using App.Startup;
 using DataEncoding;
 using Ralvelix.RenraTec;
-using KZs1um90feDTnOKgHvp;
+using SecsSignals;
 using LicenseSupport;
-using lulMul9gLArWixdD62h;
+using SecsStates;
 using ResourceStrings;
 using SecsConnection;
 using SecsSerialization;
-using VXZ4brGXL0TwaqULWh;
+using SecsMessages;
 using Workers;
 
 namespace SecsBlockTransfer

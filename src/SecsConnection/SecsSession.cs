@@ -7,13 +7,12 @@ using LicensedComponents;
 using LicenseSupport;
 using ResourceStrings;
 using SecsBlockTransfer;
-using SecsHsmsDriver;
+using Secs1Driver;
 using SecsTransactions;
 using App.Sequencing;
-using ai5Sw60CVvJUK3D8bx;
-using lulMul9gLArWixdD62h;
-using KZs1um90feDTnOKgHvp;
-using OVZSjSDhttP93pFBD4;
+using SecsEvents;
+using SecsStates;
+using SecsSignals;
 
 namespace SecsConnection
 {
@@ -24,7 +23,7 @@ namespace SecsConnection
         private LicensedComponent port;
         private TransactionMonitor monitor;
         private IdGenerator idGenerator;
-        private HsmsEventDispatcher dispatcher;
+        private SecsEventDispatcher dispatcher;
         private SecsMessageSender sender;
         private SecsMessageHandler handler;
         private log4net.ILog logger;
@@ -122,7 +121,7 @@ namespace SecsConnection
             monitor.EventRaised += new TransactionMonitor.MessageEventHandler(OnTimerElapsed);
             monitor.SetLogger(GetLogger());
 
-            dispatcher = new HsmsEventDispatcher(GetSettings().SerialPort, this);
+            dispatcher = new SecsEventDispatcher(GetSettings().SerialPort, this);
             dispatcher.EventRaised += new MessageEventHandler(OnEventRaised);
             dispatcher.SetLogger(GetLogger());
 

@@ -13,7 +13,7 @@ using Conversion;
 using App.ErrorMessages;
 using HexEncoding;
 using LicenseSupport;
-using dktwjG9mGdobCQI8ApU;
+using HsmsControl;
 
 namespace SecsDriver
 {
@@ -201,7 +201,7 @@ namespace SecsDriver
                     Logger.Error("Socket write error", ex);
                     if (this.SecsEvent != null)
                     {
-                        this.SecsEvent.Invoke(SECSEventType.Error, null, string.Format("Error: Code={0}", ErrorMessages2.GetErrorMessage(SECSErrors.WriteError)));
+                        this.SecsEvent.Invoke(SECSEventType.Error, null, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                     }
                     LogMessage(ex.Message);
                 }
@@ -211,7 +211,7 @@ namespace SecsDriver
                 Logger.Error("Socket write error", ex);
                 if (this.SecsEvent != null)
                 {
-                    this.SecsEvent.Invoke(SECSEventType.Error, null, string.Format("Error: Code={0}", ErrorMessages2.GetErrorMessage(SECSErrors.WriteError)));
+                    this.SecsEvent.Invoke(SECSEventType.Error, null, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                 }
             }
         }
@@ -275,7 +275,7 @@ namespace SecsDriver
                 SECSTransaction transcation = msg.Transaction;
                 if (this.SecsEvent != null)
                 {
-                    this.SecsEvent.Invoke(SECSEventType.SecondarySent, transcation, string.Format("Error: Code={0}", ErrorMessages2.GetErrorMessage(SECSErrors.WriteError)));
+                    this.SecsEvent.Invoke(SECSEventType.SecondarySent, transcation, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                 }
             }
             try
@@ -308,7 +308,7 @@ namespace SecsDriver
                 SECSTransaction transcation = msg.Transaction;
                 if (this.SecsEvent != null)
                 {
-                    this.SecsEvent.Invoke(SECSEventType.SecondarySent, transcation, string.Format("Error: Code={0}", ErrorMessages2.GetErrorMessage(SECSErrors.WriteError)));
+                    this.SecsEvent.Invoke(SECSEventType.SecondarySent, transcation, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                 }
                 LogMessage(ex.Message);
             }
@@ -345,7 +345,7 @@ namespace SecsDriver
                 SECSTransaction transcation = msg.Transaction;
                 if (this.SecsEvent != null)
                 {
-                    this.SecsEvent.Invoke(SECSEventType.PrimarySent, transcation, string.Format("Error: Code={0}", ErrorMessages2.GetErrorMessage(SECSErrors.WriteError)));
+                    this.SecsEvent.Invoke(SECSEventType.PrimarySent, transcation, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                 }
             }
             if (totalBuffer != null && totalBuffer.Length > 0)
@@ -367,7 +367,7 @@ namespace SecsDriver
                     SECSTransaction transcation = msg.Transaction;
                     if (this.SecsEvent != null)
                     {
-                        this.SecsEvent.Invoke(SECSEventType.PrimarySent, transcation, string.Format("Error: Code={0}", ErrorMessages2.GetErrorMessage(SECSErrors.WriteError)));
+                        this.SecsEvent.Invoke(SECSEventType.PrimarySent, transcation, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                     }
                     LogMessage(ex.Message);
                 }
@@ -426,7 +426,7 @@ namespace SecsDriver
                     Logger.Error("##1##", ex);
                     if (this.SecsEvent != null)
                     {
-                        this.SecsEvent.Invoke(SECSEventType.Error, null, string.Format("Socket write error:{0} {1}", ErrorMessages2.GetErrorMessage(SECSErrors.WriteError), ex.Message));
+                        this.SecsEvent.Invoke(SECSEventType.Error, null, string.Format("Socket write error:{0} {1}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError), ex.Message));
                     }
                     // Any exception in the loop stops the worker, so IsRunning turns false and the
                     // loop ends.

@@ -16,13 +16,13 @@ using SecsDriver;
 using SecsTransport;
 using Support;
 using TransactionTimeouts;
-using dktwjG9mGdobCQI8ApU;
-using KZs1um90feDTnOKgHvp;
-using OVZSjSDhttP93pFBD4;
-using rHnSojrjAwSVdyADP5;
-using VXZ4brGXL0TwaqULWh;
-using HsmsLinkState = jmsGBS9Ti3gm7Hofqg2.ConnectionState;
-using HsmsConnectMode = j8Ctfy9utd2xWCfOYMC.ConnectionState;
+using HsmsControl;
+using SecsSignals;
+using SecsEvents;
+using HsmsConnections;
+using SecsMessages;
+using HsmsLinkState = HsmsStates.ConnectionState;
+using HsmsConnectMode = ConnectionModes.ConnectionState;
 
 namespace SecsHsmsClient
 {
@@ -379,11 +379,11 @@ namespace SecsHsmsClient
                                     SECSEventType.Error,
                                     null,
                                      SECSErrors.T8TimeOut,
-                                     ErrorMessages2.GetErrorMessage(SECSErrors.T8TimeOut));
+                                     SecsErrorMessages.GetErrorMessage(SECSErrors.T8TimeOut));
                             }
                             // T6, T7 and T8 timeouts break the link: the error event comes first,
                             // then drop_drv disconnects and reconnects. T3 and T5 only report.
-                            this.drop_drv(ErrorMessages2.GetErrorMessage(SECSErrors.T8TimeOut));
+                            this.drop_drv(SecsErrorMessages.GetErrorMessage(SECSErrors.T8TimeOut));
                             break;
                         }
                     case LayerSignal.TIMEOUT_T7:
@@ -394,9 +394,9 @@ namespace SecsHsmsClient
                                       SECSEventType.Error,
                                       null,
                                        SECSErrors.T7TimeOut,
-                                       ErrorMessages2.GetErrorMessage(SECSErrors.T7TimeOut));
+                                       SecsErrorMessages.GetErrorMessage(SECSErrors.T7TimeOut));
                             }
-                            this.drop_drv(ErrorMessages2.GetErrorMessage(SECSErrors.T7TimeOut));
+                            this.drop_drv(SecsErrorMessages.GetErrorMessage(SECSErrors.T7TimeOut));
                             break;
                         }
                     case LayerSignal.TIMEOUT_T6:
@@ -407,10 +407,10 @@ namespace SecsHsmsClient
                                 this.StatusChanged(SECSEventType.Error,
                                                             null,
                                                             SECSErrors.T6TimeOut,
-                                                            ErrorMessages2.GetErrorMessage(SECSErrors.T6TimeOut));
+                                                            SecsErrorMessages.GetErrorMessage(SECSErrors.T6TimeOut));
                             }
                             logger.Debug("E4, Driver Try to Trigger Server_Event_BroadcastHsmsState event!");
-                            this.drop_drv(ErrorMessages2.GetErrorMessage(SECSErrors.T6TimeOut));
+                            this.drop_drv(SecsErrorMessages.GetErrorMessage(SECSErrors.T6TimeOut));
                             break;
                         }
                     case LayerSignal.TIMEOUT_T5:
@@ -421,7 +421,7 @@ namespace SecsHsmsClient
                                        SECSEventType.Error,
                                        null,
                                        SECSErrors.T5TimeOut,
-                                       ErrorMessages2.GetErrorMessage(SECSErrors.T5TimeOut));
+                                       SecsErrorMessages.GetErrorMessage(SECSErrors.T5TimeOut));
                             }
                             break;
                         }
@@ -437,7 +437,7 @@ namespace SecsHsmsClient
                                         SECSEventType.Error,
                                         trans,
                                          SECSErrors.T3TimeOut,
-                                         ErrorMessages2.GetErrorMessage(SECSErrors.T3TimeOut));
+                                         SecsErrorMessages.GetErrorMessage(SECSErrors.T3TimeOut));
                             }
                             break;
                         }
@@ -552,7 +552,7 @@ namespace SecsHsmsClient
                     if (this.StatusChanged != null)
                     {
                         this.logger.Debug("Tigger SERVER_EVENT and trans value is hsmsdisconnected");
-                        this.StatusChanged(SECSEventType.HSMSDisconnected, null, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
+                        this.StatusChanged(SECSEventType.HSMSDisconnected, null, SECSErrors.None, SecsErrorMessages.GetErrorMessage(SECSErrors.None));
                     }
                     this.logger.Error("Try to lock Main_Connect_Lock");
                     this.logger.Error("fail to lock Main_Connect_Lock");
@@ -778,7 +778,7 @@ namespace SecsHsmsClient
         {
             this.set_connection_status_manager(HsmsLinkState.CONNECTED);
             if (this.StatusChanged != null)
-                StatusChanged(SECSEventType.HSMSConnected, null, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
+                StatusChanged(SECSEventType.HSMSConnected, null, SECSErrors.None, SecsErrorMessages.GetErrorMessage(SECSErrors.None));
         }
         private void accept_select_rsq_message(byte selectStatus)
         {
@@ -809,7 +809,7 @@ namespace SecsHsmsClient
                 {
                     if (isSecondary)
                     {
-                        this.StatusChanged(SECSEventType.SecondarySent, trans, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
+                        this.StatusChanged(SECSEventType.SecondarySent, trans, SECSErrors.None, SecsErrorMessages.GetErrorMessage(SECSErrors.None));
                     }
                     else
                     {
@@ -819,7 +819,7 @@ namespace SecsHsmsClient
                         trans.SystemBytes = msg.SystemBytes;
                         trans.ExpectReply = msg.WBit;
 
-                        this.StatusChanged(SECSEventType.PrimarySent, trans, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
+                        this.StatusChanged(SECSEventType.PrimarySent, trans, SECSErrors.None, SecsErrorMessages.GetErrorMessage(SECSErrors.None));
                     }
                 }
             }
@@ -959,7 +959,7 @@ namespace SecsHsmsClient
                 SECSTransaction trans = primaryTrans.Transaction;
                 trans.Secondary = InTrans;
 
-                this.StatusChanged(SECSEventType.SecondaryRcvd, trans, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
+                this.StatusChanged(SECSEventType.SecondaryRcvd, trans, SECSErrors.None, SecsErrorMessages.GetErrorMessage(SECSErrors.None));
             }
         }
         private void Server_Event_PrimaryRcvd(SECSMessage msg)
@@ -975,7 +975,7 @@ namespace SecsHsmsClient
                 InTrans.ExpectReply = msg.WBit;
                 InTrans.DeviceID = msg.GetDeviceId();
 
-                this.StatusChanged(SECSEventType.PrimaryRcvd, InTrans, SECSErrors.None, ErrorMessages2.GetErrorMessage(SECSErrors.None));
+                this.StatusChanged(SECSEventType.PrimaryRcvd, InTrans, SECSErrors.None, SecsErrorMessages.GetErrorMessage(SECSErrors.None));
             }
         }
 
@@ -990,7 +990,7 @@ namespace SecsHsmsClient
             InTrans.Secondary = msg;
             if (this.StatusChanged != null)
             {
-                this.StatusChanged(SECSEventType.Error, InTrans, SECSErrors.RcvdAbortMessage, ErrorMessages2.GetErrorMessage(SECSErrors.RcvdAbortMessage));
+                this.StatusChanged(SECSEventType.Error, InTrans, SECSErrors.RcvdAbortMessage, SecsErrorMessages.GetErrorMessage(SECSErrors.RcvdAbortMessage));
             }
         }
         private void Server_Event_RcvdUnknownMsg(SECSMessage msg)
@@ -1001,7 +1001,7 @@ namespace SecsHsmsClient
             trans.Secondary = msg;
             if (this.StatusChanged != null)
             {
-                this.StatusChanged(SECSEventType.Error, trans, SECSErrors.RcvdUnknownMessage, ErrorMessages2.GetErrorMessage(SECSErrors.RcvdUnknownMessage));
+                this.StatusChanged(SECSEventType.Error, trans, SECSErrors.RcvdUnknownMessage, SecsErrorMessages.GetErrorMessage(SECSErrors.RcvdUnknownMessage));
             }
         }
 

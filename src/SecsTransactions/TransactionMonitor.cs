@@ -4,9 +4,9 @@ using System.ComponentModel;
 using System.Threading;
 using App.Startup;
 using Ralvelix.RenraTec;
-using KZs1um90feDTnOKgHvp;
+using SecsSignals;
 using LicenseSupport;
-using OVZSjSDhttP93pFBD4;
+using SecsEvents;
 using ResourceStrings;
 using Workers;
 

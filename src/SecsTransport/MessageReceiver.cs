@@ -8,7 +8,7 @@ using DataConversion;
 using HexEncoding;
 using LicenseSupport;
 using ResourceStrings;
-using VXZ4brGXL0TwaqULWh;
+using SecsMessages;
 using Support;
 using TransactionTimeouts;
 
@@ -140,7 +140,7 @@ namespace SecsTransport
 					Logger.Error(StringTable.PZihEt3wPd(8894), exception);
 					if (ReadFailed != null)
 					{
-						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(8918), ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError)));
+						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(8918), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError)));
 					}
 					HandleReadError(exception.Message);
 				}
@@ -149,7 +149,7 @@ namespace SecsTransport
 					Logger.Error(StringTable.PZihEt3wPd(8894), exception2);
 					if (ReadFailed != null)
 					{
-						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(8960), ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError)));
+						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(8960), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError)));
 					}
 					HandleReadError(exception2.Message);
 				}
@@ -158,7 +158,7 @@ namespace SecsTransport
 					Logger.Error(StringTable.PZihEt3wPd(8894), exception3);
 					if (ReadFailed != null)
 					{
-						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(4878), ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError), exception3.Message));
+						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(4878), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError), exception3.Message));
 					}
 					HandleReadError(exception3.Message);
 				}

@@ -17,9 +17,9 @@ namespace Support
         internal delegate void MessageSentHandler(bool isSecondary, Ralvelix.RenraTec.SECSMessage message);
         internal delegate void SecsEventHandler(Ralvelix.RenraTec.SECSEventType eventType, Ralvelix.RenraTec.SECSTransaction transaction, string text);
         internal delegate void MessageReceivedHandler(Ralvelix.RenraTec.SECSMessage message);
-        internal delegate void FragmentReceivedHandler(VXZ4brGXL0TwaqULWh.MessageFragment fragment);
+        internal delegate void FragmentReceivedHandler(SecsMessages.MessageFragment fragment);
         internal delegate void ErrorHandler(string text);
         internal delegate void ReadFailedHandler(string text);
-        internal delegate void Secs1EventHandler(OVZSjSDhttP93pFBD4.Secs1EventArgs e);
+        internal delegate void Secs1EventHandler(SecsEvents.Secs1EventArgs e);
     }
 }

@@ -3,9 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using Ralvelix.RenraTec;
-using KZs1um90feDTnOKgHvp;
+using SecsSignals;
 using LicenseSupport;
-using OVZSjSDhttP93pFBD4;
+using SecsEvents;
 using ResourceStrings;
 using Support;
 

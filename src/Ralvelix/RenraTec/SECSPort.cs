@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using App.Logging;
-using Extensions;
+using Conversations;
 using LicenseSupport;
 using SecsConnection;
 using SecsFormats;
@@ -111,10 +111,10 @@ namespace Ralvelix.RenraTec
         private void OnSessionEvent(SECSEventType eventType, SECSTransaction transaction, SECSErrors error, string text)
         {
             if (conversationHandler.HandleEvent(eventType, transaction, error))
-                JnBCmOZGeI(eventType, transaction, error, text);
+                RaiseStatusChanged(eventType, transaction, error, text);
         }
 
-        internal void JnBCmOZGeI(SECSEventType eventType, SECSTransaction transaction, SECSErrors error, string text)
+        internal void RaiseStatusChanged(SECSEventType eventType, SECSTransaction transaction, SECSErrors error, string text)
         {
             StatusChanged?.Invoke(eventType, transaction, error, text);
         }

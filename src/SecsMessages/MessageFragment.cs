@@ -1,4 +1,4 @@
-namespace VXZ4brGXL0TwaqULWh
+namespace SecsMessages
 {
     /// <summary>
     /// One received HSMS message, or one SECS-I block: its 10-byte header, its body and, for a

@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Threading;
 using Workers;
 
-namespace Extensions
+namespace Conversations
 {
     [LicenseProvider(typeof(LicenseSupport.LicenseKeyProvider))]
     class ConversationHandler : ThreadedWorker
@@ -75,8 +75,8 @@ namespace Extensions
                 if (o != null && o.Primary != null && o.Primary.GetDeviceId() != _port.DeviceID)
                 {
                     SendS9Message(1, o.Primary.GetRawSystemBytes());
-                    _port.JnBCmOZGeI(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID,
-                        App.ErrorMessages.ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID));
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID,
+                        App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID));
                     return false;
                 }
             }
@@ -85,8 +85,8 @@ namespace Extensions
                 if (o != null && o.Secondary != null && o.Secondary.GetDeviceId() != _port.DeviceID)
                 {
                     SendS9Message(1, o.Secondary.GetRawSystemBytes());
-                    _port.JnBCmOZGeI(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID,
-                        App.ErrorMessages.ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID));
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID,
+                        App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID));
                     return false;
                 }
             }
@@ -108,16 +108,16 @@ namespace Extensions
                 if (_port.Library.HasStream(msg.Stream) == false)
                 {
                     SendS9Message(3, msg.GetRawSystemBytes());
-                    _port.JnBCmOZGeI(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedStreamType,
-                        App.ErrorMessages.ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedStreamType));
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedStreamType,
+                        App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedStreamType));
                     return false;
                 }
 
                 if (_port.Library.HasStreamFunction(msg.Stream, msg.Function) == false)
                 {
                     SendS9Message(5, msg.GetRawSystemBytes());
-                    _port.JnBCmOZGeI(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedFunctionType,
-                        App.ErrorMessages.ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedFunctionType));
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedFunctionType,
+                        App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedFunctionType));
                     return false;
                 }
 
@@ -127,8 +127,8 @@ namespace Extensions
                 if (MatchMessage(msg, list) == false)
                 {
                     SendS9Message(7, msg.GetRawSystemBytes());
-                    _port.JnBCmOZGeI(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.IllegalData,
-                        App.ErrorMessages.ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.IllegalData));
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.IllegalData,
+                        App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.IllegalData));
                     return false;
                 }
             }
@@ -256,8 +256,8 @@ namespace Extensions
                 tran.Primary.Root.Item(1).Value = bb.JoinTransactionKeys();
                 tran.Primary.Root.Item(2).Value = bb.GetOwnerId();
                 _port.Send(tran);
-                _port.JnBCmOZGeI(Ralvelix.RenraTec.SECSEventType.Error, bb.Transaction, Ralvelix.RenraTec.SECSErrors.ConversationTimeout,
-                        App.ErrorMessages.ErrorMessages2.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ConversationTimeout));
+                _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, bb.Transaction, Ralvelix.RenraTec.SECSErrors.ConversationTimeout,
+                        App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ConversationTimeout));
             }
         }
         //End Check Set

@@ -1,4 +1,4 @@
-namespace j8Ctfy9utd2xWCfOYMC
+namespace ConnectionModes
 {
     /// <summary>How a TCP link is set up: not at all, by connecting, or by listening.</summary>
     internal enum ConnectionState

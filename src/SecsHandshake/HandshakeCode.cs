@@ -1,7 +1,7 @@
-namespace SF5uQM9fuAmtKGTvIqn
+namespace SecsHandshake
 {
     /// <summary>The SECS-I handshake characters.</summary>
-    internal enum HsmsMessageType : byte
+    internal enum HandshakeCode : byte
     {
         Eot = 4,
         Enq = 5,

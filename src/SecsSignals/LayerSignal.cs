@@ -1,4 +1,4 @@
-namespace KZs1um90feDTnOKgHvp
+namespace SecsSignals
 {
     /// <summary>
     /// Timer signals: T1 to T4 of the SECS-I line, and the HSMS timers, each under the name the

@@ -1,4 +1,4 @@
-namespace lulMul9gLArWixdD62h
+namespace SecsStates
 {
     /// <summary>State of the SECS-I line protocol.</summary>
     internal enum ConnectionState

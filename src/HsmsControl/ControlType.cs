@@ -1,4 +1,4 @@
-namespace dktwjG9mGdobCQI8ApU
+namespace HsmsControl
 {
     /// <summary>HSMS control message types (SType), under both names the code uses.</summary>
     internal enum ControlType : byte

@@ -1,4 +1,4 @@
-namespace jmsGBS9Ti3gm7Hofqg2
+namespace HsmsStates
 {
     /// <summary>State of an HSMS link.</summary>
     internal enum ConnectionState

@@ -1,4 +1,4 @@
-namespace aQWmxg2muBrqtUeUuE
+namespace SecsEvents
 {
     internal class SecsEventArgs
     {

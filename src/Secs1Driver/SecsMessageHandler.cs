@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using VXZ4brGXL0TwaqULWh;
+using SecsMessages;
 using Conversion;
 using SecsDecoding;
 using SecsBlockTransfer;
-using ai5Sw60CVvJUK3D8bx;
+using SecsEvents;
 using Ralvelix.RenraTec;
 using StringTable = ResourceStrings.StringTable;
 
-namespace SecsHsmsDriver
+namespace Secs1Driver
 {
     [LicenseProvider(typeof(LicenseSupport.LicenseKeyProvider))]
     class SecsMessageHandler
@@ -21,14 +21,14 @@ namespace SecsHsmsDriver
         private string name;
         private SecsConnection.SecsSession session;
         private SecsMessageSender sender;
-        private HsmsEventDispatcher events;
+        private SecsEventDispatcher events;
 
         static SecsMessageHandler()
         {
             LicenseManager.Validate(typeof(SecsMessageHandler));
         }
         
-        internal SecsMessageHandler(string e, SecsConnection.SecsSession o, SecsMessageSender r, HsmsEventDispatcher s)
+        internal SecsMessageHandler(string e, SecsConnection.SecsSession o, SecsMessageSender r, SecsEventDispatcher s)
         {
             syncRoot = new object();
             fragments = new List<MessageFragment>();
@@ -79,9 +79,9 @@ namespace SecsHsmsDriver
         {
             // Handshake characters are only treated as control codes outside Receive; during
             // Receive any byte with those values is block data.
-            if (session.GetState() != lulMul9gLArWixdD62h.ConnectionState.Receive && (e == (byte)SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Eot || e == (byte)SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Enq || e == (byte)SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Ack || e == (byte)SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Nak))
+            if (session.GetState() != SecsStates.ConnectionState.Receive && (e == (byte)SecsHandshake.HandshakeCode.Eot || e == (byte)SecsHandshake.HandshakeCode.Enq || e == (byte)SecsHandshake.HandshakeCode.Ack || e == (byte)SecsHandshake.HandshakeCode.Nak))
             {
-                HandleControlChar((SF5uQM9fuAmtKGTvIqn.HsmsMessageType)e);
+                HandleControlChar((SecsHandshake.HandshakeCode)e);
             }
             else
             {
@@ -89,22 +89,22 @@ namespace SecsHsmsDriver
             }
         }
         
-        private void HandleControlChar(SF5uQM9fuAmtKGTvIqn.HsmsMessageType e)
+        private void HandleControlChar(SecsHandshake.HandshakeCode e)
         {
-            this.GetLogger().Info(string.Format(StringTable.GetString(14266), e, (int)e, (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Ack || e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Nak) ? StringTable.GetString(14316) : ""));
+            this.GetLogger().Info(string.Format(StringTable.GetString(14266), e, (int)e, (e == SecsHandshake.HandshakeCode.Ack || e == SecsHandshake.HandshakeCode.Nak) ? StringTable.GetString(14316) : ""));
 
-            if (session.GetState() == lulMul9gLArWixdD62h.ConnectionState.Idle)
+            if (session.GetState() == SecsStates.ConnectionState.Idle)
             {
-                if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Enq)
+                if (e == SecsHandshake.HandshakeCode.Enq)
                 {
                     // A zero result means the Idle-to-LineControl switch succeeded; any other
                     // result means this side already took the line, which is contention.
-                    if (session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Idle, lulMul9gLArWixdD62h.ConnectionState.LineControl) == 0)
+                    if (session.TrySetState(SecsStates.ConnectionState.Idle, SecsStates.ConnectionState.LineControl) == 0)
                     {
                         // The reply goes out while still in LineControl, and only then does the
                         // state move to Receive so the first data byte is taken as a length.
                         session.RejectNotReady();
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.LineControl, lulMul9gLArWixdD62h.ConnectionState.Receive);
+                        session.TrySetState(SecsStates.ConnectionState.LineControl, SecsStates.ConnectionState.Receive);
 
                         lock (syncRoot)
                         {
@@ -118,11 +118,11 @@ namespace SecsHsmsDriver
                         ResolveContention();
                     }
                 }
-                else if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Eot)
+                else if (e == SecsHandshake.HandshakeCode.Eot)
                 {
                     GetLogger().Debug(string.Format(StringTable.GetString(14382), session.GetState()));
                 }
-                else if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Ack)
+                else if (e == SecsHandshake.HandshakeCode.Ack)
                 {
                     GetLogger().Debug(string.Format(StringTable.GetString(14444), session.GetState()));
                 }
@@ -131,30 +131,30 @@ namespace SecsHsmsDriver
                     GetLogger().Debug(string.Format(StringTable.GetString(14506), session.GetState()));
                 }
             }
-            else if (session.GetState() == lulMul9gLArWixdD62h.ConnectionState.LineControl)
+            else if (session.GetState() == SecsStates.ConnectionState.LineControl)
             {
-                if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Eot)
+                if (e == SecsHandshake.HandshakeCode.Eot)
                 {
                     // After EOT the queued message is sent and the state moves to Completion,
                     // where the peer's ACK or NAK is awaited.
-                    if (session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.LineControl, lulMul9gLArWixdD62h.ConnectionState.Send) == 0)
+                    if (session.TrySetState(SecsStates.ConnectionState.LineControl, SecsStates.ConnectionState.Send) == 0)
                     {
-                        session.DispatchLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T2);
+                        session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
                         session.SendQueuedMessage();
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Send, lulMul9gLArWixdD62h.ConnectionState.Completion);
-                        session.HandleLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T2);
+                        session.TrySetState(SecsStates.ConnectionState.Send, SecsStates.ConnectionState.Completion);
+                        session.HandleLayerSignal(SecsSignals.LayerSignal.T2);
                     }
                     else
                     {
                         GetLogger().Debug(StringTable.GetString(14568));
                     }
                 }
-                else if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Enq)
+                else if (e == SecsHandshake.HandshakeCode.Enq)
                 {
                     GetLogger().Debug(StringTable.GetString(14322));
                     ResolveContention();
                 }
-                else if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Ack)
+                else if (e == SecsHandshake.HandshakeCode.Ack)
                 {
                     GetLogger().Debug(string.Format(StringTable.GetString(14444), session.GetState()));
                 }
@@ -163,26 +163,26 @@ namespace SecsHsmsDriver
                     GetLogger().Debug(string.Format(StringTable.GetString(14506), session.GetState()));
                 }
             }
-            else if (session.GetState() == lulMul9gLArWixdD62h.ConnectionState.Send)
+            else if (session.GetState() == SecsStates.ConnectionState.Send)
             {
-                if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Enq)
+                if (e == SecsHandshake.HandshakeCode.Enq)
                     GetLogger().Debug(string.Format(StringTable.GetString(14696), session.GetState()));
-                else if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Eot)
+                else if (e == SecsHandshake.HandshakeCode.Eot)
                     GetLogger().Debug(string.Format(StringTable.GetString(14756), session.GetState()));
-                else if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Ack)
+                else if (e == SecsHandshake.HandshakeCode.Ack)
                     GetLogger().Debug(string.Format(StringTable.GetString(14816), session.GetState()));
                 else
                     GetLogger().Debug(string.Format(StringTable.GetString(14876), session.GetState()));
             }
-            else if (session.GetState() == lulMul9gLArWixdD62h.ConnectionState.Receive)
+            else if (session.GetState() == SecsStates.ConnectionState.Receive)
             {
                 HandleDataByte((byte)e);
             }
-            else if (session.GetState() == lulMul9gLArWixdD62h.ConnectionState.Completion)
+            else if (session.GetState() == SecsStates.ConnectionState.Completion)
             {
-                if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Ack)
+                if (e == SecsHandshake.HandshakeCode.Ack)
                 {
-                    session.DispatchLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T2);
+                    session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
 
                     // More queued blocks mean a multi-block send is in progress; the next block is
                     // made current and the line is bid for again with a fresh retry count.
@@ -192,8 +192,8 @@ namespace SecsHsmsDriver
 
                         // Completion must pass through Idle before LineControl, since each
                         // TrySetState only moves from the named state.
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Completion, lulMul9gLArWixdD62h.ConnectionState.Idle);
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Idle, lulMul9gLArWixdD62h.ConnectionState.LineControl);
+                        session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.Idle);
+                        session.TrySetState(SecsStates.ConnectionState.Idle, SecsStates.ConnectionState.LineControl);
                         session.RejectBusy();
                         sender.SetRetryCount(session.GetSettings().RetryCount);
 
@@ -206,14 +206,14 @@ namespace SecsHsmsDriver
                         // passed to OnMessageSent.
                         if ((sender.GetCurrentMessage().Function % 2) == 0) bv = false;
 
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Completion, lulMul9gLArWixdD62h.ConnectionState.Idle);
+                        session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.Idle);
                         events.OnMessageSent(bv, sender.GetCurrentMessage());
                         sender.SetCurrentMessage(null);
                     }
                 }
-                else if (e == SF5uQM9fuAmtKGTvIqn.HsmsMessageType.Nak)
+                else if (e == SecsHandshake.HandshakeCode.Nak)
                 {
-                    session.DispatchLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T2);
+                    session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
 
                     // Each NAK uses one retry; once the count reaches zero the message is dropped
                     // and reported as RcvdNAK.
@@ -221,7 +221,7 @@ namespace SecsHsmsDriver
                     {
                         // The NAK arrives in Completion: the line goes back to LineControl and
                         // the same block is bid for again.
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Completion, lulMul9gLArWixdD62h.ConnectionState.LineControl);
+                        session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.LineControl);
                         session.RejectBusy();
                         sender.SetRetryCount(sender.GetRetryCount() - 1);
 
@@ -229,7 +229,7 @@ namespace SecsHsmsDriver
                     }
                     else
                     {
-                        session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Completion, lulMul9gLArWixdD62h.ConnectionState.Idle);
+                        session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.Idle);
 
                         GetLogger().Debug(StringTable.GetString(15052));
                         // The current message is read before being cleared, since the error event
@@ -243,7 +243,7 @@ namespace SecsHsmsDriver
         
         private void HandleDataByte(byte e)
         {
-            if (session.GetState() == lulMul9gLArWixdD62h.ConnectionState.Receive)
+            if (session.GetState() == SecsStates.ConnectionState.Receive)
             {
                 lock (syncRoot)
                 {
@@ -255,7 +255,7 @@ namespace SecsHsmsDriver
                         // not itself or the checksum.
                         blockLength = receiveBuffer[0];
 
-                        session.DispatchLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T2);
+                        session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
 
                         // Block lengths below 10 cannot hold the 10-byte header and above 254 are
                         // rejected; the buffer is dropped and the state moves to Completion so the
@@ -267,15 +267,15 @@ namespace SecsHsmsDriver
                             blockLength = 0;
                             receiveBuffer.Clear();
 
-                            session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Receive, lulMul9gLArWixdD62h.ConnectionState.Completion);
-                            session.HandleLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T1);
+                            session.TrySetState(SecsStates.ConnectionState.Receive, SecsStates.ConnectionState.Completion);
+                            session.HandleLayerSignal(SecsSignals.LayerSignal.T1);
 
                             return;
                         }
                     }
                     else
                     {
-                        session.DispatchLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T1);
+                        session.DispatchLayerSignal(SecsSignals.LayerSignal.T1);
                     }
 
                     byte[] t = receiveBuffer.ToArray();
@@ -318,7 +318,7 @@ namespace SecsHsmsDriver
                         {
                             // A bad checksum returns the line to Idle and discards the block;
                             // stored fragments are kept.
-                            session.TrySetState(session.GetState(), lulMul9gLArWixdD62h.ConnectionState.Idle);
+                            session.TrySetState(session.GetState(), SecsStates.ConnectionState.Idle);
                             session.RejectUnsupported();
 
                             GetLogger().Debug(StringTable.GetString(15252));
@@ -328,9 +328,9 @@ namespace SecsHsmsDriver
                             // The T4 signal is only dispatched while earlier fragments are
                             // pending.
                             if (fragments.Count > 0)
-                                session.DispatchLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T4);
+                                session.DispatchLayerSignal(SecsSignals.LayerSignal.T4);
 
-                            session.TrySetState(session.GetState(), lulMul9gLArWixdD62h.ConnectionState.Idle);
+                            session.TrySetState(session.GetState(), SecsStates.ConnectionState.Idle);
                             session.RejectUnknown();
 
                             if (bm == 0)
@@ -344,7 +344,7 @@ namespace SecsHsmsDriver
 
                                 GetLogger().Debug(StringTable.GetString(15332));
 
-                                session.HandleLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T4);
+                                session.HandleLayerSignal(SecsSignals.LayerSignal.T4);
                             }
                             else
                             {
@@ -396,17 +396,17 @@ namespace SecsHsmsDriver
                     }
                     else
                     {
-                        session.HandleLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T1);
+                        session.HandleLayerSignal(SecsSignals.LayerSignal.T1);
                     }
                 }
             }
-            else if (session.GetState() == lulMul9gLArWixdD62h.ConnectionState.Completion)
+            else if (session.GetState() == SecsStates.ConnectionState.Completion)
             {
-                session.DispatchLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T1);
+                session.DispatchLayerSignal(SecsSignals.LayerSignal.T1);
 
                 GetLogger().Info(string.Format(StringTable.GetString(15572), e));
 
-                session.HandleLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T1);
+                session.HandleLayerSignal(SecsSignals.LayerSignal.T1);
             }
             else
             {
@@ -416,7 +416,7 @@ namespace SecsHsmsDriver
         
         private void ResolveContention()
         {
-            if (session.GetState() == lulMul9gLArWixdD62h.ConnectionState.LineControl)
+            if (session.GetState() == SecsStates.ConnectionState.LineControl)
             {
                 // In contention the EQP side keeps its claim on the line and ignores the peer's
                 // ENQ; the other side gives way and switches to receiving.
@@ -426,16 +426,16 @@ namespace SecsHsmsDriver
                 }
                 else
                 {
-                    session.DispatchLayerSignal(KZs1um90feDTnOKgHvp.LayerSignal.T2);
+                    session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
 
                     // Going through Completion and back to LineControl lets the reply go out from
                     // LineControl before the move to Receive.
-                    session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.LineControl, lulMul9gLArWixdD62h.ConnectionState.Completion);
-                    session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.Completion, lulMul9gLArWixdD62h.ConnectionState.LineControl);
+                    session.TrySetState(SecsStates.ConnectionState.LineControl, SecsStates.ConnectionState.Completion);
+                    session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.LineControl);
 
                     session.RejectNotReady();
 
-                    session.TrySetState(lulMul9gLArWixdD62h.ConnectionState.LineControl, lulMul9gLArWixdD62h.ConnectionState.Receive);
+                    session.TrySetState(SecsStates.ConnectionState.LineControl, SecsStates.ConnectionState.Receive);
 
                     GetLogger().Debug(StringTable.GetString(15836));
 

@@ -1,4 +1,3 @@
-using aQWmxg2muBrqtUeUuE;
 using App.ErrorMessages;
 using Conversion;
 using Workers;
@@ -11,13 +10,13 @@ using System.ComponentModel;
 using System.Threading;
 using ResourceStrings;
 
-namespace ai5Sw60CVvJUK3D8bx
+namespace SecsEvents
 {
     /// <summary>
-    /// HSMS 驱动的事件队列,在工作线程中记录并分发收发消息事件
+    /// SECS-I 驱动的事件队列,在工作线程中记录并分发收发消息事件
     /// </summary>
     [LicenseProvider(typeof(LicenseKeyProvider))]
-    internal class HsmsEventDispatcher : ThreadedWorker
+    internal class SecsEventDispatcher : ThreadedWorker
     {
         private object syncRoot;
 
@@ -31,18 +30,18 @@ namespace ai5Sw60CVvJUK3D8bx
 
         public event SecsSession.MessageEventHandler EventRaised;
 
-        static HsmsEventDispatcher()
+        static SecsEventDispatcher()
         {
             // The license check runs once, before the first use of the type. If it fails, every
             // later use of the type throws.
-            LicenseManager.Validate(typeof(HsmsEventDispatcher));
+            LicenseManager.Validate(typeof(SecsEventDispatcher));
         }
 
         /// <summary>
         /// The ID is used as the prefix of the worker Name, and Driver is the session that matched
         /// requests are sent through.
         /// </summary>
-        internal HsmsEventDispatcher(string ID, SecsSession Driver)
+        internal SecsEventDispatcher(string ID, SecsSession Driver)
         {
             syncRoot = new object();
             eventQueue = new Queue<SecsEventArgs>();
@@ -149,7 +148,7 @@ namespace ai5Sw60CVvJUK3D8bx
                             transaction.Secondary = (Message);
                             eventArgs.EventType = (SECSEventType.Error);
                             eventArgs.Error = (SECSErrors.RcvdAbortMessage);
-                            eventArgs.ErrorText = (ErrorMessages2.GetErrorMessage(SECSErrors.RcvdAbortMessage));
+                            eventArgs.ErrorText = (SecsErrorMessages.GetErrorMessage(SECSErrors.RcvdAbortMessage));
                             eventArgs.Transaction = (transaction);
                         }
                         else
@@ -169,7 +168,7 @@ namespace ai5Sw60CVvJUK3D8bx
                         transaction.Secondary = (Message);
                         eventArgs.EventType = (SECSEventType.Error);
                         eventArgs.Error = (SECSErrors.RcvdUnknownMessage);
-                        eventArgs.ErrorText = (ErrorMessages2.GetErrorMessage(eventArgs.Error));
+                        eventArgs.ErrorText = (SecsErrorMessages.GetErrorMessage(eventArgs.Error));
                         eventArgs.Transaction = (transaction);
                     }
                 }
@@ -232,7 +231,7 @@ namespace ai5Sw60CVvJUK3D8bx
                 SecsEventArgs eventArgs = new SecsEventArgs();
                 eventArgs.EventType = SECSEventType.Error;
                 eventArgs.Error = Error;
-                eventArgs.ErrorText = ErrorMessages2.GetErrorMessage(Error);
+                eventArgs.ErrorText = SecsErrorMessages.GetErrorMessage(Error);
                 if (Message != null)
                     eventArgs.Transaction = Message.Transaction;
                 else
@@ -251,7 +250,7 @@ namespace ai5Sw60CVvJUK3D8bx
                 SecsEventArgs eventArgs = new SecsEventArgs();
                 eventArgs.EventType = (eventType);
                 eventArgs.Error = (Error);
-                eventArgs.ErrorText = (ErrorMessages2.GetErrorMessage(Error));
+                eventArgs.ErrorText = (SecsErrorMessages.GetErrorMessage(Error));
                 eventArgs.Transaction = (Transaction);
                 eventQueue.Enqueue(eventArgs);
             }

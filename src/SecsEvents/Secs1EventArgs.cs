@@ -1,9 +1,9 @@
-namespace OVZSjSDhttP93pFBD4
+namespace SecsEvents
 {
     /// <summary>A timer signal that ran out, with the message it concerns, if any.</summary>
     internal class Secs1EventArgs
     {
-        public KZs1um90feDTnOKgHvp.LayerSignal Signal { get; set; }
+        public SecsSignals.LayerSignal Signal { get; set; }
         public Ralvelix.RenraTec.SECSMessage Message { get; set; }
     }
 }

@@ -7,9 +7,9 @@ using App.Connection;
 using LicenseSupport;
 using Support;
 using Workers;
-using HsmsConnectMode = j8Ctfy9utd2xWCfOYMC.ConnectionState;
+using HsmsConnectMode = ConnectionModes.ConnectionState;
 
-namespace rHnSojrjAwSVdyADP5
+namespace HsmsConnections
 {
     internal enum eConnectionStatus
     {

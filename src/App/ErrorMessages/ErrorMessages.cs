@@ -7,27 +7,27 @@ using Ralvelix.RenraTec;
 using ResourceStrings;
 using Support;
 using Workers;
-using VXZ4brGXL0TwaqULWh;
+using SecsMessages;
 using SecsDecoding;
 using HexEncoding;
-using j8Ctfy9utd2xWCfOYMC;
+using ConnectionModes;
 using App.ErrorMessages;
 
 [assembly: AssemblyVersion("3.6.0.1")]
 namespace App.ErrorMessages
 {
-	internal class ErrorMessages2
+	internal class SecsErrorMessages
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string GetErrorMessage(SECSErrors e)
 		{
 			// Unknown codes give an empty string, not an exception, so callers can format the
 			// result directly.
-			bool flag = ErrorMessages2.messages.ContainsKey(e);
+			bool flag = SecsErrorMessages.messages.ContainsKey(e);
 			string result;
 			if (flag)
 			{
-				result = ErrorMessages2.messages[e];
+				result = SecsErrorMessages.messages[e];
 			}
 			else
 			{
@@ -37,11 +37,11 @@ namespace App.ErrorMessages
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		static ErrorMessages2()
+		static SecsErrorMessages()
 		{
 			// Built once in the type initializer; lookups only read the dictionary, so concurrent
 			// reads are fine while nothing writes to it.
-			ErrorMessages2.messages = new Dictionary<SECSErrors, string>
+			SecsErrorMessages.messages = new Dictionary<SECSErrors, string>
 			{
 				{
 					SECSErrors.None,
@@ -496,7 +496,7 @@ namespace App.Messaging
 				bool flag2 = this.ErrorOccurred != null;
 				if (flag2)
 				{
-					this.ErrorOccurred(string.Format(StringTable.PZihEt3wPd(6352), ErrorMessages2.GetErrorMessage(SECSErrors.ParseError), ex.Message));
+					this.ErrorOccurred(string.Format(StringTable.PZihEt3wPd(6352), SecsErrorMessages.GetErrorMessage(SECSErrors.ParseError), ex.Message));
 				}
 			}
 		}
@@ -554,7 +554,7 @@ namespace App.Messaging
 					bool flag2 = this.ErrorOccurred != null;
 					if (flag2)
 					{
-						this.ErrorOccurred(string.Format(StringTable.PZihEt3wPd(6352), ErrorMessages2.GetErrorMessage(SECSErrors.ParseError), ex.Message));
+						this.ErrorOccurred(string.Format(StringTable.PZihEt3wPd(6352), SecsErrorMessages.GetErrorMessage(SECSErrors.ParseError), ex.Message));
 					}
 				}
 				Thread.Sleep(5);
