@@ -9,13 +9,11 @@ namespace ResourceStrings
     internal static class StringTable
     {
         internal static string GetString(int id) => "_" + id;
-        internal static string Get(int id) => GetString(id);
-        internal static string PZihEt3wPd(int id) => GetString(id);
     }
 
     internal static class StringTableExtensions
     {
-        internal static string PZihEt3wPd(this int id) => StringTable.GetString(id);
+        internal static string GetString(this int id) => StringTable.GetString(id);
     }
 }
 

@@ -167,7 +167,7 @@ namespace SecsConnection
             else if (signal == LayerSignal.T4)
                 monitor.StartThirdTimer();
             else
-                throw new ArgumentException(string.Format(StringTable.Get(12846), signal));
+                throw new ArgumentException(string.Format(StringTable.GetString(12846), signal));
         }
 
         internal void SendSecs1Message(SECSMessage message)
@@ -187,7 +187,7 @@ namespace SecsConnection
             else if (signal == LayerSignal.T4)
                 monitor.StopThirdTimer();
             else
-                throw new ArgumentException(string.Format(StringTable.Get(12846), signal));
+                throw new ArgumentException(string.Format(StringTable.GetString(12846), signal));
         }
 
         internal void SendReply(SECSMessage message)
@@ -200,21 +200,21 @@ namespace SecsConnection
             // Each reject writes a single handshake byte to the port and logs it. Busy and
             // not-ready also restart T2 to wait for the peer's next handshake.
             port.Write(5);
-            GetLogger().Info(StringTable.Get(12952));
+            GetLogger().Info(StringTable.GetString(12952));
             HandleLayerSignal(LayerSignal.T2);
         }
 
         internal void RejectNotReady()
         {
             port.Write(4);
-            GetLogger().Info(StringTable.Get(12986));
+            GetLogger().Info(StringTable.GetString(12986));
             HandleLayerSignal(LayerSignal.T2);
         }
 
         internal void RejectUnknown()
         {
             port.Write(6);
-            GetLogger().Info(StringTable.Get(13020));
+            GetLogger().Info(StringTable.GetString(13020));
         }
 
         /// <summary>
@@ -234,11 +234,11 @@ namespace SecsConnection
                 port.WriteBytes(block.Body);
             port.WriteBytes(block.Checksum);
 
-            GetLogger().Info(string.Format(StringTable.Get(13056), new object[]
+            GetLogger().Info(string.Format(StringTable.GetString(13056), new object[]
             {
                 message.Stream,
                 message.Function,
-                message.WBit ? StringTable.Get(6300) : "",
+                message.WBit ? StringTable.GetString(6300) : "",
                 message.SystemBytes,
                 block.Length,
                 HexEncoder.ToLowerHex(block.Header),
@@ -250,7 +250,7 @@ namespace SecsConnection
         internal void RejectUnsupported()
         {
             port.Write(21);
-            GetLogger().Info(StringTable.Get(13224));
+            GetLogger().Info(StringTable.GetString(13224));
         }
 
         /// <summary>
@@ -263,11 +263,11 @@ namespace SecsConnection
             {
                 if (state == expected)
                 {
-                    GetLogger().Debug(string.Format(StringTable.Get(13260), expected, next));
+                    GetLogger().Debug(string.Format(StringTable.GetString(13260), expected, next));
                     state = next;
                     return 0;
                 }
-                GetLogger().Debug(string.Format(StringTable.Get(13332), expected, next, state));
+                GetLogger().Debug(string.Format(StringTable.GetString(13332), expected, next, state));
                 return 1;
             }
         }
@@ -283,12 +283,12 @@ namespace SecsConnection
                 TrySetState(ConnectionState.Receive, ConnectionState.Completion);
                 RejectUnsupported();
                 TrySetState(ConnectionState.Completion, ConnectionState.Idle);
-                GetLogger().Error(StringTable.Get(13438));
+                GetLogger().Error(StringTable.GetString(13438));
                 dispatcher.OnError(SECSErrors.T1TimeOut, null);
             }
             else
             {
-                GetLogger().Debug(StringTable.Get(13532));
+                GetLogger().Debug(StringTable.GetString(13532));
             }
         }
 
@@ -304,7 +304,7 @@ namespace SecsConnection
                     if (state == ConnectionState.Completion)
                         TrySetState(ConnectionState.Completion, ConnectionState.LineControl);
                     RejectBusy();
-                    GetLogger().Debug(StringTable.Get(13606));
+                    GetLogger().Debug(StringTable.GetString(13606));
                     sender.SetRetryCount(sender.GetRetryCount() - 1);
                 }
                 else
@@ -315,9 +315,9 @@ namespace SecsConnection
                         sender.GetBlockQueue().Dequeue();
 
                     if (state == ConnectionState.LineControl)
-                        GetLogger().Error(StringTable.Get(13668));
+                        GetLogger().Error(StringTable.GetString(13668));
                     else
-                        GetLogger().Error(StringTable.Get(13770));
+                        GetLogger().Error(StringTable.GetString(13770));
 
                     // Passing the current state as the expected value makes this transition always
                     // succeed. The session then rests in Completion for 50 ms before returning to
@@ -339,7 +339,7 @@ namespace SecsConnection
                 TrySetState(ConnectionState.Receive, ConnectionState.Completion);
                 RejectUnsupported();
                 TrySetState(ConnectionState.Completion, ConnectionState.Idle);
-                GetLogger().Error(StringTable.Get(13866));
+                GetLogger().Error(StringTable.GetString(13866));
                 dispatcher.OnError(SECSErrors.T2TimeOut, null);
             }
         }
@@ -352,15 +352,15 @@ namespace SecsConnection
             {
                 SendReply(e.Message);
             }
-            GetLogger().Debug(StringTable.Get(13960));
+            GetLogger().Debug(StringTable.GetString(13960));
             dispatcher.EnqueueEvent(SECSEventType.Error, e.Message?.Transaction, SECSErrors.T3TimeOut);
         }
 
         private void HandleT4Timeout()
         {
             handler.Reset();
-            GetLogger().Debug(string.Format(StringTable.Get(14056), state));
-            GetLogger().Error(StringTable.Get(14174));
+            GetLogger().Debug(string.Format(StringTable.GetString(14056), state));
+            GetLogger().Error(StringTable.GetString(14174));
             dispatcher.OnError(SECSErrors.T4TimeOut, null);
         }
 

@@ -228,21 +228,21 @@ namespace SecsLogging
             element.AppendChild(CreateNameValueElement("appender-ref", path));
             element.AppendChild(CreateNameValueElement("filter", ""));
             element.AppendChild(CreateNameValueElement("type", "log4net.Filter.StringMatchFilter"));
-            element.AppendChild(CreateNameValueElement("param", StringTable.PZihEt3wPd(18884)));
+            element.AppendChild(CreateNameValueElement("param", StringTable.GetString(18884)));
             element.AppendChild(CreateNameValueElement("name", "LevelToMatch"));
-            element.AppendChild(CreateNameValueElement("value", StringTable.PZihEt3wPd(19012)));
+            element.AppendChild(CreateNameValueElement("value", StringTable.GetString(19012)));
 
             XmlElement e1_0 = document.CreateElement("layout");
             e1_0.Attributes.Append(CreateAttribute("additivity", "log4net.Layout.PatternLayout"));
             // The level goes in the first name/value pair of the layout and the pattern in
             // "conversionPattern".
-            e1_0.AppendChild(CreateNameValueElement(StringTable.PZihEt3wPd(19106), level));
+            e1_0.AppendChild(CreateNameValueElement(StringTable.GetString(19106), level));
             e1_0.AppendChild(CreateNameValueElement("conversionPattern", pattern));
             element.AppendChild(e1_0);
 
-            XmlElement e1_1 = document.CreateElement(StringTable.PZihEt3wPd(19146));
-            e1_1.Attributes.Append(CreateAttribute("additivity", StringTable.PZihEt3wPd(19162)));
-            e1_1.AppendChild(CreateNameValueElement(StringTable.PZihEt3wPd(19238), StringTable.PZihEt3wPd(19276)));
+            XmlElement e1_1 = document.CreateElement(StringTable.GetString(19146));
+            e1_1.Attributes.Append(CreateAttribute("additivity", StringTable.GetString(19162)));
+            e1_1.AppendChild(CreateNameValueElement(StringTable.GetString(19238), StringTable.GetString(19276)));
             element.AppendChild(e1_1);
         }
         /// <summary>

@@ -55,11 +55,11 @@ namespace SecsTransport
 			Array.Copy(rawBytes, 0, message.Header, 0, message.Header.Length);
 			Array.Copy(rawBytes, 10, message.Body, 0, message.Body.Length);
 			string text = HexEncoder.ToLowerHex(message.Header);
-			Logger.Debug(string.Format(StringTable.PZihEt3wPd(8642), text));
+			Logger.Debug(string.Format(StringTable.GetString(8642), text));
 			if (message.Body.Length != 0)
 			{
 				string bodyText = HexEncoder.ToLowerHex(message.Body);
-				Logger.Debug(string.Format(StringTable.PZihEt3wPd(8706), bodyText));
+				Logger.Debug(string.Format(StringTable.GetString(8706), bodyText));
 			}
 			return message;
 		}
@@ -99,14 +99,14 @@ namespace SecsTransport
 				num += num2;
 			}
 			string text = HexEncoder.ToLowerHex(array);
-			Logger.Debug(string.Format(StringTable.PZihEt3wPd(8766), size, text));
+			Logger.Debug(string.Format(StringTable.GetString(8766), size, text));
 			return array;
 		}
 
 		private void HandleReadError(string message)
 		{
 			Stop();
-			Logger.Debug(StringTable.PZihEt3wPd(8812));
+			Logger.Debug(StringTable.GetString(8812));
 			if (ErrorRaised != null)
 			{
 				ErrorRaised(message);
@@ -137,34 +137,34 @@ namespace SecsTransport
 				}
 				catch (OutOfMemoryException exception)
 				{
-					Logger.Error(StringTable.PZihEt3wPd(8894), exception);
+					Logger.Error(StringTable.GetString(8894), exception);
 					if (ReadFailed != null)
 					{
-						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(8918), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError)));
+						ReadFailed.Invoke(string.Format(StringTable.GetString(8918), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError)));
 					}
 					HandleReadError(exception.Message);
 				}
 				catch (System.IO.IOException exception2)
 				{
-					Logger.Error(StringTable.PZihEt3wPd(8894), exception2);
+					Logger.Error(StringTable.GetString(8894), exception2);
 					if (ReadFailed != null)
 					{
-						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(8960), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError)));
+						ReadFailed.Invoke(string.Format(StringTable.GetString(8960), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError)));
 					}
 					HandleReadError(exception2.Message);
 				}
 				catch (Exception exception3)
 				{
-					Logger.Error(StringTable.PZihEt3wPd(8894), exception3);
+					Logger.Error(StringTable.GetString(8894), exception3);
 					if (ReadFailed != null)
 					{
-						ReadFailed.Invoke(string.Format(StringTable.PZihEt3wPd(4878), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError), exception3.Message));
+						ReadFailed.Invoke(string.Format(StringTable.GetString(4878), SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ReadError), exception3.Message));
 					}
 					HandleReadError(exception3.Message);
 				}
 			}
 		}
 
-		public override string Name => displayName + StringTable.PZihEt3wPd(8876);
+		public override string Name => displayName + StringTable.GetString(8876);
 	}
 }

@@ -62,7 +62,7 @@ namespace TransactionTimeouts
         {
             get
             {
-                return namePrefix + StringTable.Get(9000);
+                return namePrefix + StringTable.GetString(9000);
             }
         }
         /// <summary>
@@ -88,7 +88,7 @@ namespace TransactionTimeouts
                             // SystemBytes access to the reply case.
                             if (eventData.Signal == LayerSignal.ReplyTimeout && eventData.Message != null)
                             {
-                                Logger.Debug(string.Format(StringTable.Get(9016), eventData.Message.SystemBytes));
+                                Logger.Debug(string.Format(StringTable.GetString(9016), eventData.Message.SystemBytes));
                             }
                             // Handlers are invoked on this worker thread one at a time, so a slow
                             // handler delays all later events and the next timeout pass.
@@ -106,7 +106,7 @@ namespace TransactionTimeouts
                         else
                         {
                             // 队列元素未取出，可能被其他代码处理
-                            Logger.Debug(string.Format(StringTable.Get(9106), eventQueue.Count));
+                            Logger.Debug(string.Format(StringTable.GetString(9106), eventQueue.Count));
                         }
                     }
                 }
@@ -114,7 +114,7 @@ namespace TransactionTimeouts
                 {
                     // Any exception, including one thrown by a listener, is logged and the loop
                     // continues after the sleep rather than ending the worker.
-                    Logger.Error(StringTable.Get(9200), ex);
+                    Logger.Error(StringTable.GetString(9200), ex);
                 }
                 // 使用简短的睡眠时间
                 System.Threading.Thread.Sleep(1000);
@@ -136,11 +136,11 @@ namespace TransactionTimeouts
                 // Indexer assignment overwrites an existing entry, so starting an already running
                 // timer restarts its clock from now.
                 pendingSignals[timeoutType] = timeoutInfo;
-                Logger.Debug(string.Format(StringTable.Get(9222), timeoutType));
+                Logger.Debug(string.Format(StringTable.GetString(9222), timeoutType));
             }
             catch (Exception ex)
             {
-                Logger.Error(StringTable.Get(9268), ex);
+                Logger.Error(StringTable.GetString(9268), ex);
             }
         }
         /// <summary>
@@ -156,14 +156,14 @@ namespace TransactionTimeouts
                     TransactionMonitor.PendingTransaction timeoutInfo;
                     if (!pendingSignals.TryRemove(timeoutType, out timeoutInfo))
                     {
-                        Logger.Debug(string.Format(StringTable.Get(9308), timeoutType));
+                        Logger.Debug(string.Format(StringTable.GetString(9308), timeoutType));
                     }
                 }
-                Logger.Debug(string.Format(StringTable.Get(9382), timeoutType));
+                Logger.Debug(string.Format(StringTable.GetString(9382), timeoutType));
             }
             catch (Exception ex)
             {
-                Logger.Error(StringTable.Get(9426), ex);
+                Logger.Error(StringTable.GetString(9426), ex);
             }
         }
         /// <summary>
@@ -216,11 +216,11 @@ namespace TransactionTimeouts
                 // Entries are keyed by SystemBytes, so tracking a second message with the same
                 // value replaces the first and restarts its clock.
                 pendingReplies[timeoutInfo.Id] = timeoutInfo;
-                Logger.Debug(string.Format(StringTable.Get(9462), secsMessage.SystemBytes));
+                Logger.Debug(string.Format(StringTable.GetString(9462), secsMessage.SystemBytes));
             }
             catch (Exception ex)
             {
-                Logger.Error(StringTable.Get(9538), ex);
+                Logger.Error(StringTable.GetString(9538), ex);
             }
         }
         /// <summary>
@@ -270,7 +270,7 @@ namespace TransactionTimeouts
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(StringTable.Get(9580), ex);
+                    Logger.Error(StringTable.GetString(9580), ex);
                 }
             }
         }
@@ -289,14 +289,14 @@ namespace TransactionTimeouts
                     TransactionMonitor.PendingTransaction timeoutInfo;
                     if (!pendingReplies.TryRemove(secsMessage.SystemBytes, out timeoutInfo))
                     {
-                        Logger.Debug(string.Format(StringTable.Get(9620), secsMessage.SystemBytes));
+                        Logger.Debug(string.Format(StringTable.GetString(9620), secsMessage.SystemBytes));
                     }
                 }
-                Logger.Debug(string.Format(StringTable.Get(9722), secsMessage.SystemBytes));
+                Logger.Debug(string.Format(StringTable.GetString(9722), secsMessage.SystemBytes));
             }
             catch (Exception ex)
             {
-                Logger.Error(StringTable.Get(9796), ex);
+                Logger.Error(StringTable.GetString(9796), ex);
             }
         }
         /// <summary>
@@ -327,14 +327,14 @@ namespace TransactionTimeouts
                     // sleep, an expiry can be reported up to about a second (plus pass time) late.
                     if (seconds > this.replyTimeout)
                     {
-                        Logger.Debug(string.Format(StringTable.Get(9836), seconds, timeoutInfo.Id));
-                        Logger.Warn(string.Format(StringTable.Get(9910), timeoutInfo.Id));
+                        Logger.Debug(string.Format(StringTable.GetString(9836), seconds, timeoutInfo.Id));
+                        Logger.Warn(string.Format(StringTable.GetString(9910), timeoutInfo.Id));
                         TransactionMonitor.PendingTransaction removedItem;
                         // A failed removal means a concurrent CompleteTransaction won the race: the
                         // reply came, so no timeout is queued.
                         if (!pendingReplies.TryRemove(keysToCheck[i], out removedItem))
                         {
-                            Logger.Debug(string.Format(StringTable.Get(9970), seconds, timeoutInfo.Id));
+                            Logger.Debug(string.Format(StringTable.GetString(9970), seconds, timeoutInfo.Id));
                             continue;
                         }
                         // 创建超时事件数据
@@ -350,7 +350,7 @@ namespace TransactionTimeouts
             }
             catch (Exception ex)
             {
-                Logger.Error(StringTable.Get(10072), ex);
+                Logger.Error(StringTable.GetString(10072), ex);
             }
         }
         /// <summary>
@@ -383,13 +383,13 @@ namespace TransactionTimeouts
                         (timeoutType == LayerSignal.OperationTimeout && seconds > operationTimeout); // 链路测试超时
                     if (timedOut)
                     {
-                        Logger.Debug(string.Format(StringTable.Get(10108), seconds, timeoutType));
+                        Logger.Debug(string.Format(StringTable.GetString(10108), seconds, timeoutType));
                         // 从字典中移除超时项; a failed removal means the timer was just stopped,
                         // so it does not fire.
                         TransactionMonitor.PendingTransaction removedItem;
                         if (!pendingSignals.TryRemove(timeoutType, out removedItem))
                         {
-                            Logger.Debug(string.Format(StringTable.Get(10188), seconds, timeoutType));
+                            Logger.Debug(string.Format(StringTable.GetString(10188), seconds, timeoutType));
                             continue;
                         }
                         // 创建超时事件数据
@@ -416,7 +416,7 @@ namespace TransactionTimeouts
                         {
                             // Reached only for signal kinds outside the four timers above, since
                             // the four known kinds are filtered out by the condition.
-                            Logger.Debug(string.Format(StringTable.Get(10302), timeoutType, seconds));
+                            Logger.Debug(string.Format(StringTable.GetString(10302), timeoutType, seconds));
                         }
                         continue;
                     }
@@ -424,7 +424,7 @@ namespace TransactionTimeouts
             }
             catch (Exception ex)
             {
-                Logger.Error(StringTable.Get(10358), ex);
+                Logger.Error(StringTable.GetString(10358), ex);
             }
         }
         /// <summary>

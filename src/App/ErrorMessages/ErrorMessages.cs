@@ -49,87 +49,87 @@ namespace App.ErrorMessages
 				},
 				{
 					SECSErrors.T1TimeOut,
-					StringTable.PZihEt3wPd(4968)
+					StringTable.GetString(4968)
 				},
 				{
 					SECSErrors.T2TimeOut,
-					StringTable.PZihEt3wPd(4994)
+					StringTable.GetString(4994)
 				},
 				{
 					SECSErrors.T3TimeOut,
-					StringTable.PZihEt3wPd(5020)
+					StringTable.GetString(5020)
 				},
 				{
 					SECSErrors.T4TimeOut,
-					StringTable.PZihEt3wPd(5076)
+					StringTable.GetString(5076)
 				},
 				{
 					SECSErrors.T5TimeOut,
-					StringTable.PZihEt3wPd(5102)
+					StringTable.GetString(5102)
 				},
 				{
 					SECSErrors.T6TimeOut,
-					StringTable.PZihEt3wPd(5184)
+					StringTable.GetString(5184)
 				},
 				{
 					SECSErrors.T7TimeOut,
-					StringTable.PZihEt3wPd(5244)
+					StringTable.GetString(5244)
 				},
 				{
 					SECSErrors.T8TimeOut,
-					StringTable.PZihEt3wPd(5320)
+					StringTable.GetString(5320)
 				},
 				{
 					SECSErrors.RcvdNAK,
-					StringTable.PZihEt3wPd(5346)
+					StringTable.GetString(5346)
 				},
 				{
 					SECSErrors.RcvdAbortMessage,
-					StringTable.PZihEt3wPd(5368)
+					StringTable.GetString(5368)
 				},
 				{
 					SECSErrors.RcvdUnknownMessage,
-					StringTable.PZihEt3wPd(5418)
+					StringTable.GetString(5418)
 				},
 				{
 					SECSErrors.PortNotConnected,
-					StringTable.PZihEt3wPd(5474)
+					StringTable.GetString(5474)
 				},
 				{
 					SECSErrors.PortNotOpen,
-					StringTable.PZihEt3wPd(5544)
+					StringTable.GetString(5544)
 				},
 				{
 					SECSErrors.WriteError,
-					StringTable.PZihEt3wPd(5608)
+					StringTable.GetString(5608)
 				},
 				{
 					SECSErrors.ReadError,
-					StringTable.PZihEt3wPd(5632)
+					StringTable.GetString(5632)
 				},
 				{
 					SECSErrors.ParseError,
-					StringTable.PZihEt3wPd(5656)
+					StringTable.GetString(5656)
 				},
 				{
 					SECSErrors.UnrecognizedDeviceID,
-					StringTable.PZihEt3wPd(5682)
+					StringTable.GetString(5682)
 				},
 				{
 					SECSErrors.UnrecognizedStreamType,
-					StringTable.PZihEt3wPd(5786)
+					StringTable.GetString(5786)
 				},
 				{
 					SECSErrors.UnrecognizedFunctionType,
-					StringTable.PZihEt3wPd(5892)
+					StringTable.GetString(5892)
 				},
 				{
 					SECSErrors.IllegalData,
-					StringTable.PZihEt3wPd(6002)
+					StringTable.GetString(6002)
 				},
 				{
 					SECSErrors.ConversationTimeout,
-					StringTable.PZihEt3wPd(6084)
+					StringTable.GetString(6084)
 				}
 			};
 		}
@@ -337,7 +337,7 @@ namespace App.Connection
 			this.connectionState = ConnectionState.Disconnected;
 			this.ipAddress = "";
 			this.deviceName = "";
-			this.description = StringTable.PZihEt3wPd(6196);
+			this.description = StringTable.GetString(6196);
 			this.retryCount = 1;
 			this.keepAliveSeconds = 60L;
 		}
@@ -469,11 +469,11 @@ namespace App.Messaging
 				SECSMessage secsmessage = decoder.ParseHeader(e.Header);
 				secsmessage.Root = decoder.Decode(e.Body);
 				secsmessage.SetRawSystemBytes(e.Header);
-				Logger.Info(string.Format(StringTable.PZihEt3wPd(6208), new object[]
+				Logger.Info(string.Format(StringTable.GetString(6208), new object[]
 				{
 					secsmessage.Stream,
 					secsmessage.Function,
-					secsmessage.WBit ? StringTable.PZihEt3wPd(6300) : "",
+					secsmessage.WBit ? StringTable.GetString(6300) : "",
 					secsmessage.SystemBytes,
 					headerHex,
 					bodyHex
@@ -481,7 +481,7 @@ namespace App.Messaging
 				// ToString runs before the handlers, so the logged text shows the message as
 				// decoded, before any handler changes it.
 				string arg = secsmessage.ToString();
-				Logger.Warn(StringTable.PZihEt3wPd(6306) + arg);
+				Logger.Warn(StringTable.GetString(6306) + arg);
 				// Checks the event before raising it; with no subscribers a decoded message is
 				// only logged.
 				bool flag = this.MessageReceived != null;
@@ -492,11 +492,11 @@ namespace App.Messaging
 			}
 			catch (Exception ex)
 			{
-				Logger.Error(StringTable.PZihEt3wPd(6324), ex);
+				Logger.Error(StringTable.GetString(6324), ex);
 				bool flag2 = this.ErrorOccurred != null;
 				if (flag2)
 				{
-					this.ErrorOccurred(string.Format(StringTable.PZihEt3wPd(6352), SecsErrorMessages.GetErrorMessage(SECSErrors.ParseError), ex.Message));
+					this.ErrorOccurred(string.Format(StringTable.GetString(6352), SecsErrorMessages.GetErrorMessage(SECSErrors.ParseError), ex.Message));
 				}
 			}
 		}
@@ -507,7 +507,7 @@ namespace App.Messaging
 			get
 			{
 				// The worker name is the name given to the constructor plus a fixed suffix.
-				return this.name + StringTable.PZihEt3wPd(6372);
+				return this.name + StringTable.GetString(6372);
 			}
 		}
 
@@ -543,18 +543,18 @@ namespace App.Messaging
 						}
 						else
 						{
-							Logger.Debug(StringTable.PZihEt3wPd(6390));
+							Logger.Debug(StringTable.GetString(6390));
 						}
 						continue;
 					}
 				}
 				catch (Exception ex)
 				{
-					Logger.Error(StringTable.PZihEt3wPd(6458), ex);
+					Logger.Error(StringTable.GetString(6458), ex);
 					bool flag2 = this.ErrorOccurred != null;
 					if (flag2)
 					{
-						this.ErrorOccurred(string.Format(StringTable.PZihEt3wPd(6352), SecsErrorMessages.GetErrorMessage(SECSErrors.ParseError), ex.Message));
+						this.ErrorOccurred(string.Format(StringTable.GetString(6352), SecsErrorMessages.GetErrorMessage(SECSErrors.ParseError), ex.Message));
 					}
 				}
 				Thread.Sleep(5);

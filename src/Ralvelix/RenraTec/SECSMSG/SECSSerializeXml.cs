@@ -172,7 +172,7 @@ namespace Ralvelix.RenraTec.SECSMSG
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static XElement ListToXElement(SECSItem item)
         {
-            XElement element = new XElement(21198.PZihEt3wPd());
+            XElement element = new XElement(21198.GetString());
             WriteAttributes(element, item);
             // SECSItem.Item is indexed from 1 here, so the loop runs 1..ItemCount inclusive.
             // Nested lists recurse, and the depth is bounded only by the stack.
@@ -196,16 +196,16 @@ namespace Ralvelix.RenraTec.SECSMSG
             {
                 // The count is written with the invariant culture so that Int32.Parse in
                 // ReadAttributes can read it back.
-                element.SetAttributeValue(23558.PZihEt3wPd(), item.ItemCount.ToString(CultureInfo.InvariantCulture));
-                element.SetAttributeValue(23572.PZihEt3wPd(), item.Fixed ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd());
-                element.SetAttributeValue(17756.PZihEt3wPd(), item.Name);
-                element.SetAttributeValue(17768.PZihEt3wPd(), item.Description);
+                element.SetAttributeValue(23558.GetString(), item.ItemCount.ToString(CultureInfo.InvariantCulture));
+                element.SetAttributeValue(23572.GetString(), item.Fixed ? 20914.GetString() : 20926.GetString());
+                element.SetAttributeValue(17756.GetString(), item.Name);
+                element.SetAttributeValue(17768.GetString(), item.Description);
             }
             else
             {
-                element.SetAttributeValue(23558.PZihEt3wPd(), item.ItemCount.ToString(CultureInfo.InvariantCulture));
-                element.SetAttributeValue(23572.PZihEt3wPd(), item.Fixed ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd());
-                element.SetAttributeValue(23586.PZihEt3wPd(), item.Name);
+                element.SetAttributeValue(23558.GetString(), item.ItemCount.ToString(CultureInfo.InvariantCulture));
+                element.SetAttributeValue(23572.GetString(), item.Fixed ? 20914.GetString() : 20926.GetString());
+                element.SetAttributeValue(23586.GetString(), item.Name);
             }
         }
 
@@ -218,15 +218,15 @@ namespace Ralvelix.RenraTec.SECSMSG
             // normalised and must match exactly.
             String name = element.Name.ToString().Trim().ToUpper();
             String text = element.Value.Trim();
-            if (name == 21192.PZihEt3wPd())
+            if (name == 21192.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.ASCII) { Value = text };
             }
-            else if (name == 21204.PZihEt3wPd())
+            else if (name == 21204.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.BINARY) { Value = ArrayStringParser.ParseHexBytes(text) };
             }
-            else if (name == 19646.PZihEt3wPd())
+            else if (name == 19646.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.BOOLEAN);
                 Boolean[] boolValues = ArrayStringParser.ParseBoolArray(text);
@@ -242,7 +242,7 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = boolValues;
                 }
             }
-            else if (name == 19514.PZihEt3wPd())
+            else if (name == 19514.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.U1);
                 Byte[] byteValues = ArrayStringParser.ParseByteArray(text);
@@ -255,7 +255,7 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = byteValues;
                 }
             }
-            else if (name == 19522.PZihEt3wPd())
+            else if (name == 19522.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.U2);
                 UInt16[] ushortValues = ArrayStringParser.ParseUShortArray(text);
@@ -268,7 +268,7 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = ushortValues;
                 }
             }
-            else if (name == 19530.PZihEt3wPd())
+            else if (name == 19530.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.U4);
                 UInt32[] uintValues = ArrayStringParser.ParseUIntArray(text);
@@ -281,7 +281,7 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = uintValues;
                 }
             }
-            else if (name == 19538.PZihEt3wPd())
+            else if (name == 19538.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.U8);
                 UInt64[] ulongValues = ArrayStringParser.ParseULongArray(text);
@@ -294,7 +294,7 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = ulongValues;
                 }
             }
-            else if (name == 19546.PZihEt3wPd())
+            else if (name == 19546.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.I1);
                 SByte[] sbyteValues = ArrayStringParser.ParseSByteArray(text);
@@ -307,7 +307,7 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = sbyteValues;
                 }
             }
-            else if (name == 19554.PZihEt3wPd())
+            else if (name == 19554.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.I2);
                 Int16[] shortValues = ArrayStringParser.ParseShortArray(text);
@@ -320,7 +320,7 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = shortValues;
                 }
             }
-            else if (name == 19562.PZihEt3wPd())
+            else if (name == 19562.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.I4);
                 Int32[] intValues = ArrayStringParser.ParseIntArray(text);
@@ -333,7 +333,7 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = intValues;
                 }
             }
-            else if (name == 19570.PZihEt3wPd())
+            else if (name == 19570.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.I8);
                 Int64[] longValues = ArrayStringParser.ParseLongArray(text);
@@ -346,11 +346,11 @@ namespace Ralvelix.RenraTec.SECSMSG
                     item.Value = longValues;
                 }
             }
-            else if (name == 19590.PZihEt3wPd())
+            else if (name == 19590.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.CHAR2) { Value = text };
             }
-            else if (name == 19578.PZihEt3wPd())
+            else if (name == 19578.GetString())
             {
                 item = new SECSItem(eSECS_FORMAT.JIS8) { Value = text };
             }
@@ -370,7 +370,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             foreach (XElement child in element.Elements())
             {
                 String name = child.Name.ToString().Trim().ToUpper();
-                SECSItem childItem = name == 21198.PZihEt3wPd() ? XElementToList(child) : XElementToItem(child);
+                SECSItem childItem = name == 21198.GetString() ? XElementToList(child) : XElementToItem(child);
                 // Children with unrecognised tags are dropped silently, so the loaded list can
                 // hold fewer items than the XML has elements.
                 if (childItem != null)
@@ -388,29 +388,29 @@ namespace Ralvelix.RenraTec.SECSMSG
             // Both attribute layouts are read regardless of UseAlternateAttributes, so files
             // written in either layout load. If both name attributes are present, the one checked
             // second wins because it is assigned last.
-            if (element.Attribute(23586.PZihEt3wPd()) != null)
+            if (element.Attribute(23586.GetString()) != null)
             {
-                item.Name = element.Attribute(23586.PZihEt3wPd()).Value;
+                item.Name = element.Attribute(23586.GetString()).Value;
             }
-            if (element.Attribute(17756.PZihEt3wPd()) != null)
+            if (element.Attribute(17756.GetString()) != null)
             {
-                item.Name = element.Attribute(17756.PZihEt3wPd()).Value;
+                item.Name = element.Attribute(17756.GetString()).Value;
             }
-            if (element.Attribute(17768.PZihEt3wPd()) != null)
+            if (element.Attribute(17768.GetString()) != null)
             {
-                item.Description = element.Attribute(17768.PZihEt3wPd()).Value;
+                item.Description = element.Attribute(17768.GetString()).Value;
             }
-            if (element.Attribute(23558.PZihEt3wPd()) != null)
+            if (element.Attribute(23558.GetString()) != null)
             {
                 // Int32.Parse throws on missing digits or on values outside Int32 range, and that
                 // aborts the whole load. The writer always emits invariant-culture digits.
-                item.Length = Int32.Parse(element.Attribute(23558.PZihEt3wPd()).Value);
+                item.Length = Int32.Parse(element.Attribute(23558.GetString()).Value);
             }
-            if (element.Attribute(23572.PZihEt3wPd()) != null)
+            if (element.Attribute(23572.GetString()) != null)
             {
                 // Any value other than the accepted token, including an empty one, sets Fixed to
                 // false rather than failing.
-                item.Fixed = element.Attribute(23572.PZihEt3wPd()).Value.Trim().ToUpper() == 17898.PZihEt3wPd();
+                item.Fixed = element.Attribute(23572.GetString()).Value.Trim().ToUpper() == 17898.GetString();
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -427,7 +427,7 @@ namespace Ralvelix.RenraTec.SECSMSG
             // item is accepted as a root, not only a list.
             if (element == null) return null; else {
                 String name = element.Name.ToString().Trim().ToUpper();
-                SECSItem item = name == 21198.PZihEt3wPd() ? XElementToList(element) : XElementToItem(element);
+                SECSItem item = name == 21198.GetString() ? XElementToList(element) : XElementToItem(element);
                 return item;
             }
         }
@@ -442,45 +442,45 @@ namespace Ralvelix.RenraTec.SECSMSG
                 String name = child.Name.ToString().Trim();
                 // Either name element is accepted, so messages written in either attribute layout
                 // load.
-                if (name == 23606.PZihEt3wPd() || name == 17756.PZihEt3wPd())
+                if (name == 23606.GetString() || name == 17756.GetString())
                 {
                     message.Name = child.Value.Trim();
                 }
-                else if (name == 17768.PZihEt3wPd())
+                else if (name == 17768.GetString())
                 {
                     message.Description = child.Value.Trim();
                 }
-                else if (name == 19390.PZihEt3wPd())
+                else if (name == 19390.GetString())
                 {
                     // Stream and function must be plain integers. Parse throws on blank or
                     // non-numeric text, for example when the element exists but is empty.
                     message.Stream = Int32.Parse(child.Value.Trim());
                 }
-                else if (name == 19406.PZihEt3wPd())
+                else if (name == 19406.GetString())
                 {
                     message.Function = Int32.Parse(child.Value.Trim());
                 }
-                else if (name == 23632.PZihEt3wPd())
+                else if (name == 23632.GetString())
                 {
                     // Boolean flags are compared after upper-casing. Any other text, including
                     // blank, reads as false and does not throw.
-                    message.WBit = child.Value.Trim().ToUpper() == 17898.PZihEt3wPd();
+                    message.WBit = child.Value.Trim().ToUpper() == 17898.GetString();
                 }
-                else if (name == 23644.PZihEt3wPd())
+                else if (name == 23644.GetString())
                 {
                     // IsHost is compared against a different token from the other flags, matching
                     // the token pair written for it in SECSMessageToXElement.
-                    message.IsHost = child.Value.Trim().ToUpper() == 20458.PZihEt3wPd();
+                    message.IsHost = child.Value.Trim().ToUpper() == 20458.GetString();
                 }
-                else if (name == 23666.PZihEt3wPd())
+                else if (name == 23666.GetString())
                 {
-                    message.IsAutoReply = child.Value.Trim().ToUpper() == 17898.PZihEt3wPd();
+                    message.IsAutoReply = child.Value.Trim().ToUpper() == 17898.GetString();
                 }
-                else if (name == 23688.PZihEt3wPd())
+                else if (name == 23688.GetString())
                 {
                     message.AutoReplyMessageName = child.Value.Trim();
                 }
-                else if (name == 23732.PZihEt3wPd())
+                else if (name == 23732.GetString())
                 {
                     // An empty body element leaves Root as set by the SECSMessage constructor.
                     // This is the case written for a message with no root.
@@ -501,30 +501,30 @@ namespace Ralvelix.RenraTec.SECSMSG
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static XElement SECSMessageToXElement(SECSMessage msg)
         {
-            XElement element = new XElement(17910.PZihEt3wPd());
+            XElement element = new XElement(17910.GetString());
             if (!UseAlternateAttributes)
             {
                 // The default layout stores the name both as an attribute and as a child element.
                 // The reader uses only the child element.
-                element.SetAttributeValue(17756.PZihEt3wPd(), msg.Name);
-                element.Add(new XElement(23606.PZihEt3wPd(), msg.Name));
+                element.SetAttributeValue(17756.GetString(), msg.Name);
+                element.Add(new XElement(23606.GetString(), msg.Name));
             }
             else
             {
-                element.Add(new XElement(17756.PZihEt3wPd(), msg.Name));
+                element.Add(new XElement(17756.GetString(), msg.Name));
             }
-            element.Add(new XElement(17768.PZihEt3wPd(), msg.Description));
-            element.Add(new XElement(19390.PZihEt3wPd(), msg.Stream.ToString(CultureInfo.InvariantCulture)));
-            element.Add(new XElement(19406.PZihEt3wPd(), msg.Function.ToString(CultureInfo.InvariantCulture)));
+            element.Add(new XElement(17768.GetString(), msg.Description));
+            element.Add(new XElement(19390.GetString(), msg.Stream.ToString(CultureInfo.InvariantCulture)));
+            element.Add(new XElement(19406.GetString(), msg.Function.ToString(CultureInfo.InvariantCulture)));
             // Flags are written as fixed text tokens rather than bool.ToString, so the output does
             // not depend on culture or .NET formatting.
-            element.Add(new XElement(23644.PZihEt3wPd(), msg.IsHost ? 20458.PZihEt3wPd() : 20470.PZihEt3wPd()));
-            element.Add(new XElement(23632.PZihEt3wPd(), msg.WBit ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd()));
-            element.Add(new XElement(23666.PZihEt3wPd(), msg.IsAutoReply ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd()));
-            element.Add(new XElement(23688.PZihEt3wPd(), msg.AutoReplyMessageName));
+            element.Add(new XElement(23644.GetString(), msg.IsHost ? 20458.GetString() : 20470.GetString()));
+            element.Add(new XElement(23632.GetString(), msg.WBit ? 20914.GetString() : 20926.GetString()));
+            element.Add(new XElement(23666.GetString(), msg.IsAutoReply ? 20914.GetString() : 20926.GetString()));
+            element.Add(new XElement(23688.GetString(), msg.AutoReplyMessageName));
             // The item tree is nested inside a wrapper element. The reader expects exactly this:
             // one child under the wrapper.
-            element.Add(new XElement(23732.PZihEt3wPd(), SECSItemToXElement(msg.Root)));
+            element.Add(new XElement(23732.GetString(), SECSItemToXElement(msg.Root)));
             return element;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -536,41 +536,41 @@ namespace Ralvelix.RenraTec.SECSMSG
             foreach (XElement child in element.Elements())
             {
                 String name = child.Name.ToString().Trim();
-                if (name == 17756.PZihEt3wPd())
+                if (name == 17756.GetString())
                 {
                     transaction.Name = child.Value.Trim();
                 }
-                else if (name == 17768.PZihEt3wPd())
+                else if (name == 17768.GetString())
                 {
                     transaction.Description = child.Value.Trim();
                 }
-                else if (name == 23752.PZihEt3wPd())
+                else if (name == 23752.GetString())
                 {
                     // Int16.Parse throws on values outside −32768..32767. For example, 40000 fails
                     // with an OverflowException and the transaction does not load.
                     transaction.DeviceID = Int16.Parse(child.Value.Trim());
                 }
-                else if (name == 23772.PZihEt3wPd())
+                else if (name == 23772.GetString())
                 {
-                    transaction.ExpectReply = child.Value.Trim().ToUpper() == 17898.PZihEt3wPd();
+                    transaction.ExpectReply = child.Value.Trim().ToUpper() == 17898.GetString();
                 }
-                else if (name == 23798.PZihEt3wPd())
+                else if (name == 23798.GetString())
                 {
                     // System bytes are parsed as Int64, and the writer emits them with XElement's
                     // own number formatting.
                     transaction.SystemBytes = Int64.Parse(child.Value.Trim());
                 }
-                else if (name == 23824.PZihEt3wPd())
+                else if (name == 23824.GetString())
                 {
                     transaction.Tag = child.Value.Trim();
                 }
-                else if (name == 17858.PZihEt3wPd())
+                else if (name == 17858.GetString())
                 {
-                    transaction.Primary = XElementToSECSMessage(child.Element(17910.PZihEt3wPd()));
+                    transaction.Primary = XElementToSECSMessage(child.Element(17910.GetString()));
                 }
-                else if (name == 17876.PZihEt3wPd())
+                else if (name == 17876.GetString())
                 {
-                    transaction.Secondary = XElementToSECSMessage(child.Element(17910.PZihEt3wPd()));
+                    transaction.Secondary = XElementToSECSMessage(child.Element(17910.GetString()));
                 }
             }
             return transaction;
@@ -578,19 +578,19 @@ namespace Ralvelix.RenraTec.SECSMSG
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static XElement SECSTransactionToElement(SECSTransaction trans)
         {
-            XElement element = new XElement(17794.PZihEt3wPd());
+            XElement element = new XElement(17794.GetString());
             // The name is written both as an attribute and as a child element. Only the child
             // element is read back.
-            element.SetAttributeValue(17756.PZihEt3wPd(), trans.Name);
-            element.Add(new XElement(17756.PZihEt3wPd(), trans.Name));
-            element.Add(new XElement(17768.PZihEt3wPd(), trans.Description));
-            element.Add(new XElement(23752.PZihEt3wPd(), trans.DeviceID));
-            element.Add(new XElement(23772.PZihEt3wPd(), trans.ExpectReply ? 20914.PZihEt3wPd() : 20926.PZihEt3wPd()));
-            element.Add(new XElement(23798.PZihEt3wPd(), trans.SystemBytes));
+            element.SetAttributeValue(17756.GetString(), trans.Name);
+            element.Add(new XElement(17756.GetString(), trans.Name));
+            element.Add(new XElement(17768.GetString(), trans.Description));
+            element.Add(new XElement(23752.GetString(), trans.DeviceID));
+            element.Add(new XElement(23772.GetString(), trans.ExpectReply ? 20914.GetString() : 20926.GetString()));
+            element.Add(new XElement(23798.GetString(), trans.SystemBytes));
             // A null Tag is written as an empty element.
-            element.Add(new XElement(23824.PZihEt3wPd(), trans.Tag?.ToString()));
-            element.Add(new XElement(17858.PZihEt3wPd(), SECSMessageToXElement(trans.Primary)));
-            element.Add(new XElement(17876.PZihEt3wPd(), SECSMessageToXElement(trans.Secondary)));
+            element.Add(new XElement(23824.GetString(), trans.Tag?.ToString()));
+            element.Add(new XElement(17858.GetString(), SECSMessageToXElement(trans.Primary)));
+            element.Add(new XElement(17876.GetString(), SECSMessageToXElement(trans.Secondary)));
             return element;
         }
     }
