@@ -23,44 +23,44 @@ namespace Conversations
             LicenseManager.Validate(typeof(ConversationHandler));
         }
 
-        public ConversationHandler(Ralvelix.RenraTec.SECSPort e)
+        public ConversationHandler(Ralvelix.RenraTec.SECSPort port)
         {
             _expectations = new Dictionary<string, PendingConversation>();
             _replyLookup = new Dictionary<string, string>();
             _pending = new List<PendingConversation>();
             _syncRoot = new object();
-            if (e == null) throw new ArgumentNullException("SECSPort", "Invalid secs port instance!");
-            _port = e;
+            if (port == null) throw new ArgumentNullException("SECSPort", "Invalid secs port instance!");
+            _port = port;
             InitializeConversations();
         }
         #endregion Constructor
 
         #region Main Features
-        public bool HandleEvent(Ralvelix.RenraTec.SECSEventType e, Ralvelix.RenraTec.SECSTransaction o, Ralvelix.RenraTec.SECSErrors r)
+        public bool HandleEvent(Ralvelix.RenraTec.SECSEventType eventType, Ralvelix.RenraTec.SECSTransaction transaction, Ralvelix.RenraTec.SECSErrors error)
         {
             //Prepare the default reply message
-            PrepareDefaultReply(e, o);
+            PrepareDefaultReply(eventType, transaction);
             // Checks and conversation tracking run only on the equipment side; when this port acts
             // as host every event is accepted unchanged.
             if (!IsHost())
             {
                 // Order matters: a device ID mismatch is reported as S9F1 before any stream or
                 // function lookup, so at most one S9 report goes out for each bad message.
-                if (_port.IsS9FxCheck && CheckDeviceId(e, o) == false) return false;
-                if (_port.IsS9FxCheck && CheckMessageFormat(e, o) == false) return false;
+                if (_port.IsS9FxCheck && CheckDeviceId(eventType, transaction) == false) return false;
+                if (_port.IsS9FxCheck && CheckMessageFormat(eventType, transaction) == false) return false;
                 // A T3 reply timeout is answered with S9F9 carrying the primary's raw header, and
                 // stops here so it never reaches conversation tracking.
-                if (_port.IsS9FxCheck && e == Ralvelix.RenraTec.SECSEventType.Error &&
-                    r == Ralvelix.RenraTec.SECSErrors.T3TimeOut)
+                if (_port.IsS9FxCheck && eventType == Ralvelix.RenraTec.SECSEventType.Error &&
+                    error == Ralvelix.RenraTec.SECSErrors.T3TimeOut)
                 {
-                    SendS9Message(9, o.Primary.GetRawSystemBytes());
+                    SendS9Message(9, transaction.Primary.GetRawSystemBytes());
                     return true;
                 }
 
                 // Register runs before Complete, but each acts on a different event type, so a
                 // single event only ever triggers one of them.
-                if (_port.IsS9FxCheck) RegisterConversation(e, o, r);
-                if (_port.IsS9FxCheck) CompleteConversation(e, o, r);
+                if (_port.IsS9FxCheck) RegisterConversation(eventType, transaction, error);
+                if (_port.IsS9FxCheck) CompleteConversation(eventType, transaction, error);
             }
 
 
@@ -68,24 +68,24 @@ namespace Conversations
         }
 
         //Begin CheckS9Fx
-        private bool CheckDeviceId(Ralvelix.RenraTec.SECSEventType e, Ralvelix.RenraTec.SECSTransaction o)
+        private bool CheckDeviceId(Ralvelix.RenraTec.SECSEventType eventType, Ralvelix.RenraTec.SECSTransaction transaction)
         {
-            if (e == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd)
+            if (eventType == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd)
             {
-                if (o != null && o.Primary != null && o.Primary.GetDeviceId() != _port.DeviceID)
+                if (transaction != null && transaction.Primary != null && transaction.Primary.GetDeviceId() != _port.DeviceID)
                 {
-                    SendS9Message(1, o.Primary.GetRawSystemBytes());
-                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID,
+                    SendS9Message(1, transaction.Primary.GetRawSystemBytes());
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, transaction, Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID,
                         App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID));
                     return false;
                 }
             }
-            else if (e == Ralvelix.RenraTec.SECSEventType.SecondaryRcvd)
+            else if (eventType == Ralvelix.RenraTec.SECSEventType.SecondaryRcvd)
             {
-                if (o != null && o.Secondary != null && o.Secondary.GetDeviceId() != _port.DeviceID)
+                if (transaction != null && transaction.Secondary != null && transaction.Secondary.GetDeviceId() != _port.DeviceID)
                 {
-                    SendS9Message(1, o.Secondary.GetRawSystemBytes());
-                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID,
+                    SendS9Message(1, transaction.Secondary.GetRawSystemBytes());
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, transaction, Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID,
                         App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedDeviceID));
                     return false;
                 }
@@ -94,13 +94,13 @@ namespace Conversations
             return true;
         }
 
-        private bool CheckMessageFormat(Ralvelix.RenraTec.SECSEventType e, Ralvelix.RenraTec.SECSTransaction o)
+        private bool CheckMessageFormat(Ralvelix.RenraTec.SECSEventType eventType, Ralvelix.RenraTec.SECSTransaction transaction)
         {
             Ralvelix.RenraTec.SECSMessage msg = null;
-            if (e == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd)
-                msg = o.Primary;
-            else if (e == Ralvelix.RenraTec.SECSEventType.SecondaryRcvd)
-                msg = o.Secondary;
+            if (eventType == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd)
+                msg = transaction.Primary;
+            else if (eventType == Ralvelix.RenraTec.SECSEventType.SecondaryRcvd)
+                msg = transaction.Secondary;
             // Without a library or a message there is nothing to check against, and the message is
             // let through.
             if (_port.Library != null && msg != null)
@@ -108,7 +108,7 @@ namespace Conversations
                 if (_port.Library.HasStream(msg.Stream) == false)
                 {
                     SendS9Message(3, msg.GetRawSystemBytes());
-                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedStreamType,
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, transaction, Ralvelix.RenraTec.SECSErrors.UnrecognizedStreamType,
                         App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedStreamType));
                     return false;
                 }
@@ -116,7 +116,7 @@ namespace Conversations
                 if (_port.Library.HasStreamFunction(msg.Stream, msg.Function) == false)
                 {
                     SendS9Message(5, msg.GetRawSystemBytes());
-                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.UnrecognizedFunctionType,
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, transaction, Ralvelix.RenraTec.SECSErrors.UnrecognizedFunctionType,
                         App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.UnrecognizedFunctionType));
                     return false;
                 }
@@ -127,7 +127,7 @@ namespace Conversations
                 if (MatchMessage(msg, list) == false)
                 {
                     SendS9Message(7, msg.GetRawSystemBytes());
-                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, o, Ralvelix.RenraTec.SECSErrors.IllegalData,
+                    _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, transaction, Ralvelix.RenraTec.SECSErrors.IllegalData,
                         App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.IllegalData));
                     return false;
                 }
@@ -139,11 +139,11 @@ namespace Conversations
 
 
         //Begin Check Set
-        private void RegisterConversation(Ralvelix.RenraTec.SECSEventType e, Ralvelix.RenraTec.SECSTransaction o, Ralvelix.RenraTec.SECSErrors r)
+        private void RegisterConversation(Ralvelix.RenraTec.SECSEventType eventType, Ralvelix.RenraTec.SECSTransaction transaction, Ralvelix.RenraTec.SECSErrors error)
         {
-            if (e == Ralvelix.RenraTec.SECSEventType.SecondarySent && r == Ralvelix.RenraTec.SECSErrors.None && o != null && o.Secondary != null)
+            if (eventType == Ralvelix.RenraTec.SECSEventType.SecondarySent && error == Ralvelix.RenraTec.SECSErrors.None && transaction != null && transaction.Secondary != null)
             {
-                string key = string.Format("S{0}F{1}", o.Secondary.Stream, o.Secondary.Function);
+                string key = string.Format("S{0}F{1}", transaction.Secondary.Stream, transaction.Secondary.Function);
                 if (_expectations.ContainsKey(key))
                 {
                     #region See if Set succeed
@@ -154,54 +154,54 @@ namespace Conversations
                         // later, signalled by an event); any other value or an empty item ends here
                         // with nothing registered. An empty or missing item 1 may throw instead of
                         // returning.
-                        if (o.Secondary.Root.Item(1).IsEmpty) return;
-                        else if ((byte)o.Secondary.Root.Item(1).Value != 4) return;
+                        if (transaction.Secondary.Root.Item(1).IsEmpty) return;
+                        else if ((byte)transaction.Secondary.Root.Item(1).Value != 4) return;
                     }
                     else
                     {
                         // For every other tracked reply the root itself must be a single byte
                         // equal to 0 before a follow-up is awaited; anything else means the set
                         // was not accepted, so no timeout is armed.
-                        if (o.Secondary.Root.IsEmpty) return;
-                        else if ((byte)o.Secondary.Root.Value != 0) return;
+                        if (transaction.Secondary.Root.IsEmpty) return;
+                        else if ((byte)transaction.Secondary.Root.Value != 0) return;
                     }
                     #endregion
 
                     // A fresh entry is built for each accepted reply, so the templates in
                     // _expectations are never mutated, and two accepted replies of the same kind
                     // give two independent pending entries.
-                    var aa = new PendingConversation();
-                    aa.SetKey(_expectations[key].GetKey());
-                    aa.SetTransactionKeys(_expectations[key].GetTransactionKeys());
-                    aa.Transaction = o;
+                    var conversation = new PendingConversation();
+                    conversation.SetKey(_expectations[key].GetKey());
+                    conversation.SetTransactionKeys(_expectations[key].GetTransactionKeys());
+                    conversation.Transaction = transaction;
                     try
                     {
                         // Item 1 of the host's primary is appended to the template owner, e.g.
                         // "S2F41" and "7" give "S2F41,7". If the primary has no such item, or the
                         // call throws, only the template owner is kept.
-                        aa.SetOwnerId((o.Primary.Root.Item(1).Value).ToString());
-                        aa.SetOwnerId(_expectations[key].GetOwnerId() + "," + aa.GetOwnerId());
+                        conversation.SetOwnerId((transaction.Primary.Root.Item(1).Value).ToString());
+                        conversation.SetOwnerId(_expectations[key].GetOwnerId() + "," + conversation.GetOwnerId());
                     }
                     catch (Exception)
                     {
-                        aa.SetOwnerId(_expectations[key].GetOwnerId());
+                        conversation.SetOwnerId(_expectations[key].GetOwnerId());
                     }
                     lock (_syncRoot)
                     {
                         // The expiry is stamped under the lock so the worker thread never sees an
                         // entry in _pending without its deadline set.
-                        aa.SetExpiry(DateTime.Now.AddSeconds(45));
-                        _pending.Add(aa);
+                        conversation.SetExpiry(DateTime.Now.AddSeconds(45));
+                        _pending.Add(conversation);
                     }
                 }
             }
         }
 
-        private void CompleteConversation(Ralvelix.RenraTec.SECSEventType e, Ralvelix.RenraTec.SECSTransaction o, Ralvelix.RenraTec.SECSErrors r)
+        private void CompleteConversation(Ralvelix.RenraTec.SECSEventType eventType, Ralvelix.RenraTec.SECSTransaction transaction, Ralvelix.RenraTec.SECSErrors error)
         {
-            if (e == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd && o != null && o.Primary != null && r == Ralvelix.RenraTec.SECSErrors.None)
+            if (eventType == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd && transaction != null && transaction.Primary != null && error == Ralvelix.RenraTec.SECSErrors.None)
             {
-                string key = string.Format("S{0}F{1}", o.Primary.Stream, o.Primary.Function);
+                string key = string.Format("S{0}F{1}", transaction.Primary.Stream, transaction.Primary.Function);
                 // A received primary closes a conversation only when it appears in _replyLookup.
                 // Its value must equal a key used in _expectations, or no entry ever matches and
                 // the pending one expires.
@@ -209,20 +209,20 @@ namespace Conversations
                 {
                     lock (_syncRoot)
                     {
-                        int b = -1;
+                        int index = -1;
                         for (int i = 0; i < _pending.Count; i++)
                         {
                             // Only the first matching entry is removed, so with two pending
                             // entries of the same kind one follow-up clears only the oldest one.
                             if (_pending[i].GetKey() == _replyLookup[key])
                             {
-                                b = i;
+                                index = i;
                                 break;
                             }
                         }
-                        if (b != -1)
+                        if (index != -1)
                         {
-                            _pending.RemoveAt(b);
+                            _pending.RemoveAt(index);
                         }
                     }
                 }
@@ -246,31 +246,31 @@ namespace Conversations
             temp.Reverse();
             foreach (var v in temp)
             {
-                var bb = _pending[v];
+                var conversation = _pending[v];
                 _pending.RemoveAt(v);
                 // This assumes the library defines S9F9; a missing definition throws, and DoWork
                 // swallows it and retries the same entries after 200 ms.
                 var tran = _port.Library.ReadTransaction("S9F9");
                 // The S9F9 report carries the joined expected follow-ups, e.g. "S2F18" or
                 // "S1F2,S1F14,S1F59,S1F60", plus the owner string built in RegisterConversation.
-                tran.Primary.Root.Item(1).Value = bb.JoinTransactionKeys();
-                tran.Primary.Root.Item(2).Value = bb.GetOwnerId();
+                tran.Primary.Root.Item(1).Value = conversation.JoinTransactionKeys();
+                tran.Primary.Root.Item(2).Value = conversation.GetOwnerId();
                 _port.Send(tran);
-                _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, bb.Transaction, Ralvelix.RenraTec.SECSErrors.ConversationTimeout,
+                _port.RaiseStatusChanged(Ralvelix.RenraTec.SECSEventType.Error, conversation.Transaction, Ralvelix.RenraTec.SECSErrors.ConversationTimeout,
                         App.ErrorMessages.SecsErrorMessages.GetErrorMessage(Ralvelix.RenraTec.SECSErrors.ConversationTimeout));
             }
         }
         //End Check Set
 
-        private void PrepareDefaultReply(Ralvelix.RenraTec.SECSEventType e, Ralvelix.RenraTec.SECSTransaction o)
+        private void PrepareDefaultReply(Ralvelix.RenraTec.SECSEventType eventType, Ralvelix.RenraTec.SECSTransaction transaction)
         {
             // Only primaries that ask for a reply (W-bit set) get the library's default secondary
             // attached.
-            if (e == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd && o != null && o.Primary != null && _port.Library != null && o.Primary.WBit)
+            if (eventType == Ralvelix.RenraTec.SECSEventType.PrimaryRcvd && transaction != null && transaction.Primary != null && _port.Library != null && transaction.Primary.WBit)
             {
-                var s = _port.Library.ReadTransaction(string.Format("S{0}F{1}", o.Primary.Stream, o.Primary.Function));
-                if (s != null)
-                    o.Secondary = s.Secondary;
+                var definition = _port.Library.ReadTransaction(string.Format("S{0}F{1}", transaction.Primary.Stream, transaction.Primary.Function));
+                if (definition != null)
+                    transaction.Secondary = definition.Secondary;
             }
         }
 

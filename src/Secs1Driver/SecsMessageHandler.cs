@@ -28,16 +28,16 @@ namespace Secs1Driver
             LicenseManager.Validate(typeof(SecsMessageHandler));
         }
         
-        internal SecsMessageHandler(string e, SecsConnection.SecsSession o, SecsMessageSender r, SecsEventDispatcher s)
+        internal SecsMessageHandler(string name, SecsConnection.SecsSession session, SecsMessageSender sender, SecsEventDispatcher events)
         {
             syncRoot = new object();
             fragments = new List<MessageFragment>();
             receiveBuffer = new List<byte>();
 
-            name = e;
-            session = o;
-            sender = r;
-            events = s;
+            this.name = name;
+            this.session = session;
+            this.sender = sender;
+            this.events = events;
         }
 
         internal log4net.ILog GetLogger()
@@ -45,9 +45,9 @@ namespace Secs1Driver
             return this.logger;
         }
 
-        internal void SetLogger(log4net.ILog e)
+        internal void SetLogger(log4net.ILog value)
         {
-            this.logger = e;
+            this.logger = value;
         }
 
         internal void ResetReceiveBuffer()
@@ -75,27 +75,27 @@ namespace Secs1Driver
             }
         }
 
-        internal void ProcessByte(byte e)
+        internal void ProcessByte(byte value)
         {
             // Handshake characters are only treated as control codes outside Receive; during
             // Receive any byte with those values is block data.
-            if (session.GetState() != SecsStates.ConnectionState.Receive && (e == (byte)SecsHandshake.HandshakeCode.Eot || e == (byte)SecsHandshake.HandshakeCode.Enq || e == (byte)SecsHandshake.HandshakeCode.Ack || e == (byte)SecsHandshake.HandshakeCode.Nak))
+            if (session.GetState() != SecsStates.ConnectionState.Receive && (value == (byte)SecsHandshake.HandshakeCode.Eot || value == (byte)SecsHandshake.HandshakeCode.Enq || value == (byte)SecsHandshake.HandshakeCode.Ack || value == (byte)SecsHandshake.HandshakeCode.Nak))
             {
-                HandleControlChar((SecsHandshake.HandshakeCode)e);
+                HandleControlChar((SecsHandshake.HandshakeCode)value);
             }
             else
             {
-                HandleDataByte(e);
+                HandleDataByte(value);
             }
         }
         
-        private void HandleControlChar(SecsHandshake.HandshakeCode e)
+        private void HandleControlChar(SecsHandshake.HandshakeCode code)
         {
-            this.GetLogger().Info(string.Format(StringTable.GetString(14266), e, (int)e, (e == SecsHandshake.HandshakeCode.Ack || e == SecsHandshake.HandshakeCode.Nak) ? StringTable.GetString(14316) : ""));
+            this.GetLogger().Info(string.Format(StringTable.GetString(14266), code, (int)code, (code == SecsHandshake.HandshakeCode.Ack || code == SecsHandshake.HandshakeCode.Nak) ? StringTable.GetString(14316) : ""));
 
             if (session.GetState() == SecsStates.ConnectionState.Idle)
             {
-                if (e == SecsHandshake.HandshakeCode.Enq)
+                if (code == SecsHandshake.HandshakeCode.Enq)
                 {
                     // A zero result means the Idle-to-LineControl switch succeeded; any other
                     // result means this side already took the line, which is contention.
@@ -103,7 +103,7 @@ namespace Secs1Driver
                     {
                         // The reply goes out while still in LineControl, and only then does the
                         // state move to Receive so the first data byte is taken as a length.
-                        session.RejectNotReady();
+                        session.SendEot();
                         session.TrySetState(SecsStates.ConnectionState.LineControl, SecsStates.ConnectionState.Receive);
 
                         lock (syncRoot)
@@ -118,11 +118,11 @@ namespace Secs1Driver
                         ResolveContention();
                     }
                 }
-                else if (e == SecsHandshake.HandshakeCode.Eot)
+                else if (code == SecsHandshake.HandshakeCode.Eot)
                 {
                     GetLogger().Debug(string.Format(StringTable.GetString(14382), session.GetState()));
                 }
-                else if (e == SecsHandshake.HandshakeCode.Ack)
+                else if (code == SecsHandshake.HandshakeCode.Ack)
                 {
                     GetLogger().Debug(string.Format(StringTable.GetString(14444), session.GetState()));
                 }
@@ -133,28 +133,28 @@ namespace Secs1Driver
             }
             else if (session.GetState() == SecsStates.ConnectionState.LineControl)
             {
-                if (e == SecsHandshake.HandshakeCode.Eot)
+                if (code == SecsHandshake.HandshakeCode.Eot)
                 {
                     // After EOT the queued message is sent and the state moves to Completion,
                     // where the peer's ACK or NAK is awaited.
                     if (session.TrySetState(SecsStates.ConnectionState.LineControl, SecsStates.ConnectionState.Send) == 0)
                     {
-                        session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
+                        session.StopTimer(SecsSignals.LayerSignal.T2);
                         session.SendQueuedMessage();
                         session.TrySetState(SecsStates.ConnectionState.Send, SecsStates.ConnectionState.Completion);
-                        session.HandleLayerSignal(SecsSignals.LayerSignal.T2);
+                        session.StartTimer(SecsSignals.LayerSignal.T2);
                     }
                     else
                     {
                         GetLogger().Debug(StringTable.GetString(14568));
                     }
                 }
-                else if (e == SecsHandshake.HandshakeCode.Enq)
+                else if (code == SecsHandshake.HandshakeCode.Enq)
                 {
                     GetLogger().Debug(StringTable.GetString(14322));
                     ResolveContention();
                 }
-                else if (e == SecsHandshake.HandshakeCode.Ack)
+                else if (code == SecsHandshake.HandshakeCode.Ack)
                 {
                     GetLogger().Debug(string.Format(StringTable.GetString(14444), session.GetState()));
                 }
@@ -165,24 +165,24 @@ namespace Secs1Driver
             }
             else if (session.GetState() == SecsStates.ConnectionState.Send)
             {
-                if (e == SecsHandshake.HandshakeCode.Enq)
+                if (code == SecsHandshake.HandshakeCode.Enq)
                     GetLogger().Debug(string.Format(StringTable.GetString(14696), session.GetState()));
-                else if (e == SecsHandshake.HandshakeCode.Eot)
+                else if (code == SecsHandshake.HandshakeCode.Eot)
                     GetLogger().Debug(string.Format(StringTable.GetString(14756), session.GetState()));
-                else if (e == SecsHandshake.HandshakeCode.Ack)
+                else if (code == SecsHandshake.HandshakeCode.Ack)
                     GetLogger().Debug(string.Format(StringTable.GetString(14816), session.GetState()));
                 else
                     GetLogger().Debug(string.Format(StringTable.GetString(14876), session.GetState()));
             }
             else if (session.GetState() == SecsStates.ConnectionState.Receive)
             {
-                HandleDataByte((byte)e);
+                HandleDataByte((byte)code);
             }
             else if (session.GetState() == SecsStates.ConnectionState.Completion)
             {
-                if (e == SecsHandshake.HandshakeCode.Ack)
+                if (code == SecsHandshake.HandshakeCode.Ack)
                 {
-                    session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
+                    session.StopTimer(SecsSignals.LayerSignal.T2);
 
                     // More queued blocks mean a multi-block send is in progress; the next block is
                     // made current and the line is bid for again with a fresh retry count.
@@ -194,26 +194,26 @@ namespace Secs1Driver
                         // TrySetState only moves from the named state.
                         session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.Idle);
                         session.TrySetState(SecsStates.ConnectionState.Idle, SecsStates.ConnectionState.LineControl);
-                        session.RejectBusy();
+                        session.SendEnq();
                         sender.SetRetryCount(session.GetSettings().RetryCount);
 
                         GetLogger().Debug(StringTable.GetString(14936));
                     }
                     else
                     {
-                        bool bv = true;
+                        bool isPrimary = true;
                         // An even function number gives false and an odd one true; the flag is
                         // passed to OnMessageSent.
-                        if ((sender.GetCurrentMessage().Function % 2) == 0) bv = false;
+                        if ((sender.GetCurrentMessage().Function % 2) == 0) isPrimary = false;
 
                         session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.Idle);
-                        events.OnMessageSent(bv, sender.GetCurrentMessage());
+                        events.OnMessageSent(isPrimary, sender.GetCurrentMessage());
                         sender.SetCurrentMessage(null);
                     }
                 }
-                else if (e == SecsHandshake.HandshakeCode.Nak)
+                else if (code == SecsHandshake.HandshakeCode.Nak)
                 {
-                    session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
+                    session.StopTimer(SecsSignals.LayerSignal.T2);
 
                     // Each NAK uses one retry; once the count reaches zero the message is dropped
                     // and reported as RcvdNAK.
@@ -222,7 +222,7 @@ namespace Secs1Driver
                         // The NAK arrives in Completion: the line goes back to LineControl and
                         // the same block is bid for again.
                         session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.LineControl);
-                        session.RejectBusy();
+                        session.SendEnq();
                         sender.SetRetryCount(sender.GetRetryCount() - 1);
 
                         GetLogger().Debug(StringTable.GetString(14992));
@@ -241,13 +241,13 @@ namespace Secs1Driver
             }
         }
         
-        private void HandleDataByte(byte e)
+        private void HandleDataByte(byte value)
         {
             if (session.GetState() == SecsStates.ConnectionState.Receive)
             {
                 lock (syncRoot)
                 {
-                    receiveBuffer.Add(e);
+                    receiveBuffer.Add(value);
 
                     if (blockLength == 0)
                     {
@@ -255,7 +255,7 @@ namespace Secs1Driver
                         // not itself or the checksum.
                         blockLength = receiveBuffer[0];
 
-                        session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
+                        session.StopTimer(SecsSignals.LayerSignal.T2);
 
                         // Block lengths below 10 cannot hold the 10-byte header and above 254 are
                         // rejected; the buffer is dropped and the state moves to Completion so the
@@ -268,58 +268,58 @@ namespace Secs1Driver
                             receiveBuffer.Clear();
 
                             session.TrySetState(SecsStates.ConnectionState.Receive, SecsStates.ConnectionState.Completion);
-                            session.HandleLayerSignal(SecsSignals.LayerSignal.T1);
+                            session.StartTimer(SecsSignals.LayerSignal.T1);
 
                             return;
                         }
                     }
                     else
                     {
-                        session.DispatchLayerSignal(SecsSignals.LayerSignal.T1);
+                        session.StopTimer(SecsSignals.LayerSignal.T1);
                     }
 
-                    byte[] t = receiveBuffer.ToArray();
+                    byte[] buffer = receiveBuffer.ToArray();
 
                     // A complete block is length byte + blockLength bytes + 2 checksum bytes, so
                     // it is done when the buffer holds blockLength + 3 bytes. Example: blockLength
                     // 20 finishes at 23 buffered bytes.
                     if (blockLength == receiveBuffer.Count - 3)
                     {
-                        byte[] bi = new byte[10];
-                        Array.Copy(t, 1, bi, 0, 10);
+                        byte[] header = new byte[10];
+                        Array.Copy(buffer, 1, header, 0, 10);
 
-                        byte[] bj = new byte[2];
-                        Array.Copy(t, t.Length - 2, bj, 0, 2);
+                        byte[] checksum = new byte[2];
+                        Array.Copy(buffer, buffer.Length - 2, checksum, 0, 2);
 
                         // Body length is total minus 1 length byte, 10 header bytes and 2 checksum
                         // bytes; it can be zero for a header-only block.
-                        byte[] bk = new byte[t.Length - 13];
-                        Array.Copy(t, bi.Length + 1, bk, 0, bk.Length);
+                        byte[] body = new byte[buffer.Length - 13];
+                        Array.Copy(buffer, header.Length + 1, body, 0, body.Length);
 
-                        GetLogger().Info(string.Format(StringTable.GetString(15172), SecsMessageFormatter.BinaryToHex(bi), SecsMessageFormatter.BinaryToHex(bk), SecsMessageFormatter.BinaryToHex(bj)));
+                        GetLogger().Info(string.Format(StringTable.GetString(15172), SecsMessageFormatter.BinaryToHex(header), SecsMessageFormatter.BinaryToHex(body), SecsMessageFormatter.BinaryToHex(checksum)));
 
                         // The received checksum is big-endian: high byte first, then low byte.
-                        int bl = ((int)bj[0] << 8) | bj[1];
+                        int receivedChecksum = ((int)checksum[0] << 8) | checksum[1];
                         // Bit 0x80 of header byte 4 marks the last block of a message; zero means
                         // more blocks follow and this one is only stored as a fragment.
-                        int bm = (int)(bi[4] & 0x80);
+                        int lastBlockBit = (int)(header[4] & 0x80);
 
-                        int bn = 0;
+                        int sum = 0;
 
                         // The checksum is the plain sum of every byte after the length byte and
                         // before the two checksum bytes, i.e. header plus body, compared as an int
                         // with no 16-bit wraparound.
-                        for (int bo = 1; bo < receiveBuffer.Count - 2; bo++)
+                        for (int i = 1; i < receiveBuffer.Count - 2; i++)
                         {
-                            bn += receiveBuffer[bo];
+                            sum += receiveBuffer[i];
                         }
 
-                        if (bl != bn)
+                        if (receivedChecksum != sum)
                         {
                             // A bad checksum returns the line to Idle and discards the block;
                             // stored fragments are kept.
                             session.TrySetState(session.GetState(), SecsStates.ConnectionState.Idle);
-                            session.RejectUnsupported();
+                            session.SendNak();
 
                             GetLogger().Debug(StringTable.GetString(15252));
                         }
@@ -328,23 +328,23 @@ namespace Secs1Driver
                             // The T4 signal is only dispatched while earlier fragments are
                             // pending.
                             if (fragments.Count > 0)
-                                session.DispatchLayerSignal(SecsSignals.LayerSignal.T4);
+                                session.StopTimer(SecsSignals.LayerSignal.T4);
 
                             session.TrySetState(session.GetState(), SecsStates.ConnectionState.Idle);
-                            session.RejectUnknown();
+                            session.SendAck();
 
-                            if (bm == 0)
+                            if (lastBlockBit == 0)
                             {
-                                MessageFragment bt = new MessageFragment();
-                                bt.Header = bi;
-                                bt.Body = bk;
-                                bt.Checksum = bj;
+                                MessageFragment fragment = new MessageFragment();
+                                fragment.Header = header;
+                                fragment.Body = body;
+                                fragment.Checksum = checksum;
 
-                                fragments.Add(bt);
+                                fragments.Add(fragment);
 
                                 GetLogger().Debug(StringTable.GetString(15332));
 
-                                session.HandleLayerSignal(SecsSignals.LayerSignal.T4);
+                                session.StartTimer(SecsSignals.LayerSignal.T4);
                             }
                             else
                             {
@@ -354,63 +354,63 @@ namespace Secs1Driver
 
                                     // A single-block message is decoded straight from this block;
                                     // a null decode leaves the root unset.
-                                    SecsDecoder bv = new SecsDecoder();
+                                    SecsDecoder decoder = new SecsDecoder();
 
-                                    SECSMessage bw = bv.ParseHeader(bi);
-                                    SECSItem bx = bv.Decode(bk);
+                                    SECSMessage message = decoder.ParseHeader(header);
+                                    SECSItem root = decoder.Decode(body);
 
-                                    if (bx != null) bw.Root = bx;
+                                    if (root != null) message.Root = root;
 
-                                    events.OnMessageReceived(bw);
+                                    events.OnMessageReceived(message);
                                 }
                                 else
                                 {
                                     GetLogger().Debug(StringTable.GetString(15492));
 
-                                    SecsDecoder bz = new SecsDecoder();
+                                    SecsDecoder decoder = new SecsDecoder();
 
-                                    SECSMessage ca = bz.ParseHeader(bi);
-                                    List<byte> cb = new List<byte>();
+                                    SECSMessage message = decoder.ParseHeader(header);
+                                    List<byte> joined = new List<byte>();
 
                                     // Fragment bodies are joined in arrival order, with the final
                                     // block's body last; only the final block's header is parsed
                                     // for the message.
-                                    for (int ce = 0; ce < fragments.Count; ce++)
+                                    for (int i = 0; i < fragments.Count; i++)
                                     {
-                                        cb.AddRange(fragments[ce].Body);
+                                        joined.AddRange(fragments[i].Body);
                                     }
                                     // Fragments are cleared before decoding so a decode failure
                                     // cannot leak them into the next message.
                                     fragments.Clear();
 
-                                    cb.AddRange(bk);
-                                    byte[] cc = cb.ToArray();
+                                    joined.AddRange(body);
+                                    byte[] data = joined.ToArray();
 
-                                    SECSItem cd = bz.Decode(cc);
-                                    if (cd != null) ca.Root = cd;
+                                    SECSItem root = decoder.Decode(data);
+                                    if (root != null) message.Root = root;
 
-                                    events.OnMessageReceived(ca);
+                                    events.OnMessageReceived(message);
                                 }
                             }
                         }
                     }
                     else
                     {
-                        session.HandleLayerSignal(SecsSignals.LayerSignal.T1);
+                        session.StartTimer(SecsSignals.LayerSignal.T1);
                     }
                 }
             }
             else if (session.GetState() == SecsStates.ConnectionState.Completion)
             {
-                session.DispatchLayerSignal(SecsSignals.LayerSignal.T1);
+                session.StopTimer(SecsSignals.LayerSignal.T1);
 
-                GetLogger().Info(string.Format(StringTable.GetString(15572), e));
+                GetLogger().Info(string.Format(StringTable.GetString(15572), value));
 
-                session.HandleLayerSignal(SecsSignals.LayerSignal.T1);
+                session.StartTimer(SecsSignals.LayerSignal.T1);
             }
             else
             {
-                GetLogger().Info(string.Format(StringTable.GetString(15628), session.GetState(), e));
+                GetLogger().Info(string.Format(StringTable.GetString(15628), session.GetState(), value));
             }
         }
         
@@ -426,14 +426,14 @@ namespace Secs1Driver
                 }
                 else
                 {
-                    session.DispatchLayerSignal(SecsSignals.LayerSignal.T2);
+                    session.StopTimer(SecsSignals.LayerSignal.T2);
 
                     // Going through Completion and back to LineControl lets the reply go out from
                     // LineControl before the move to Receive.
                     session.TrySetState(SecsStates.ConnectionState.LineControl, SecsStates.ConnectionState.Completion);
                     session.TrySetState(SecsStates.ConnectionState.Completion, SecsStates.ConnectionState.LineControl);
 
-                    session.RejectNotReady();
+                    session.SendEot();
 
                     session.TrySetState(SecsStates.ConnectionState.LineControl, SecsStates.ConnectionState.Receive);
 

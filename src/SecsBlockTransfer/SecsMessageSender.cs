@@ -62,15 +62,15 @@ namespace SecsBlockTransfer
                         lock (this.syncRoot)
                         {
                             SecsMessageSerializer serializer = new SecsMessageSerializer(this.GetCurrentMessage());
-                            byte[] array = serializer.SerializeMessage(this.GetCurrentMessage().GetDeviceId(), this.GetCurrentMessage().WBit, this.GetCurrentMessage().SystemBytes);
-                            this.SetBlockQueue(this.createBlockMessages(array));
+                            byte[] frame = serializer.SerializeMessage(this.GetCurrentMessage().GetDeviceId(), this.GetCurrentMessage().WBit, this.GetCurrentMessage().SystemBytes);
+                            this.SetBlockQueue(this.CreateBlocks(frame));
                             this.SetCurrentBlock(this.GetBlockQueue().Dequeue());
                             while (this.session.TrySetState(ConnectionState.Idle, ConnectionState.LineControl) != 0)
                             {
                                 Thread.Sleep(50);
                             }
-                            this.session.DispatchLayerSignal(LayerSignal.T2);
-                            this.session.RejectBusy();
+                            this.session.StopTimer(LayerSignal.T2);
+                            this.session.SendEnq();
                             this.SetRetryCount(this.session.GetSettings().RetryCount);
                         }
                     }
@@ -141,7 +141,7 @@ namespace SecsBlockTransfer
             this.blockQueue = value;
         }
 
-        internal void sendMessage(SECSMessage message)
+        internal void EnqueueMessage(SECSMessage message)
         {
             lock (this.syncRoot)
             {
@@ -149,64 +149,64 @@ namespace SecsBlockTransfer
             }
         }
 
-        private Queue<MessageFragment> createBlockMessages(byte[] b)
+        private Queue<MessageFragment> CreateBlocks(byte[] frame)
         {
             Queue<MessageFragment> queue = new Queue<MessageFragment>();
-            int num = 0;
+            int sum = 0;
             // Full blocks before the last one; a body of exactly n * 244 bytes ends with a full
             // last block, not an empty one.
-            int num2 = (b.Length - 15) / 244;
-            for (int i = 0; i < num2; i++)
+            int fullBlocks = (frame.Length - 15) / 244;
+            for (int i = 0; i < fullBlocks; i++)
             {
-                num = 0;
+                sum = 0;
                 MessageFragment block = new MessageFragment();
                 block.Length = 254;
                 block.Sent = false;
-                byte[] array = new byte[10];
-                Array.Copy(b, 4, array, 0, 10);
-                byte[] array2 = new byte[244];
-                Array.Copy(b, 14 + i * 244, array2, 0, 244);
-                array[4] = (byte)((i + 1) >> 8);
-                array[5] = (byte)(i + 1);
-                block.Header = array;
-                block.Body = array2;
-                for (int j = 0; j < array.Length; j++)
+                byte[] header = new byte[10];
+                Array.Copy(frame, 4, header, 0, 10);
+                byte[] body = new byte[244];
+                Array.Copy(frame, 14 + i * 244, body, 0, 244);
+                header[4] = (byte)((i + 1) >> 8);
+                header[5] = (byte)(i + 1);
+                block.Header = header;
+                block.Body = body;
+                for (int j = 0; j < header.Length; j++)
                 {
-                    num += array[j] & 255;
+                    sum += header[j] & 255;
                 }
-                for (int k = 0; k < array2.Length; k++)
+                for (int k = 0; k < body.Length; k++)
                 {
-                    num += array2[k] & 255;
+                    sum += body[k] & 255;
                 }
-                byte[] array3 = ByteArrayEncoder.FromInt32Value(num, 4);
+                byte[] sumBytes = ByteArrayEncoder.FromInt32Value(sum, 4);
                 block.Checksum = new byte[2];
-                Array.Copy(array3, 2, block.Checksum, 0, 2);
+                Array.Copy(sumBytes, 2, block.Checksum, 0, 2);
                 queue.Enqueue(block);
             }
-            num = 0;
-            int num3 = b.Length - 14 - num2 * 244;
+            sum = 0;
+            int lastBodyLength = frame.Length - 14 - fullBlocks * 244;
             MessageFragment lastBlock = new MessageFragment();
-            byte[] array4 = new byte[10];
-            Array.Copy(b, 4, array4, 0, 10);
-            array4[4] = (byte)(128 | (num2 + 1) >> 8);
-            array4[5] = (byte)(num2 + 1);
-            byte[] array5 = new byte[b.Length - 14 - num2 * 244];
-            Array.Copy(b, 14 + num2 * 244, array5, 0, array5.Length);
-            lastBlock.Length = num3 + 10;
+            byte[] lastHeader = new byte[10];
+            Array.Copy(frame, 4, lastHeader, 0, 10);
+            lastHeader[4] = (byte)(128 | (fullBlocks + 1) >> 8);
+            lastHeader[5] = (byte)(fullBlocks + 1);
+            byte[] lastBody = new byte[frame.Length - 14 - fullBlocks * 244];
+            Array.Copy(frame, 14 + fullBlocks * 244, lastBody, 0, lastBody.Length);
+            lastBlock.Length = lastBodyLength + 10;
             lastBlock.Sent = false;
-            lastBlock.Header = array4;
-            lastBlock.Body = array5;
-            for (int l = 0; l < array4.Length; l++)
+            lastBlock.Header = lastHeader;
+            lastBlock.Body = lastBody;
+            for (int l = 0; l < lastHeader.Length; l++)
             {
-                num += array4[l] & 255;
+                sum += lastHeader[l] & 255;
             }
-            for (int m = 0; m < array5.Length; m++)
+            for (int m = 0; m < lastBody.Length; m++)
             {
-                num += array5[m] & 255;
+                sum += lastBody[m] & 255;
             }
-            byte[] array6 = ByteArrayEncoder.FromInt32Value(num, 4);
+            byte[] lastSumBytes = ByteArrayEncoder.FromInt32Value(sum, 4);
             lastBlock.Checksum = new byte[2];
-            Array.Copy(array6, 2, lastBlock.Checksum, 0, 2);
+            Array.Copy(lastSumBytes, 2, lastBlock.Checksum, 0, 2);
             queue.Enqueue(lastBlock);
             return queue;
         }

@@ -13,6 +13,7 @@ using App.Sequencing;
 using SecsEvents;
 using SecsStates;
 using SecsSignals;
+using SecsHandshake;
 
 namespace SecsConnection
 {
@@ -158,62 +159,62 @@ namespace SecsConnection
         /// Only T1, T2 and T4 map to timers here. T3 is tracked per transaction through
         /// TrackTransaction, so passing it throws.
         /// </summary>
-        internal void HandleLayerSignal(LayerSignal signal)
+        internal void StartTimer(LayerSignal signal)
         {
             if (signal == LayerSignal.T1)
-                monitor.StartFirstTimer();
+                monitor.StartT1Timer();
             else if (signal == LayerSignal.T2)
-                monitor.StartSecondTimer();
+                monitor.StartT2Timer();
             else if (signal == LayerSignal.T4)
-                monitor.StartThirdTimer();
+                monitor.StartT4Timer();
             else
                 throw new ArgumentException(string.Format(StringTable.GetString(12846), signal));
         }
 
-        internal void SendSecs1Message(SECSMessage message)
+        internal void TrackTransaction(SECSMessage message)
         {
             monitor.TrackTransaction(message);
         }
 
         /// <summary>
-        /// Mirror of HandleLayerSignal: each signal stops the timer that the matching call started.
+        /// Mirror of StartTimer: each signal stops the timer that the matching call started.
         /// </summary>
-        internal void DispatchLayerSignal(LayerSignal signal)
+        internal void StopTimer(LayerSignal signal)
         {
             if (signal == LayerSignal.T1)
-                monitor.StopFirstTimer();
+                monitor.StopT1Timer();
             else if (signal == LayerSignal.T2)
-                monitor.StopSecondTimer();
+                monitor.StopT2Timer();
             else if (signal == LayerSignal.T4)
-                monitor.StopThirdTimer();
+                monitor.StopT4Timer();
             else
                 throw new ArgumentException(string.Format(StringTable.GetString(12846), signal));
         }
 
-        internal void SendReply(SECSMessage message)
+        internal void UntrackTransaction(SECSMessage message)
         {
             monitor.UntrackTransaction(message);
         }
 
-        internal void RejectBusy()
+        internal void SendEnq()
         {
-            // Each reject writes a single handshake byte to the port and logs it. Busy and
-            // not-ready also restart T2 to wait for the peer's next handshake.
-            port.Write(5);
+            // Each of these writes a single handshake byte to the port and logs it. ENQ and EOT
+            // also restart T2 to wait for the peer's next handshake.
+            port.Write((byte)HandshakeCode.Enq);
             GetLogger().Info(StringTable.GetString(12952));
-            HandleLayerSignal(LayerSignal.T2);
+            StartTimer(LayerSignal.T2);
         }
 
-        internal void RejectNotReady()
+        internal void SendEot()
         {
-            port.Write(4);
+            port.Write((byte)HandshakeCode.Eot);
             GetLogger().Info(StringTable.GetString(12986));
-            HandleLayerSignal(LayerSignal.T2);
+            StartTimer(LayerSignal.T2);
         }
 
-        internal void RejectUnknown()
+        internal void SendAck()
         {
-            port.Write(6);
+            port.Write((byte)HandshakeCode.Ack);
             GetLogger().Info(StringTable.GetString(13020));
         }
 
@@ -247,9 +248,9 @@ namespace SecsConnection
             }));
         }
 
-        internal void RejectUnsupported()
+        internal void SendNak()
         {
-            port.Write(21);
+            port.Write((byte)HandshakeCode.Nak);
             GetLogger().Info(StringTable.GetString(13224));
         }
 
@@ -274,14 +275,14 @@ namespace SecsConnection
 
         private void HandleT1Timeout()
         {
-            DispatchLayerSignal(LayerSignal.T1);
+            StopTimer(LayerSignal.T1);
             // A T1 timeout only matters while a block is being received. In any other state it is
             // logged and ignored.
             if (state == ConnectionState.Completion || state == ConnectionState.Receive)
             {
                 handler.ResetReceiveBuffer();
                 TrySetState(ConnectionState.Receive, ConnectionState.Completion);
-                RejectUnsupported();
+                SendNak();
                 TrySetState(ConnectionState.Completion, ConnectionState.Idle);
                 GetLogger().Error(StringTable.GetString(13438));
                 dispatcher.OnError(SECSErrors.T1TimeOut, null);
@@ -294,7 +295,7 @@ namespace SecsConnection
 
         private void HandleT2Timeout()
         {
-            DispatchLayerSignal(LayerSignal.T2);
+            StopTimer(LayerSignal.T2);
             if (state == ConnectionState.LineControl || state == ConnectionState.Completion)
             {
                 // While retries remain, the session goes back to LineControl and the handshake is
@@ -303,7 +304,7 @@ namespace SecsConnection
                 {
                     if (state == ConnectionState.Completion)
                         TrySetState(ConnectionState.Completion, ConnectionState.LineControl);
-                    RejectBusy();
+                    SendEnq();
                     GetLogger().Debug(StringTable.GetString(13606));
                     sender.SetRetryCount(sender.GetRetryCount() - 1);
                 }
@@ -337,7 +338,7 @@ namespace SecsConnection
             {
                 handler.ResetReceiveBuffer();
                 TrySetState(ConnectionState.Receive, ConnectionState.Completion);
-                RejectUnsupported();
+                SendNak();
                 TrySetState(ConnectionState.Completion, ConnectionState.Idle);
                 GetLogger().Error(StringTable.GetString(13866));
                 dispatcher.OnError(SECSErrors.T2TimeOut, null);
@@ -350,7 +351,7 @@ namespace SecsConnection
             // timeout monitoring, and is then reported as an error carrying T3.
             if (e.Message != null)
             {
-                SendReply(e.Message);
+                UntrackTransaction(e.Message);
             }
             GetLogger().Debug(StringTable.GetString(13960));
             dispatcher.EnqueueEvent(SECSEventType.Error, e.Message?.Transaction, SECSErrors.T3TimeOut);
@@ -371,7 +372,7 @@ namespace SecsConnection
             // from the generator unless it keeps its own (a reply keeps its primary's).
             if (message.IsGenSysBytes)
                 message.SystemBytes = idGenerator.NextSequence();
-            sender.sendMessage(message);
+            sender.EnqueueMessage(message);
         }
     }
 }

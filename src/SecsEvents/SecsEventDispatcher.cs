@@ -135,7 +135,7 @@ namespace SecsEvents
                     if (pendingReplies.ContainsKey(Message.SystemBytes))
                     {
                         SECSMessage pending = pendingReplies[Message.SystemBytes];
-                        session.SendReply(pending);
+                        session.UntrackTransaction(pending);
                         // The entry is removed on the first match, so a second reply with the same
                         // system bytes falls to the unknown-message branch.
                         pendingReplies.Remove(Message.SystemBytes);
@@ -210,7 +210,7 @@ namespace SecsEvents
                     if (Message.WBit)
                     {
                         pendingReplies[Message.SystemBytes] = Message;
-                        session.SendSecs1Message(Message);
+                        session.TrackTransaction(Message);
                     }
                 }
                 else

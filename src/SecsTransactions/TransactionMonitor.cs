@@ -211,17 +211,17 @@ namespace SecsTransactions
             }
         }
 
-        public void StartFirstTimer()
+        public void StartT1Timer()
         {
             this.StartTimer(LayerSignal.T1);
         }
 
-        public void StartSecondTimer()
+        public void StartT2Timer()
         {
             this.StartTimer(LayerSignal.T2);
         }
 
-        public void StartThirdTimer()
+        public void StartT4Timer()
         {
             this.StartTimer(LayerSignal.T4);
         }
@@ -250,17 +250,17 @@ namespace SecsTransactions
             }
         }
 
-        public void StopFirstTimer()
+        public void StopT1Timer()
         {
             this.StopTimer(LayerSignal.T1);
         }
 
-        public void StopSecondTimer()
+        public void StopT2Timer()
         {
             this.StopTimer(LayerSignal.T2);
         }
 
-        public void StopThirdTimer()
+        public void StopT4Timer()
         {
             this.StopTimer(LayerSignal.T4);
         }
