@@ -51,114 +51,98 @@ namespace ElementNames
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static int FormatCode(string e)
 		{
-			bool flag = e == "Active";
 			int result;
-			if (flag)
+			if (e == "Active")
 			{
 				result = 16;
 			}
 			else
 			{
-				bool flag2 = e == "S3.2NormalMode.";
-				if (flag2)
+				if (e == "S3.2NormalMode.")
 				{
 					result = 0;
 				}
 				else
 				{
-					bool flag3 = e == "H";
-					if (flag3)
+					if (e == "H")
 					{
 						result = 8;
 					}
 					else
 					{
-						bool flag4 = e == "P";
-						if (flag4)
+						if (e == "P")
 						{
 							result = 9;
 						}
 						else
 						{
-							bool flag5 = e == "ONE.FIVE";
-							if (flag5)
+							if (e == "ONE.FIVE")
 							{
 								result = 36;
 							}
 							else
 							{
-								bool flag6 = e == "ONE";
-								if (flag6)
+								if (e == "ONE")
 								{
 									result = 32;
 								}
 								else
 								{
-									bool flag7 = e == "One";
-									if (flag7)
+									if (e == "One")
 									{
 										result = 41;
 									}
 									else
 									{
-										bool flag8 = e == "Two";
-										if (flag8)
+										if (e == "Two")
 										{
 											result = 42;
 										}
 										else
 										{
-											bool flag9 = e == "OneAndHalf";
-											if (flag9)
+											if (e == "OneAndHalf")
 											{
 												result = 44;
 											}
 											else
 											{
-												bool flag10 = e == "TWO";
-												if (flag10)
+												if (e == "TWO")
 												{
 													result = 40;
 												}
 												else
 												{
-													bool flag11 = e == "NONE";
-													if (flag11)
+													if (e == "NONE")
 													{
 														result = 24;
 													}
 													else
 													{
-														bool flag12 = e == "ODD";
-														if (flag12)
+														if (e == "ODD")
 														{
 															result = 25;
 														}
 														else
 														{
-															bool flag13 = e == "EVEN";
-															if (flag13)
+															if (e == "EVEN")
 															{
 																result = 26;
 															}
 															else
 															{
-																bool flag14 = e == "MARK";
-																if (flag14)
+																if (e == "MARK")
 																{
 																	result = 28;
 																}
 																else
 																{
-																	bool flag15 = e == "CommunicationDisables.";
-																	if (flag15)
+																	if (e == "CommunicationDisables.")
 																	{
 																		result = 18;
 																	}
 																	else
 																	{
-																		bool flag16 = e == "Disabled.";
-																		if (flag16)
+																		if (e == "Disabled.")
 																		{
 																			result = 17;
 																		}

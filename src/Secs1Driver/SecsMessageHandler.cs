@@ -299,10 +299,10 @@ namespace Secs1Driver
                         GetLogger().Info(string.Format(StringTable.GetString(15172), SecsMessageFormatter.BinaryToHex(header), SecsMessageFormatter.BinaryToHex(body), SecsMessageFormatter.BinaryToHex(checksum)));
 
                         // The received checksum is big-endian: high byte first, then low byte.
-                        int receivedChecksum = ((int)checksum[0] << 8) | checksum[1];
+                        int receivedChecksum = (checksum[0] << 8) | checksum[1];
                         // Bit 0x80 of header byte 4 marks the last block of a message; zero means
                         // more blocks follow and this one is only stored as a fragment.
-                        int lastBlockBit = (int)(header[4] & 0x80);
+                        int lastBlockBit = header[4] & 0x80;
 
                         int sum = 0;
 

@@ -17,43 +17,43 @@ namespace SecsDecoding
 	internal class SecsDecoder
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public SECSMessage ParseHeader(byte[] e)
+		public SECSMessage ParseHeader(byte[] header)
 		{
-			SECSMessage sECSMessage = new SECSMessage("", "");
-			byte[] bytes = new byte[2];
-			bytes[0] = e[0];
-			bytes[1] = e[1];
-			byte[] bytes2 = new byte[4];
-			bytes2[0] = e[6];
-			bytes2[1] = e[7];
-			bytes2[2] = e[8];
-			bytes2[3] = e[9];
-			sECSMessage.SystemBytes = ByteArrayDecoder.ToUInt32Value(bytes2);
-			sECSMessage.SetDeviceId(ByteArrayDecoder.DecodeSignFlippedInt16((short)ByteArrayDecoder.ToIntegerValue(bytes)));
-			sECSMessage.Stream = (int)(e[2] & byte.MaxValue);
-			int stream = sECSMessage.Stream;
+			SECSMessage message = new SECSMessage("", "");
+			byte[] deviceIdBytes = new byte[2];
+			deviceIdBytes[0] = header[0];
+			deviceIdBytes[1] = header[1];
+			byte[] systemBytes = new byte[4];
+			systemBytes[0] = header[6];
+			systemBytes[1] = header[7];
+			systemBytes[2] = header[8];
+			systemBytes[3] = header[9];
+			message.SystemBytes = ByteArrayDecoder.ToUInt32Value(systemBytes);
+			message.SetDeviceId(ByteArrayDecoder.DecodeSignFlippedInt16((short)ByteArrayDecoder.ToIntegerValue(deviceIdBytes)));
+			message.Stream = header[2] & byte.MaxValue;
+			int stream = message.Stream;
 			if (stream >= 128)
 			{
-				sECSMessage.Stream = stream - 128;
-				sECSMessage.WBit = true;
+				message.Stream = stream - 128;
+				message.WBit = true;
 			}
-			sECSMessage.Function = (int)(e[3] & byte.MaxValue);
-			return sECSMessage;
+			message.Function = header[3] & byte.MaxValue;
+			return message;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public SECSItem Decode(byte[] e)
+		public SECSItem Decode(byte[] data)
 		{
 			this.position = 0;
-			this.buffer = e;
+			this.buffer = data;
 			SECSItem result;
 			if (this.buffer.Length != 0)
 			{
 				byte b = this.buffer[this.position];
 				this.position++;
-				int num = (int)(b >> 2);
-				int length = (int)(b & 3);
-				result = this.DecodeItem((eSECS_FORMAT)num, length);
+				int formatCode = b >> 2;
+				int lengthBytes = b & 3;
+				result = this.DecodeItem((eSECS_FORMAT)formatCode, lengthBytes);
 			}
 			else
 			{
@@ -63,13 +63,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private sbyte[] ReadSBytes(int e)
+		private sbyte[] ReadSBytes(int length)
 		{
 			sbyte[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToSByteArray(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToSByteArray(bytes);
 			}
 			catch (Exception)
 			{
@@ -79,13 +79,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private short[] ReadInt16s(int e)
+		private short[] ReadInt16s(int length)
 		{
 			short[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToInt16Array(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToInt16Array(bytes);
 			}
 			catch (Exception)
 			{
@@ -95,13 +95,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private int[] ReadInt32s(int e)
+		private int[] ReadInt32s(int length)
 		{
 			int[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToInt32Array(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToInt32Array(bytes);
 			}
 			catch (Exception)
 			{
@@ -111,13 +111,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private long[] ReadInt64s(int e)
+		private long[] ReadInt64s(int length)
 		{
 			long[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToInt64Array(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToInt64Array(bytes);
 			}
 			catch (Exception)
 			{
@@ -127,13 +127,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private byte[] ReadBytes(int e)
+		private byte[] ReadBytes(int length)
 		{
 			byte[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.DuplicateBytes(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.DuplicateBytes(bytes);
 			}
 			catch (Exception)
 			{
@@ -143,13 +143,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private ushort[] ReadUInt16s(int e)
+		private ushort[] ReadUInt16s(int length)
 		{
 			ushort[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToUInt16Array(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToUInt16Array(bytes);
 			}
 			catch (Exception)
 			{
@@ -159,13 +159,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private uint[] ReadUInt32s(int e)
+		private uint[] ReadUInt32s(int length)
 		{
 			uint[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToUInt32Array(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToUInt32Array(bytes);
 			}
 			catch (Exception)
 			{
@@ -175,13 +175,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private ulong[] ReadUInt64s(int e)
+		private ulong[] ReadUInt64s(int length)
 		{
 			ulong[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToUInt64Array(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToUInt64Array(bytes);
 			}
 			catch (Exception)
 			{
@@ -191,13 +191,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private float[] ReadSingles(int e)
+		private float[] ReadSingles(int length)
 		{
 			float[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToSingleArray(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToSingleArray(bytes);
 			}
 			catch (Exception)
 			{
@@ -207,13 +207,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private double[] ReadDoubles(int e)
+		private double[] ReadDoubles(int length)
 		{
 			double[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToDoubleArray(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToDoubleArray(bytes);
 			}
 			catch (Exception)
 			{
@@ -223,13 +223,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool[] ReadBooleans(int e)
+		private bool[] ReadBooleans(int length)
 		{
 			bool[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.ToBoolArray(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.ToBoolArray(bytes);
 			}
 			catch (Exception)
 			{
@@ -239,13 +239,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private string ReadAscii(int e)
+		private string ReadAscii(int length)
 		{
 			string result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.DecodeCString(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.DecodeCString(bytes);
 			}
 			catch (Exception)
 			{
@@ -255,13 +255,13 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private byte[] ReadBinary(int e)
+		private byte[] ReadBinary(int length)
 		{
 			byte[] result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
-				result = ByteArrayDecoder.CloneBytes(array);
+				byte[] bytes = this.ReadRaw(length);
+				result = ByteArrayDecoder.CloneBytes(bytes);
 			}
 			catch (Exception)
 			{
@@ -271,22 +271,22 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private string ReadChar2(int e)
+		private string ReadChar2(int length)
 		{
-			byte[] array = this.ReadRaw(e);
-			string result = Encoding.GetEncoding(950).GetString(array);
+			byte[] bytes = this.ReadRaw(length);
+			string result = Encoding.GetEncoding(950).GetString(bytes);
 			return result;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private string ReadUnicode(int e)
+		private string ReadUnicode(int length)
 		{
 			string result;
 			try
 			{
-				byte[] array = this.ReadRaw(e);
+				byte[] bytes = this.ReadRaw(length);
 				// JIS-8 text is one byte per character; code page 932 reads it, as SECSItem writes it.
-				result = Encoding.GetEncoding(932).GetString(array);
+				result = Encoding.GetEncoding(932).GetString(bytes);
 			}
 			catch (Exception)
 			{
@@ -296,11 +296,11 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private SECSItem CreateItem(eSECS_FORMAT e, int o)
+		private SECSItem CreateItem(eSECS_FORMAT format, int lengthBytes)
 		{
-			int length = this.ReadLength(o);
-			SECSItem secsitem = new SECSItem(e);
-			switch (e)
+			int length = this.ReadLength(lengthBytes);
+			SECSItem secsitem = new SECSItem(format);
+			switch (format)
 			{
 			case eSECS_FORMAT.LIST:
 				secsitem.Name = SecsDecoder.ListItemName;
@@ -308,198 +308,176 @@ namespace SecsDecoding
 				break;
 			case eSECS_FORMAT.I1:
 			{
-				sbyte[] array = this.ReadSBytes(length);
-				bool flag = array.Length > 1;
-				if (flag)
+				sbyte[] values = this.ReadSBytes(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag2 = array.Length == 1;
-					if (flag2)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.I2:
 			{
-				short[] array2 = this.ReadInt16s(length);
-				bool flag3 = array2.Length > 1;
-				if (flag3)
+				short[] values = this.ReadInt16s(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array2;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag4 = array2.Length == 1;
-					if (flag4)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array2[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.I4:
 			{
-				int[] array3 = this.ReadInt32s(length);
-				bool flag5 = array3.Length > 1;
-				if (flag5)
+				int[] values = this.ReadInt32s(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array3;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag6 = array3.Length == 1;
-					if (flag6)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array3[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.I8:
 			{
-				long[] array4 = this.ReadInt64s(length);
-				bool flag7 = array4.Length > 1;
-				if (flag7)
+				long[] values = this.ReadInt64s(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array4;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag8 = array4.Length == 1;
-					if (flag8)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array4[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.U1:
 			{
-				byte[] array5 = this.ReadBytes(length);
-				bool flag9 = array5.Length > 1;
-				if (flag9)
+				byte[] values = this.ReadBytes(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array5;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag10 = array5.Length == 1;
-					if (flag10)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array5[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.U2:
 			{
-				ushort[] array6 = this.ReadUInt16s(length);
-				bool flag11 = array6.Length > 1;
-				if (flag11)
+				ushort[] values = this.ReadUInt16s(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array6;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag12 = array6.Length == 1;
-					if (flag12)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array6[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.U4:
 			{
-				uint[] array7 = this.ReadUInt32s(length);
-				bool flag13 = array7.Length > 1;
-				if (flag13)
+				uint[] values = this.ReadUInt32s(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array7;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag14 = array7.Length == 1;
-					if (flag14)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array7[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.U8:
 			{
-				ulong[] array8 = this.ReadUInt64s(length);
-				bool flag15 = array8.Length > 1;
-				if (flag15)
+				ulong[] values = this.ReadUInt64s(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array8;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag16 = array8.Length == 1;
-					if (flag16)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array8[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.F4:
 			{
-				float[] array9 = this.ReadSingles(length);
-				bool flag17 = array9.Length > 1;
-				if (flag17)
+				float[] values = this.ReadSingles(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array9;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag18 = array9.Length == 1;
-					if (flag18)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array9[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.F8:
 			{
-				double[] array10 = this.ReadDoubles(length);
-				bool flag19 = array10.Length > 1;
-				if (flag19)
+				double[] values = this.ReadDoubles(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array10;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag20 = array10.Length == 1;
-					if (flag20)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array10[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
 			}
 			case eSECS_FORMAT.BOOLEAN:
 			{
-				bool[] array11 = this.ReadBooleans(length);
-				bool flag21 = array11.Length > 1;
-				if (flag21)
+				bool[] values = this.ReadBooleans(length);
+				if (values.Length > 1)
 				{
-					secsitem.Value = array11;
+					secsitem.Value = values;
 				}
 				else
 				{
-					bool flag22 = array11.Length == 1;
-					if (flag22)
+					if (values.Length == 1)
 					{
-						secsitem.Value = array11[0];
+						secsitem.Value = values[0];
 					}
 				}
 				break;
@@ -513,14 +491,14 @@ namespace SecsDecoding
 			}
 			case eSECS_FORMAT.BINARY:
 			{
-				byte[] value2 = this.ReadBinary(length);
-				secsitem.Value = value2;
+				byte[] value = this.ReadBinary(length);
+				secsitem.Value = value;
 				break;
 			}
 			case eSECS_FORMAT.CHAR2:
 			{
-				string value3 = this.ReadChar2(length);
-				secsitem.Value = value3;
+				string value = this.ReadChar2(length);
+				secsitem.Value = value;
 				break;
 			}
 			case eSECS_FORMAT.JIS8:
@@ -533,60 +511,54 @@ namespace SecsDecoding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private SECSItem DecodeIterative(eSECS_FORMAT e, int o)
+		private SECSItem DecodeIterative(eSECS_FORMAT format, int lengthBytes)
 		{
-			SECSItem secsitem = null;
-			int num = this.buffer.Length;
-			eSECS_FORMAT _eSECS_FORMAT = e;
-			int num2 = o;
+			SECSItem root = null;
+			int end = this.buffer.Length;
+			eSECS_FORMAT itemFormat = format;
+			int itemLengthBytes = lengthBytes;
 			Stack stack = new Stack();
-			int num3 = 0;
-			while (this.position < num)
+			int itemCount = 0;
+			while (this.position < end)
 			{
-				SECSItem secsitem2 = null;
-				bool flag = stack.Count > 0;
-				if (flag)
+				SECSItem parent = null;
+				if (stack.Count > 0)
 				{
-					secsitem2 = (stack.Peek() as SECSItem);
+					parent = (stack.Peek() as SECSItem);
 					byte b = this.buffer[this.position];
 					this.position++;
-					int num4 = (int)(b >> 2);
-					_eSECS_FORMAT = (eSECS_FORMAT)num4;
-					num2 = (int)(b & 3);
+					int formatCode = b >> 2;
+					itemFormat = (eSECS_FORMAT)formatCode;
+					itemLengthBytes = b & 3;
 				}
-				SECSItem secsitem3 = this.CreateItem(_eSECS_FORMAT, num2);
-				num3++;
-				bool flag2 = secsitem == null;
-				if (flag2)
+				SECSItem item = this.CreateItem(itemFormat, itemLengthBytes);
+				itemCount++;
+				if (root == null)
 				{
-					secsitem = secsitem3;
+					root = item;
 				}
-				bool flag3 = _eSECS_FORMAT == eSECS_FORMAT.LIST;
-				if (flag3)
+				if (itemFormat == eSECS_FORMAT.LIST)
 				{
-					stack.Push(secsitem3);
+					stack.Push(item);
 				}
-				bool flag4 = secsitem2 != null;
-				if (flag4)
+				if (parent != null)
 				{
-					secsitem3.Parent = secsitem2;
-					bool flag5 = secsitem2.ItemCount == secsitem2.SetedItemCount;
-					if (flag5)
+					item.Parent = parent;
+					if (parent.ItemCount == parent.SetedItemCount)
 					{
 						stack.Pop();
 					}
 				}
 			}
-			return secsitem;
+			return root;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private SECSItem DecodeItem(eSECS_FORMAT e, int o)
+		private SECSItem DecodeItem(eSECS_FORMAT format, int lengthBytes)
 		{
-			int length = this.ReadLength(o);
-			SECSItem secsitem = new SECSItem(e);
-			bool flag = e == eSECS_FORMAT.LIST;
-			if (flag)
+			int length = this.ReadLength(lengthBytes);
+			SECSItem secsitem = new SECSItem(format);
+			if (format == eSECS_FORMAT.LIST)
 			{
 				secsitem.Name = SecsDecoder.ListItemName;
 				Stack parents = new Stack();
@@ -609,11 +581,11 @@ namespace SecsDecoding
 					remaining--;
 					byte b = this.buffer[this.position];
 					this.position++;
-					int num = (int)(b >> 2);
-					int length2 = (int)(b & 3);
-					if ((eSECS_FORMAT)num == eSECS_FORMAT.LIST)
+					int childFormat = b >> 2;
+					int childLengthBytes = b & 3;
+					if ((eSECS_FORMAT)childFormat == eSECS_FORMAT.LIST)
 					{
-						int count = this.ReadLength(length2);
+						int count = this.ReadLength(childLengthBytes);
 						SECSItem child = new SECSItem(eSECS_FORMAT.LIST);
 						child.Name = SecsDecoder.ListItemName;
 						parents.Push(list);
@@ -623,209 +595,187 @@ namespace SecsDecoding
 					}
 					else
 					{
-						SECSItem secsitem2 = this.DecodeItem((eSECS_FORMAT)num, length2);
-						secsitem2.Parent = list;
+						SECSItem item = this.DecodeItem((eSECS_FORMAT)childFormat, childLengthBytes);
+						item.Parent = list;
 					}
 				}
 			}
 			else
 			{
-				switch (e)
+				switch (format)
 				{
 				case eSECS_FORMAT.I1:
 				{
-					sbyte[] array = this.ReadSBytes(length);
-					bool flag9 = array.Length > 1;
-					if (flag9)
+					sbyte[] values = this.ReadSBytes(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag10 = array.Length == 1;
-						if (flag10)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.I2:
 				{
-					short[] array2 = this.ReadInt16s(length);
-					bool flag11 = array2.Length > 1;
-					if (flag11)
+					short[] values = this.ReadInt16s(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array2;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag12 = array2.Length == 1;
-						if (flag12)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array2[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.I4:
 				{
-					int[] array3 = this.ReadInt32s(length);
-					bool flag13 = array3.Length > 1;
-					if (flag13)
+					int[] values = this.ReadInt32s(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array3;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag14 = array3.Length == 1;
-						if (flag14)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array3[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.I8:
 				{
-					long[] array4 = this.ReadInt64s(length);
-					bool flag15 = array4.Length > 1;
-					if (flag15)
+					long[] values = this.ReadInt64s(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array4;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag16 = array4.Length == 1;
-						if (flag16)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array4[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.U1:
 				{
-					byte[] array5 = this.ReadBytes(length);
-					bool flag17 = array5.Length > 1;
-					if (flag17)
+					byte[] values = this.ReadBytes(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array5;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag18 = array5.Length == 1;
-						if (flag18)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array5[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.U2:
 				{
-					ushort[] array6 = this.ReadUInt16s(length);
-					bool flag19 = array6.Length > 1;
-					if (flag19)
+					ushort[] values = this.ReadUInt16s(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array6;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag20 = array6.Length == 1;
-						if (flag20)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array6[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.U4:
 				{
-					uint[] array7 = this.ReadUInt32s(length);
-					bool flag21 = array7.Length > 1;
-					if (flag21)
+					uint[] values = this.ReadUInt32s(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array7;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag22 = array7.Length == 1;
-						if (flag22)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array7[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.U8:
 				{
-					ulong[] array8 = this.ReadUInt64s(length);
-					bool flag23 = array8.Length > 1;
-					if (flag23)
+					ulong[] values = this.ReadUInt64s(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array8;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag24 = array8.Length == 1;
-						if (flag24)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array8[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.F4:
 				{
-					float[] array9 = this.ReadSingles(length);
-					bool flag25 = array9.Length > 1;
-					if (flag25)
+					float[] values = this.ReadSingles(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array9;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag26 = array9.Length == 1;
-						if (flag26)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array9[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.F8:
 				{
-					double[] array10 = this.ReadDoubles(length);
-					bool flag27 = array10.Length > 1;
-					if (flag27)
+					double[] values = this.ReadDoubles(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array10;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag28 = array10.Length == 1;
-						if (flag28)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array10[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
 				}
 				case eSECS_FORMAT.BOOLEAN:
 				{
-					bool[] array11 = this.ReadBooleans(length);
-					bool flag29 = array11.Length > 1;
-					if (flag29)
+					bool[] values = this.ReadBooleans(length);
+					if (values.Length > 1)
 					{
-						secsitem.Value = array11;
+						secsitem.Value = values;
 					}
 					else
 					{
-						bool flag30 = array11.Length == 1;
-						if (flag30)
+						if (values.Length == 1)
 						{
-							secsitem.Value = array11[0];
+							secsitem.Value = values[0];
 						}
 					}
 					break;
@@ -839,14 +789,14 @@ namespace SecsDecoding
 				}
 				case eSECS_FORMAT.BINARY:
 				{
-					byte[] value2 = this.ReadBinary(length);
-					secsitem.Value = value2;
+					byte[] value = this.ReadBinary(length);
+					secsitem.Value = value;
 					break;
 				}
 				case eSECS_FORMAT.CHAR2:
 				{
-					string value3 = this.ReadChar2(length);
-					secsitem.Value = value3;
+					string value = this.ReadChar2(length);
+					secsitem.Value = value;
 					break;
 				}
 				case eSECS_FORMAT.JIS8:
@@ -859,40 +809,39 @@ namespace SecsDecoding
 			return secsitem;
 		}
 
-		private byte[] ReadRaw(int e)
+		private byte[] ReadRaw(int length)
 		{
-			if (e < 0 || e > this.buffer.Length - this.position)
+			if (length < 0 || length > this.buffer.Length - this.position)
 			{
-				throw new ArgumentOutOfRangeException("e");
+				throw new ArgumentOutOfRangeException("length");
 			}
-			byte[] array = new byte[e];
-			Array.Copy(this.buffer, this.position, array, 0, array.Length);
-			this.position += e;
-			return array;
+			byte[] bytes = new byte[length];
+			Array.Copy(this.buffer, this.position, bytes, 0, bytes.Length);
+			this.position += length;
+			return bytes;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private int ReadLength(int e)
+		private int ReadLength(int lengthBytes)
 		{
-			byte[] array = new byte[e];
-			Array.Copy(this.buffer, this.position, array, 0, array.Length);
-			this.position += e;
+			byte[] bytes = new byte[lengthBytes];
+			Array.Copy(this.buffer, this.position, bytes, 0, bytes.Length);
+			this.position += lengthBytes;
 			int result;
-			bool flag = e == 1 || e == 3;
-			if (flag)
+			if (lengthBytes == 1 || lengthBytes == 3)
 			{
-				result = (int)ByteArrayDecoder.ToIntegerValue(array);
+				result = (int)ByteArrayDecoder.ToIntegerValue(bytes);
 			}
 			else
 			{
-				byte[] bytes = new byte[]
+				byte[] padded = new byte[]
 				{
 					0,
 					0,
-					array[0],
-					array[1]
+					bytes[0],
+					bytes[1]
 				};
-				int num = (int)ByteArrayDecoder.ToIntegerValue(bytes);
+				int num = (int)ByteArrayDecoder.ToIntegerValue(padded);
 				result = num;
 			}
 			return result;

@@ -23,9 +23,8 @@ namespace App.ErrorMessages
 		{
 			// Unknown codes give an empty string, not an exception, so callers can format the
 			// result directly.
-			bool flag = SecsErrorMessages.messages.ContainsKey(e);
 			string result;
-			if (flag)
+			if (SecsErrorMessages.messages.ContainsKey(e))
 			{
 				result = SecsErrorMessages.messages[e];
 			}
@@ -375,8 +374,7 @@ namespace App.Sequencing
 			{
 				// Values run from 1 to 4294967294. When the counter reaches 4294967295 (the 32-bit
 				// maximum), 1 is returned and 2 is stored for the next call.
-				bool flag2 = this.sequence >= 4294967295L;
-				if (flag2)
+				if (this.sequence >= 4294967295L)
 				{
 					this.sequence = 2L;
 					result = 1L;
@@ -398,8 +396,7 @@ namespace App.Sequencing
 			{
 				// Unlike NextSequence, the test is strictly greater, so 4294967295 is returned
 				// once; the next call resets to 2130706432 and returns it.
-				bool flag2 = this.counter > 4294967295L;
-				if (flag2)
+				if (this.counter > 4294967295L)
 				{
 					this.counter = 2130706432L;
 				}
@@ -484,8 +481,7 @@ namespace App.Messaging
 				Logger.Warn(StringTable.GetString(6306) + arg);
 				// Checks the event before raising it; with no subscribers a decoded message is
 				// only logged.
-				bool flag = this.MessageReceived != null;
-				if (flag)
+				if (this.MessageReceived != null)
 				{
 					this.MessageReceived(secsmessage);
 				}
@@ -493,8 +489,7 @@ namespace App.Messaging
 			catch (Exception ex)
 			{
 				Logger.Error(StringTable.GetString(6324), ex);
-				bool flag2 = this.ErrorOccurred != null;
-				if (flag2)
+				if (this.ErrorOccurred != null)
 				{
 					this.ErrorOccurred(string.Format(StringTable.GetString(6352), SecsErrorMessages.GetErrorMessage(SECSErrors.ParseError), ex.Message));
 				}
@@ -523,8 +518,7 @@ namespace App.Messaging
 					// Count is read outside the lock. This is safe only because this loop is the
 					// sole consumer: Enqueue can only make the queue grow between this check and
 					// the Dequeue below.
-					bool flag = this.queue.Count >= 1;
-					if (flag)
+					if (this.queue.Count >= 1)
 					{
 						MessageFragment fragment;
 						object queueLock = this.queueLock;
@@ -536,8 +530,7 @@ namespace App.Messaging
 						}
 						// Enqueue accepts null, so a null fragment can appear here; it is logged
 						// and skipped instead of being decoded.
-						bool flag4 = fragment != null;
-						if (flag4)
+						if (fragment != null)
 						{
 							this.ProcessMessage(fragment);
 						}
@@ -551,8 +544,7 @@ namespace App.Messaging
 				catch (Exception ex)
 				{
 					Logger.Error(StringTable.GetString(6458), ex);
-					bool flag2 = this.ErrorOccurred != null;
-					if (flag2)
+					if (this.ErrorOccurred != null)
 					{
 						this.ErrorOccurred(string.Format(StringTable.GetString(6352), SecsErrorMessages.GetErrorMessage(SECSErrors.ParseError), ex.Message));
 					}
