@@ -39,7 +39,7 @@ namespace SecsDriver
         /// <summary>
         /// Replies queued by EnqueueSecondary; each loop pass sends one reply before one request.
         /// </summary>
-        private readonly Queue<SECSMessage> reseivedMessages = new Queue<SECSMessage>();
+        private readonly Queue<SECSMessage> replyMessages = new Queue<SECSMessage>();
         /// <summary>
         /// Shared by control headers and data messages; writes happen on the worker thread and on
         /// direct WriteHeaderMessage callers, so frames from both must not interleave mid-message.
@@ -105,7 +105,7 @@ namespace SecsDriver
         {
             lock (_msg_lock2)
             {
-                reseivedMessages.Enqueue(msg);
+                replyMessages.Enqueue(msg);
             }
         }
         /// <summary>
@@ -266,16 +266,16 @@ namespace SecsDriver
             try
             {
                 //构造HSMS包
-                SecsMessageSerializer hsmsDome = new SecsMessageSerializer(msg);
-                totalBuffer = hsmsDome.SerializeMessage(msg.GetDeviceId(), msg.WBit, msg.SystemBytes);
+                SecsMessageSerializer serializer = new SecsMessageSerializer(msg);
+                totalBuffer = serializer.SerializeMessage(msg.GetDeviceId(), msg.WBit, msg.SystemBytes);
             }
             catch (Exception ex)
             {
                 Logger.Error("##6##", ex);
-                SECSTransaction transcation = msg.Transaction;
+                SECSTransaction transaction = msg.Transaction;
                 if (this.SecsEvent != null)
                 {
-                    this.SecsEvent.Invoke(SECSEventType.SecondarySent, transcation, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
+                    this.SecsEvent.Invoke(SECSEventType.SecondarySent, transaction, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                 }
             }
             try
@@ -305,10 +305,10 @@ namespace SecsDriver
             catch (Exception ex)
             {
                 Logger.Error("##7##", ex);
-                SECSTransaction transcation = msg.Transaction;
+                SECSTransaction transaction = msg.Transaction;
                 if (this.SecsEvent != null)
                 {
-                    this.SecsEvent.Invoke(SECSEventType.SecondarySent, transcation, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
+                    this.SecsEvent.Invoke(SECSEventType.SecondarySent, transaction, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                 }
                 LogMessage(ex.Message);
             }
@@ -329,8 +329,8 @@ namespace SecsDriver
             try
             {
                 //需要将msg转换为Hsms Secs 包
-                SecsMessageSerializer hsmsDome = new SecsMessageSerializer(msg);
-                totalBuffer = hsmsDome.SerializeMessage(msg.GetDeviceId(), msg.WBit, msg.SystemBytes);
+                SecsMessageSerializer serializer = new SecsMessageSerializer(msg);
+                totalBuffer = serializer.SerializeMessage(msg.GetDeviceId(), msg.WBit, msg.SystemBytes);
                 // Only requests with the W bit set await a reply, so only those are tracked;
                 // tracking happens before the write, so a failed write leaves the entry tracked.
                 if (totalBuffer.Length > 0 && msg.WBit)
@@ -342,10 +342,10 @@ namespace SecsDriver
             catch (Exception ex)
             {
                 Logger.Error("##4##", ex);
-                SECSTransaction transcation = msg.Transaction;
+                SECSTransaction transaction = msg.Transaction;
                 if (this.SecsEvent != null)
                 {
-                    this.SecsEvent.Invoke(SECSEventType.PrimarySent, transcation, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
+                    this.SecsEvent.Invoke(SECSEventType.PrimarySent, transaction, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                 }
             }
             if (totalBuffer != null && totalBuffer.Length > 0)
@@ -364,10 +364,10 @@ namespace SecsDriver
                 catch (Exception ex)
                 {
                     Logger.Error("##5##", ex);
-                    SECSTransaction transcation = msg.Transaction;
+                    SECSTransaction transaction = msg.Transaction;
                     if (this.SecsEvent != null)
                     {
-                        this.SecsEvent.Invoke(SECSEventType.PrimarySent, transcation, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
+                        this.SecsEvent.Invoke(SECSEventType.PrimarySent, transaction, string.Format("Error: Code={0}", SecsErrorMessages.GetErrorMessage(SECSErrors.WriteError)));
                     }
                     LogMessage(ex.Message);
                 }
@@ -388,12 +388,12 @@ namespace SecsDriver
                 {
                     // Replies are checked first so pending answers to the equipment go out ahead
                     // of new requests.
-                    if (reseivedMessages.Count > 0)
+                    if (replyMessages.Count > 0)
                     {
                         SECSMessage msg = null;
                         lock (_msg_lock2)
                         {
-                            msg = reseivedMessages.Dequeue();
+                            msg = replyMessages.Dequeue();
                         }
                         if (msg != null)
                         {
@@ -416,7 +416,7 @@ namespace SecsDriver
                     }
                     // Sleeps 5 ms only when both queues are empty, so a backlog is drained without
                     // pause.
-                    if (reseivedMessages.Count <= 0 && sendingMessages.Count <= 0)
+                    if (replyMessages.Count <= 0 && sendingMessages.Count <= 0)
                     {
                         Thread.Sleep(5);
                     }

@@ -20,44 +20,44 @@ namespace SecsSerialization
             LicenseManager.Validate(typeof(SecsMessageSerializer));
         }
 
-        public SecsMessageSerializer(SECSMessage e)
+        public SecsMessageSerializer(SECSMessage newMessage)
         {
             StartupHelper.Initialize();
             message = null;
             buffer = new Queue<byte>();
-            message = e;
+            message = newMessage;
         }
 
-        public byte[] SerializeMessage(int systembyte, bool isReply, long bodylen)
+        public byte[] SerializeMessage(int deviceId, bool wBit, long systemBytes)
         {
-            long num = 0L;
+            long length = 0L;
             byte[] bodybyte = null;
             SECSItem root = null;
             // Each call builds a fresh frame, so a second call does not append to the first.
             buffer.Clear();
             if (message == null)
             {
-                num = 10L;
+                length = 10L;
             }
             else
             {
                 root = message.Root;
                 if (root == null)
                 {
-                    num = 10L;
+                    length = 10L;
                 }
                 else
                 {
                     bodybyte = root.GetEncodedBytes();
                     // The length prefix counts the 10 header bytes plus the body, but not itself.
                     // A 20-byte body gives 30.
-                    num = bodybyte.Length + 10;
+                    length = bodybyte.Length + 10;
                 }
             }
             // The length must be queued before the header and body, because the frame is read in
             // queue order.
-            AddMessageLength(num);
-            AddMessageHeader(systembyte, isReply, bodylen);
+            AddMessageLength(length);
+            AddMessageHeader(deviceId, wBit, systemBytes);
             // A null or empty body adds nothing, leaving a 14-byte frame.
             if ((root != null) && (bodybyte != null) && (bodybyte.Length != 0))
             {
@@ -80,26 +80,25 @@ namespace SecsSerialization
             }
         }
 
-        private void AddMessageLength(long e)
+        private void AddMessageLength(long length)
         {
-            long num = e;
-            byte[] toByte = ByteArrayEncoder.FromInt32Value((int)num, 4);
+            byte[] toByte = ByteArrayEncoder.FromInt32Value((int)length, 4);
             AddEnqByteArray(toByte);
         }
 
-        private void AddMessageHeader(int systemByte, bool isReply, long bodyLength)
+        private void AddMessageHeader(int deviceId, bool wBit, long systemBytes)
         {
             byte[] numArray;
             // Bytes 4 and 5 are never assigned, so they stay zero.
             byte[] bytes = new byte[10];
-            numArray = ByteArrayEncoder.FromInt32Value(systemByte, 2);
+            numArray = ByteArrayEncoder.FromInt32Value(deviceId, 2);
             bytes[0] = numArray[0];
             bytes[1] = numArray[1];
             try
             {
-                if (isReply)
+                if (wBit)
                 {
-                    // For a reply, 128 is subtracted and the result wraps when cast to byte. For
+                    // With the W-bit, 128 is subtracted and the result wraps when cast to byte. For
                     // example, stream 1 becomes -127, which is written as 129 (0x81). So streams
                     // below 128 get their high bit set.
                     bytes[2] = (byte)(message.Stream - 128);
@@ -113,8 +112,8 @@ namespace SecsSerialization
             catch (System.Exception)
             {
             }
-            // Bytes 6 to 9 take the bodylen argument as given, not the length of the encoded body.
-            numArray = ByteArrayEncoder.FromInt32Value((int)bodyLength, 4);
+            // Bytes 6 to 9 take the system bytes.
+            numArray = ByteArrayEncoder.FromInt32Value((int)systemBytes, 4);
             bytes[6] = numArray[0];
             bytes[7] = numArray[1];
             bytes[8] = numArray[2];

@@ -50,57 +50,56 @@ namespace SecsTransport
 			MessageFragment fragment = new MessageFragment();
 			fragment.Length = rawBytes.Length;
 			fragment.Header = new byte[10];
-            MessageFragment message = fragment;
-			message.Body = new byte[message.Length - 10];
-			Array.Copy(rawBytes, 0, message.Header, 0, message.Header.Length);
-			Array.Copy(rawBytes, 10, message.Body, 0, message.Body.Length);
-			string text = HexEncoder.ToLowerHex(message.Header);
-			Logger.Debug(string.Format(StringTable.GetString(8642), text));
-			if (message.Body.Length != 0)
+			fragment.Body = new byte[fragment.Length - 10];
+			Array.Copy(rawBytes, 0, fragment.Header, 0, fragment.Header.Length);
+			Array.Copy(rawBytes, 10, fragment.Body, 0, fragment.Body.Length);
+			string headerText = HexEncoder.ToLowerHex(fragment.Header);
+			Logger.Debug(string.Format(StringTable.GetString(8642), headerText));
+			if (fragment.Body.Length != 0)
 			{
-				string bodyText = HexEncoder.ToLowerHex(message.Body);
+				string bodyText = HexEncoder.ToLowerHex(fragment.Body);
 				Logger.Debug(string.Format(StringTable.GetString(8706), bodyText));
 			}
-			return message;
+			return fragment;
 		}
 
 		private void ReadExactly(byte[] buffer)
 		{
-			int num = 0;
-			while (num < buffer.Length)
+			int offset = 0;
+			while (offset < buffer.Length)
 			{
-				int num2 = reader.Read(buffer, num, buffer.Length - num);
-				if (num2 == 0)
+				int count = reader.Read(buffer, offset, buffer.Length - offset);
+				if (count == 0)
 				{
 					throw new EndOfStreamException();
 				}
-				num += num2;
+				offset += count;
 			}
 		}
 
 		private byte[] ReadBody(int size)
 		{
-			int num = 0;
-			byte[] array = new byte[Math.Min(size, 65536)];
-			while (num < size)
+			int offset = 0;
+			byte[] body = new byte[Math.Min(size, 65536)];
+			while (offset < size)
 			{
-				if (num == array.Length)
+				if (offset == body.Length)
 				{
-					Array.Resize(ref array, (int)Math.Min((long)size, (long)array.Length * 2));
+					Array.Resize(ref body, (int)Math.Min((long)size, (long)body.Length * 2));
 				}
 				transactionMonitor.StartSessionTimer();
-				int num2 = reader.Read(array, num, array.Length - num);
-				if (num2 == 0)
+				int count = reader.Read(body, offset, body.Length - offset);
+				if (count == 0)
 				{
 					transactionMonitor.StopSessionTimer();
 					throw new EndOfStreamException();
 				}
 				transactionMonitor.StopSessionTimer();
-				num += num2;
+				offset += count;
 			}
-			string text = HexEncoder.ToLowerHex(array);
+			string text = HexEncoder.ToLowerHex(body);
 			Logger.Debug(string.Format(StringTable.GetString(8766), size, text));
-			return array;
+			return body;
 		}
 
 		private void HandleReadError(string message)
@@ -121,13 +120,13 @@ namespace SecsTransport
 				try
 				{
 					ReadExactly(buffer);
-					int num = (int)ByteArrayDecoder.ToIntegerValue(buffer);
-					if (num > 0)
+					int length = (int)ByteArrayDecoder.ToIntegerValue(buffer);
+					if (length > 0)
 					{
-						MessageFragment obj = ParseMessage(ReadBody(num));
+						MessageFragment fragment = ParseMessage(ReadBody(length));
 						if (MessageReceived != null)
 						{
-							MessageReceived(obj);
+							MessageReceived(fragment);
 						}
 					}
 					else
