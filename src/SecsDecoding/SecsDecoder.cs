@@ -524,7 +524,7 @@ namespace SecsDecoding
 				SECSItem parent = null;
 				if (stack.Count > 0)
 				{
-					parent = (stack.Peek() as SECSItem);
+					parent = stack.Peek() as SECSItem;
 					byte b = this.buffer[this.position];
 					this.position++;
 					int formatCode = b >> 2;

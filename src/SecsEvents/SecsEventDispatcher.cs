@@ -38,16 +38,16 @@ namespace SecsEvents
         }
 
         /// <summary>
-        /// The ID is used as the prefix of the worker Name, and Driver is the session that matched
+        /// The name is used as the prefix of the worker Name, and the driver is the session that matched
         /// requests are sent through.
         /// </summary>
-        internal SecsEventDispatcher(string ID, SecsSession Driver)
+        internal SecsEventDispatcher(string name, SecsSession driver)
         {
             syncRoot = new object();
             eventQueue = new Queue<SecsEventArgs>();
             pendingReplies = new Dictionary<long, SECSMessage>();
-            id = ID;
-            session = Driver;
+            id = name;
+            session = driver;
         }
 
         protected override void DoWork()
@@ -120,7 +120,7 @@ namespace SecsEvents
             }
         }
 
-        internal void OnMessageReceived(SECSMessage Message)
+        internal void OnMessageReceived(SECSMessage message)
         {
             lock (syncRoot)
             {
@@ -130,33 +130,33 @@ namespace SecsEvents
                 SECSTransaction transaction = null;
                 // Odd function numbers are primaries and even ones are replies, so only even
                 // functions are looked up against the stored requests by system bytes.
-                if (Message.Function % 2 == 0)
+                if (message.Function % 2 == 0)
                 {
-                    if (pendingReplies.ContainsKey(Message.SystemBytes))
+                    if (pendingReplies.ContainsKey(message.SystemBytes))
                     {
-                        SECSMessage pending = pendingReplies[Message.SystemBytes];
+                        SECSMessage pending = pendingReplies[message.SystemBytes];
                         session.UntrackTransaction(pending);
                         // The entry is removed on the first match, so a second reply with the same
                         // system bytes falls to the unknown-message branch.
-                        pendingReplies.Remove(Message.SystemBytes);
+                        pendingReplies.Remove(message.SystemBytes);
                         // A matched reply whose stream or function is below 1 is reported as an
                         // abort error, but it still completes the stored transaction as its
                         // secondary.
-                        if (Message.Stream < 1 || Message.Function < 1)
+                        if (message.Stream < 1 || message.Function < 1)
                         {
                             transaction = pending.Transaction;
-                            transaction.Secondary = (Message);
-                            eventArgs.EventType = (SECSEventType.Error);
-                            eventArgs.Error = (SECSErrors.RcvdAbortMessage);
-                            eventArgs.ErrorText = (SecsErrorMessages.GetErrorMessage(SECSErrors.RcvdAbortMessage));
-                            eventArgs.Transaction = (transaction);
+                            transaction.Secondary = message;
+                            eventArgs.EventType = SECSEventType.Error;
+                            eventArgs.Error = SECSErrors.RcvdAbortMessage;
+                            eventArgs.ErrorText = SecsErrorMessages.GetErrorMessage(SECSErrors.RcvdAbortMessage);
+                            eventArgs.Transaction = transaction;
                         }
                         else
                         {
                             transaction = pending.Transaction;
-                            transaction.Secondary = (Message);
-                            eventArgs.EventType = (SECSEventType.SecondaryRcvd);
-                            eventArgs.Transaction = (transaction);
+                            transaction.Secondary = message;
+                            eventArgs.EventType = SECSEventType.SecondaryRcvd;
+                            eventArgs.Transaction = transaction;
                         }
                     }
                     else
@@ -165,11 +165,11 @@ namespace SecsEvents
                         // a null primary, so consumers must not assume Primary is set.
                         transaction = new SECSTransaction();
                         transaction.Primary = null;
-                        transaction.Secondary = (Message);
-                        eventArgs.EventType = (SECSEventType.Error);
-                        eventArgs.Error = (SECSErrors.RcvdUnknownMessage);
-                        eventArgs.ErrorText = (SecsErrorMessages.GetErrorMessage(eventArgs.Error));
-                        eventArgs.Transaction = (transaction);
+                        transaction.Secondary = message;
+                        eventArgs.EventType = SECSEventType.Error;
+                        eventArgs.Error = SECSErrors.RcvdUnknownMessage;
+                        eventArgs.ErrorText = SecsErrorMessages.GetErrorMessage(eventArgs.Error);
+                        eventArgs.Transaction = transaction;
                     }
                 }
                 else
@@ -177,40 +177,40 @@ namespace SecsEvents
                     // An incoming primary starts a new transaction, keeping its system bytes,
                     // W-bit and device id so a later reply can be tied to it.
                     transaction = new SECSTransaction();
-                    transaction.Primary = (Message);
-                    transaction.SystemBytes = (Message.SystemBytes);
+                    transaction.Primary = message;
+                    transaction.SystemBytes = message.SystemBytes;
                     transaction.Secondary = null;
-                    transaction.ExpectReply = (Message.WBit);
-                    transaction.DeviceID = Message.GetDeviceId();
-                    eventArgs.EventType = (SECSEventType.PrimaryRcvd);
-                    eventArgs.Transaction = (transaction);
+                    transaction.ExpectReply = message.WBit;
+                    transaction.DeviceID = message.GetDeviceId();
+                    eventArgs.EventType = SECSEventType.PrimaryRcvd;
+                    eventArgs.Transaction = transaction;
                 }
                 eventQueue.Enqueue(eventArgs);
             }
         }
 
-        internal void OnMessageSent(bool isPrimary, SECSMessage Message)
+        internal void OnMessageSent(bool isPrimary, SECSMessage message)
         {
             lock (syncRoot)
             {
                 SecsEventArgs eventArgs = new SecsEventArgs();
                 eventArgs.Error = SECSErrors.None;
                 eventArgs.ErrorText = "";
-                eventArgs.Transaction = Message.Transaction;
+                eventArgs.Transaction = message.Transaction;
                 // Only primaries fill in device id, system bytes and W-bit on the message's
                 // transaction, which must be non-null here; replies reuse the transaction as it
                 // stands.
                 if (isPrimary)
                 {
-                    eventArgs.Transaction.DeviceID = Message.GetDeviceId();
-                    eventArgs.Transaction.SystemBytes = Message.SystemBytes;
-                    eventArgs.Transaction.ExpectReply = Message.WBit;
+                    eventArgs.Transaction.DeviceID = message.GetDeviceId();
+                    eventArgs.Transaction.SystemBytes = message.SystemBytes;
+                    eventArgs.Transaction.ExpectReply = message.WBit;
                     eventArgs.EventType = SECSEventType.PrimarySent;
                     // A sent W-bit primary waits here for its reply, and its T3 runs from now.
-                    if (Message.WBit)
+                    if (message.WBit)
                     {
-                        pendingReplies[Message.SystemBytes] = Message;
-                        session.TrackTransaction(Message);
+                        pendingReplies[message.SystemBytes] = message;
+                        session.TrackTransaction(message);
                     }
                 }
                 else
@@ -222,18 +222,18 @@ namespace SecsEvents
         }
 
         /// <summary>
-        /// Message may be null, and the event then carries no transaction.
+        /// The message may be null, and the event then carries no transaction.
         /// </summary>
-        internal void OnError(SECSErrors Error, SECSMessage Message)
+        internal void OnError(SECSErrors error, SECSMessage message)
         {
             lock (syncRoot)
             {
                 SecsEventArgs eventArgs = new SecsEventArgs();
                 eventArgs.EventType = SECSEventType.Error;
-                eventArgs.Error = Error;
-                eventArgs.ErrorText = SecsErrorMessages.GetErrorMessage(Error);
-                if (Message != null)
-                    eventArgs.Transaction = Message.Transaction;
+                eventArgs.Error = error;
+                eventArgs.ErrorText = SecsErrorMessages.GetErrorMessage(error);
+                if (message != null)
+                    eventArgs.Transaction = message.Transaction;
                 else
                     eventArgs.Transaction = null;
                 eventQueue.Enqueue(eventArgs);
@@ -243,15 +243,15 @@ namespace SecsEvents
         /// <summary>
         /// Queues an event built by the caller, with the error text taken from the error code.
         /// </summary>
-        internal void EnqueueEvent(SECSEventType eventType, SECSTransaction Transaction, SECSErrors Error)
+        internal void EnqueueEvent(SECSEventType eventType, SECSTransaction transaction, SECSErrors error)
         {
             lock (syncRoot)
             {
                 SecsEventArgs eventArgs = new SecsEventArgs();
-                eventArgs.EventType = (eventType);
-                eventArgs.Error = (Error);
-                eventArgs.ErrorText = (SecsErrorMessages.GetErrorMessage(Error));
-                eventArgs.Transaction = (Transaction);
+                eventArgs.EventType = eventType;
+                eventArgs.Error = error;
+                eventArgs.ErrorText = SecsErrorMessages.GetErrorMessage(error);
+                eventArgs.Transaction = transaction;
                 eventQueue.Enqueue(eventArgs);
             }
         }

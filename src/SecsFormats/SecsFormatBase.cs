@@ -104,7 +104,7 @@ namespace SecsFormats
             }
             // Root element names come from the string table; only the document's top element is
             // checked, never nested ones.
-            System.Xml.Linq.XElement root = document.Element((System.Xml.Linq.XName)ResourceStrings.StringTable.GetString(20482));
+            System.Xml.Linq.XElement root = document.Element(ResourceStrings.StringTable.GetString(20482));
             if (root != null)
             {
                 SecsStorage.XmlSecsStore xmlSecsStore = new SecsStorage.XmlSecsStore("", "");
@@ -116,7 +116,7 @@ namespace SecsFormats
             {
                 // Checked only when the first root name is absent; the order of these checks
                 // decides which store wins.
-                root = document.Element((System.Xml.Linq.XName)ResourceStrings.StringTable.GetString(19346));
+                root = document.Element(ResourceStrings.StringTable.GetString(19346));
                 if (root != null)
                 {
                     XmlTransactionStore xmlTransactionStore = new XmlTransactionStore("", "");
@@ -124,7 +124,7 @@ namespace SecsFormats
                 }
                 else
                 {
-                    root = document.Element((System.Xml.Linq.XName)ResourceStrings.StringTable.GetString(17722));
+                    root = document.Element(ResourceStrings.StringTable.GetString(17722));
                     if (root != null)
                     {
                         SecsTransactionStore.TransactionStore transactionStore = new SecsTransactionStore.TransactionStore("", "");
