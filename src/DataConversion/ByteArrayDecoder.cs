@@ -70,12 +70,12 @@ namespace DataConversion
         /// on each pass, so the copy never writes into the reversed array of the previous pass.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static double[] ToDoubleArray(byte[] bytes) { byte[] buffer = new byte[8]; double[] result = new double[bytes.Length / 8]; for (int offset = 0; offset < bytes.Length; offset += 8) { System.Array.Copy(bytes, offset, buffer, 0, buffer.Length); buffer = ReverseBytes(buffer); double value = (double)System.BitConverter.ToDouble(buffer, 0); result[offset / 8] = value; } return result; }
+        internal static double[] ToDoubleArray(byte[] bytes) { byte[] buffer = new byte[8]; double[] result = new double[bytes.Length / 8]; for (int offset = 0; offset < bytes.Length; offset += 8) { System.Array.Copy(bytes, offset, buffer, 0, buffer.Length); buffer = ReverseBytes(buffer); double value = System.BitConverter.ToDouble(buffer, 0); result[offset / 8] = value; } return result; }
         /// <summary>
         /// Same layout as the double reader, using 4-byte groups, e.g. 3F 80 00 00 gives 1.0f.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static float[] ToSingleArray(byte[] bytes) { byte[] buffer = new byte[4]; float[] result = new float[bytes.Length / 4]; for (int offset = 0; offset < bytes.Length; offset += 4) { System.Array.Copy(bytes, offset, buffer, 0, 4); buffer = ReverseBytes(buffer); float value = (float)System.BitConverter.ToSingle(buffer, 0); result[offset / 4] = value; } return result; }
+        internal static float[] ToSingleArray(byte[] bytes) { byte[] buffer = new byte[4]; float[] result = new float[bytes.Length / 4]; for (int offset = 0; offset < bytes.Length; offset += 4) { System.Array.Copy(bytes, offset, buffer, 0, 4); buffer = ReverseBytes(buffer); float value = System.BitConverter.ToSingle(buffer, 0); result[offset / 4] = value; } return result; }
         /// <summary>
         /// Negative inputs are treated as a sign flag in the top bit plus a magnitude. Subtracting
         /// 128 from the high byte clears that bit, so -32763 (0x8005) decodes to 5. Non-negative

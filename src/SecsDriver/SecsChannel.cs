@@ -182,7 +182,7 @@ namespace SecsDriver
                     {
                         _monitor.StartConnectionTimer();
                     }
-                    else if (sType == ControlType.LinktestRequest)
+                    else if (sType == ControlType.LinkTestRequest)
                     {
                         _monitor.StartConnectionTimer();
                     }
@@ -229,10 +229,10 @@ namespace SecsDriver
                 case ControlType.DeselectResponse:
                     Logger.Info(string.Format("Deselect.rsp sent: {0}", HexEncoder.ToLowerHex(control)));
                     break;
-                case ControlType.LinktestRequest:
+                case ControlType.LinkTestRequest:
                     Logger.Info(string.Format("Linktest.req sent: {0}", HexEncoder.ToLowerHex(control)));
                     break;
-                case ControlType.LinktestResponse:
+                case ControlType.LinkTestResponse:
                     Logger.Info(string.Format("Linktest.rsp sent: {0}", HexEncoder.ToLowerHex(control)));
                     break;
                 case ControlType.RejectRequest:

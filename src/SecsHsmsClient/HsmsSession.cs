@@ -276,7 +276,7 @@ namespace SecsHsmsClient
                         if (this.GetPreviousState() == HsmsLinkState.CONNECTED)
                         {
                             long systemBytes = New_System_Bytes();
-                            Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.SeparateReq, 255, 255);
+                            Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.SeparateRequest, 255, 255);
                             Thread.Sleep(60);
                         }
                     }
@@ -456,7 +456,7 @@ namespace SecsHsmsClient
         internal void SendLinkTest()
         {
             long systemBytes = New_System_Bytes();
-            Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.LinkTestReq, 255, 255);
+            Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.LinkTestRequest, 255, 255);
         }
         /// <summary>
         /// 启动超时定时器
@@ -516,7 +516,7 @@ namespace SecsHsmsClient
                 if (this.Hsms_Paras.ConnectionMode == eHSMS_CONNECT_MODE.ACTIVE)
                 {
                     long systemBytes = New_System_Bytes();
-                    Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.SelectReq, 255, 255);
+                    Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.SelectRequest, 255, 255);
                 }
             }
             catch (Exception e)
@@ -689,11 +689,11 @@ namespace SecsHsmsClient
             // can match it to its request.
             System.Array.Copy(headerbuffer, 6, bResult, 0, bResult.Length);
             long systemBytes = ByteArrayDecoder.ToUInt32Value(bResult);
-            byte headb4 = headerbuffer[5];
+            byte sType = headerbuffer[5];
 
             // Header byte 5 is the SType: 0 marks a data message, which goes to the dispatcher;
             // any other value is a control message and is handled here under the connection lock.
-            if (headb4 == 0)
+            if (sType == 0)
             {
                 this.logger.Debug("Receive SelectRequest and send SelectRsp, Trans the select request event!");
                 msg.IsControlMessage = false;
@@ -705,9 +705,9 @@ namespace SecsHsmsClient
                 lock (Main_Connect_Lock)
                 {
                     msg.IsControlMessage = true;
-                    switch ((ControlType)headb4)
+                    switch ((ControlType)sType)
                     {
-                        case ControlType.SelectReq:
+                        case ControlType.SelectRequest:
                             {
                                 this.HsmsMessage_Trans.StopSelectTimer();
                                 this.logger.Info(String.Format(
@@ -717,18 +717,18 @@ namespace SecsHsmsClient
                                     // Send the select response before moving to CONNECTED, so the
                                     // HSMSConnected event is raised only after the peer has been
                                     // answered.
-                                    Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.SelectRsp, 255, 255);
+                                    Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.SelectResponse, 255, 255);
                                     this.update_state_NOT_CONNECTED_TO_CONNECTED();
                                 }
                                 else
                                 {
                                     // Already selected, so the select response carries status 1
                                     // and the link state is left unchanged.
-                                    Send_Thread.WriteHeaderMessage(systemBytes, 1, ControlType.SelectRsp, 255, 255);
+                                    Send_Thread.WriteHeaderMessage(systemBytes, 1, ControlType.SelectResponse, 255, 255);
                                 }
                                 break;
                             }
-                        case ControlType.SelectRsp:
+                        case ControlType.SelectResponse:
                             {
                                 this.HsmsMessage_Trans.StopConnectionTimer();
                                 this.logger.Info(String.Format("receive message {0} is HSMS_CONTROL_SELECT_RSP", HexEncoder.ToLowerHex(msg.Header)));
@@ -737,31 +737,31 @@ namespace SecsHsmsClient
                                 this.accept_select_rsq_message(headerbuffer[3]);
                                 break;
                             }
-                        case ControlType.DeselectReq:
+                        case ControlType.DeselectRequest:
                             {
                                 this.logger.Info(String.Format(StringTable.GetString(8314), HexEncoder.ToLowerHex(msg.Header)));
                                 this.set_connection_status_manager(HsmsLinkState.NOT_CONNECTED);
-                                Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.DeselectRsp, 255, 255);
+                                Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.DeselectResponse, 255, 255);
                                 break;
                             }
-                        case ControlType.LinkTestReq:
+                        case ControlType.LinkTestRequest:
                             {
                                 this.logger.Info(String.Format("receive message {0} is HSMS_CONTROL_LINKTEST_REQ", HexEncoder.ToLowerHex(msg.Header)));
-                                Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.LinkTestRsp, 255, 255);
+                                Send_Thread.WriteHeaderMessage(systemBytes, 0, ControlType.LinkTestResponse, 255, 255);
                                 break;
                             }
-                        case ControlType.LinkTestRsp:
+                        case ControlType.LinkTestResponse:
                             {
                                 this.HsmsMessage_Trans.StopConnectionTimer();
                                 this.logger.Info(String.Format("receive message {0} is HSMS_CONTROL_LINKTEST_RSP", HexEncoder.ToLowerHex(msg.Header)));
                                 break;
                             }
-                        case ControlType.RejectReq:
+                        case ControlType.RejectRequest:
                         {
                             this.logger.Info(String.Format("receive message {0} is HSMS_CONTROL_REJECT_REQ", HexEncoder.ToLowerHex(msg.Header)));
                             break;
                            }
-                        case ControlType.SeparateReq:
+                        case ControlType.SeparateRequest:
                             {
                                 this.logger.Info(String.Format("receive message {0} is HSMS_CONTROL_SEPARATE_REQ", HexEncoder.ToLowerHex(msg.Header)));
                                 this.drop_drv(StringTable.GetString(8570));

@@ -1,8 +1,7 @@
 namespace SecsSignals
 {
     /// <summary>
-    /// Timer signals: T1 to T4 of the SECS-I line, and the HSMS timers, each under the name the
-    /// timer monitor raises it by and the name the HSMS session reads it by.
+    /// Timer signals: T1 to T4 of the SECS-I line, and the HSMS timers.
     /// </summary>
     internal enum LayerSignal
     {
@@ -10,16 +9,11 @@ namespace SecsSignals
         T2,
         T3,
         T4,
-        ReplyTimeout,
-        TIMEOUT_T3 = ReplyTimeout,
-        ConnectionTimeout,
-        TIMEOUT_T6 = ConnectionTimeout,
-        SelectTimeout,
-        TIMEOUT_T7 = SelectTimeout,
-        SessionTimeout,
-        TIMEOUT_T8 = SessionTimeout,
-        OperationTimeout,
-        LINKTEST_TIMER = OperationTimeout,
+        TIMEOUT_T3,
+        TIMEOUT_T6,
+        TIMEOUT_T7,
+        TIMEOUT_T8,
+        LINKTEST_TIMER,
         TIMEOUT_T5
     }
 }

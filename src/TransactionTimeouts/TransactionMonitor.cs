@@ -86,7 +86,7 @@ namespace TransactionTimeouts
                             // Reply timeouts from CheckReplyTimeouts carry the tracked message;
                             // signal timeouts always carry null, so the null check keeps
                             // SystemBytes access to the reply case.
-                            if (eventData.Signal == LayerSignal.ReplyTimeout && eventData.Message != null)
+                            if (eventData.Signal == LayerSignal.TIMEOUT_T3 && eventData.Message != null)
                             {
                                 Logger.Debug(string.Format(StringTable.GetString(9016), eventData.Message.SystemBytes));
                             }
@@ -171,21 +171,21 @@ namespace TransactionTimeouts
         /// </summary>
         public void StartConnectionTimer()
         {
-            AddSignalTimer(LayerSignal.ConnectionTimeout);
+            AddSignalTimer(LayerSignal.TIMEOUT_T6);
         }
         /// <summary>
         /// 添加选择超时监控任务
         /// </summary>
         public void StartSelectTimer()
         {
-            AddSignalTimer(LayerSignal.SelectTimeout);
+            AddSignalTimer(LayerSignal.TIMEOUT_T7);
         }
         /// <summary>
         /// 添加会话超时监控任务
         /// </summary>
         public void StartSessionTimer()
         {
-            AddSignalTimer(LayerSignal.SessionTimeout);
+            AddSignalTimer(LayerSignal.TIMEOUT_T8);
         }
         /// <summary>
         /// 添加发送链路测试超时监控任务
@@ -196,7 +196,7 @@ namespace TransactionTimeouts
             // any entry would expire on the first pass.
             if (operationTimeout > 0)
             {
-                AddSignalTimer(LayerSignal.OperationTimeout);
+                AddSignalTimer(LayerSignal.LINKTEST_TIMER);
             }
         }
         /// <summary>
@@ -228,28 +228,28 @@ namespace TransactionTimeouts
         /// </summary>
         public void StopConnectionTimer()
         {
-            RemoveSignalTimer(LayerSignal.ConnectionTimeout);
+            RemoveSignalTimer(LayerSignal.TIMEOUT_T6);
         }
         /// <summary>
         /// 移除选择超时监控任务
         /// </summary>
         public void StopSelectTimer()
         {
-            RemoveSignalTimer(LayerSignal.SelectTimeout);
+            RemoveSignalTimer(LayerSignal.TIMEOUT_T7);
         }
         /// <summary>
         /// 移除会话超时监控任务
         /// </summary>
         public void StopSessionTimer()
         {
-            RemoveSignalTimer(LayerSignal.SessionTimeout);
+            RemoveSignalTimer(LayerSignal.TIMEOUT_T8);
         }
         /// <summary>
         /// 移除发送链路测试超时监控任务
         /// </summary>
         public void StopOperationTimer()
         {
-            RemoveSignalTimer(LayerSignal.OperationTimeout);
+            RemoveSignalTimer(LayerSignal.LINKTEST_TIMER);
         }
         /// <summary>
         /// 清空所有超时事件
@@ -340,7 +340,7 @@ namespace TransactionTimeouts
                         // 创建超时事件数据
                         var timeoutEventData = new Secs1EventArgs
                         {
-                            Signal = LayerSignal.ReplyTimeout,
+                            Signal = LayerSignal.TIMEOUT_T3,
                             Message = timeoutInfo.Message
                         };
                         // 队列操作是原子的，不需要额外加锁
@@ -377,10 +377,10 @@ namespace TransactionTimeouts
                     // Each signal kind is compared only against its own limit; a key of any other
                     // LayerSignal value never times out here and stays in the dictionary.
                     bool timedOut =
-                        (timeoutType == LayerSignal.ConnectionTimeout && seconds > connectionTimeout) ||
-                        (timeoutType == LayerSignal.SelectTimeout && seconds > selectTimeout) ||
-                        (timeoutType == LayerSignal.SessionTimeout && seconds > sessionTimeout) ||
-                        (timeoutType == LayerSignal.OperationTimeout && seconds > operationTimeout); // 链路测试超时
+                        (timeoutType == LayerSignal.TIMEOUT_T6 && seconds > connectionTimeout) ||
+                        (timeoutType == LayerSignal.TIMEOUT_T7 && seconds > selectTimeout) ||
+                        (timeoutType == LayerSignal.TIMEOUT_T8 && seconds > sessionTimeout) ||
+                        (timeoutType == LayerSignal.LINKTEST_TIMER && seconds > operationTimeout); // 链路测试超时
                     if (timedOut)
                     {
                         Logger.Debug(string.Format(StringTable.GetString(10108), seconds, timeoutType));
@@ -412,7 +412,7 @@ namespace TransactionTimeouts
                     else
                     {
                         // 如果没有超时，继续处理下一项
-                        if (timeoutType != LayerSignal.ConnectionTimeout && timeoutType != LayerSignal.SelectTimeout && timeoutType != LayerSignal.SessionTimeout && timeoutType != LayerSignal.OperationTimeout)
+                        if (timeoutType != LayerSignal.TIMEOUT_T6 && timeoutType != LayerSignal.TIMEOUT_T7 && timeoutType != LayerSignal.TIMEOUT_T8 && timeoutType != LayerSignal.LINKTEST_TIMER)
                         {
                             // Reached only for signal kinds outside the four timers above, since
                             // the four known kinds are filtered out by the condition.
