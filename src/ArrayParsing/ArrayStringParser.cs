@@ -20,9 +20,9 @@ namespace ArrayParsing
         /// of spaces are skipped, and an empty or blank string gives an empty array.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-		internal static byte[] ParseHexBytes(string e)
+		internal static byte[] ParseHexBytes(string text)
         {
-		    string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+		    string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			byte[] r = new byte[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -38,9 +38,9 @@ namespace ArrayParsing
 		/// throws.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static byte[] ParseByteArray(string e)
+		internal static byte[] ParseByteArray(string text)
         {
-		    string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+		    string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			byte[] r = new byte[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -53,9 +53,9 @@ namespace ArrayParsing
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort[] ParseUShortArray(string e)
+		internal static ushort[] ParseUShortArray(string text)
         {
-		    string[] o = e.Split(new char[] { ' ' },StringSplitOptions.RemoveEmptyEntries);
+		    string[] o = text.Split(new char[] { ' ' },StringSplitOptions.RemoveEmptyEntries);
 			ushort[] r = new ushort[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -68,9 +68,9 @@ namespace ArrayParsing
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static uint[] ParseUIntArray(string e)
+		internal static uint[] ParseUIntArray(string text)
         {
-		    string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+		    string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			uint[] r = new uint[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -82,9 +82,9 @@ namespace ArrayParsing
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ulong[] ParseULongArray(string e)
+		internal static ulong[] ParseULongArray(string text)
         {
-            string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             ulong[] r = new ulong[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -96,9 +96,9 @@ namespace ArrayParsing
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static sbyte[] ParseSByteArray(string e)
+		internal static sbyte[] ParseSByteArray(string text)
         {
-            string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             sbyte[] r = new sbyte[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -112,9 +112,9 @@ namespace ArrayParsing
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static short[] ParseShortArray(string e)
+		internal static short[] ParseShortArray(string text)
         {
-            string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			short[] r = new short[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -127,9 +127,9 @@ namespace ArrayParsing
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int[] ParseIntArray(string e)
+		internal static int[] ParseIntArray(string text)
         {
-            string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			int[] r = new int[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -141,9 +141,9 @@ namespace ArrayParsing
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static long[] ParseLongArray(string e)
+		internal static long[] ParseLongArray(string text)
         {
-            string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			long[] r = new long[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -159,9 +159,9 @@ namespace ArrayParsing
 		/// token throws, and matching is case-sensitive beyond those spellings.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool[] ParseBoolArray(string e)
+		internal static bool[] ParseBoolArray(string text)
         {
-			string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			bool[] r = new bool[o.Length];
 			for (int s = 0;
 			 s < o.Length;
@@ -184,9 +184,9 @@ namespace ArrayParsing
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static float[] ParseFloatArray(string e)
+		internal static float[] ParseFloatArray(string text)
         {
-            string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             float[] r = new float[o.Length];
             for (int s = 0; s < o.Length; s++)
 		    {
@@ -200,9 +200,9 @@ namespace ArrayParsing
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static double[] ParseDoubleArray(string e)
+		internal static double[] ParseDoubleArray(string text)
         {
-			string[] o = e.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] o = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			double[] r = new double[o.Length];
 			for (int s = 0;
 			 s < o.Length;

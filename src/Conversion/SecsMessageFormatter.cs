@@ -244,18 +244,18 @@ namespace Conversion
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static string FormatItem(int depth, SECSItem item)
         {
-            StringBuilder r = new StringBuilder();
+            StringBuilder text = new StringBuilder();
 			// Leading spaces show the nesting depth, because the output has no line breaks.
-			for (int t = (0); t < depth; t++)
+			for (int t = 0; t < depth; t++)
 			{
-				r.Append(" ");
+				text.Append(" ");
 			}
 			eSECS_FORMAT format = item.Format;
 			if (format == eSECS_FORMAT.LIST)
 			{
-				r.Append(" <L [");
-				r.Append(item.ItemCount);
-				r.Append("]{");
+				text.Append(" <L [");
+				text.Append(item.ItemCount);
+				text.Append("]{");
 				int count = item.ItemCount;
 				
 				if (count > 0)
@@ -263,15 +263,15 @@ namespace Conversion
 					for (int i = 0; i < count; i++)
 					{
 						// Child items are fetched with a 1-based index, so the loop adds one to i.
-						r.Append(FormatItem((depth + 1), item.Item((i + 1))));
+						text.Append(FormatItem(depth + 1, item.Item(i + 1)));
 					}
 				}
 				// The closing brace gets the same indentation as its opening list.
 				for (int j = 0; j < depth; j++)
 				{
-					r.Append(" ");
+					text.Append(" ");
 				}
-				r.Append("} . >");
+				text.Append("} . >");
 			}
 			else if (format == eSECS_FORMAT.ASCII)
 			{
@@ -282,13 +282,13 @@ namespace Conversion
 				{
 					asciiText = (string)item.Value;
 				}
-				r.Append(" <A [");
-				r.Append(asciiText.Length);
-				r.Append("]");
-				AppendItemName(item, r);
-				r.Append(" '");
-				r.Append(asciiText);
-				r.Append("' . >");
+				text.Append(" <A [");
+				text.Append(asciiText.Length);
+				text.Append("]");
+				AppendItemName(item, text);
+				text.Append(" '");
+				text.Append(asciiText);
+				text.Append("' . >");
 			}
 			else if (format == eSECS_FORMAT.U4)
 			{
@@ -309,11 +309,11 @@ namespace Conversion
 						u4Values[0] = (uint)item.Value;
 					}
 					string u4Text = UIntArrayToText(u4Values);
-					r.Append(" <U4 [");
-					r.Append(u4Values.Length);
-					r.Append("]");
-					r.Append(u4Text);
-					r.Append(" . >");
+					text.Append(" <U4 [");
+					text.Append(u4Values.Length);
+					text.Append("]");
+					text.Append(u4Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.U2)
@@ -331,11 +331,11 @@ namespace Conversion
 						u2Values[0] = (ushort)item.Value;
 					}
 					string u2Text = UShortArrayToText(u2Values);
-					r.Append(" <U2 [");
-					r.Append(u2Values.Length);
-					r.Append("]");
-					r.Append(u2Text);
-					r.Append(" . >");
+					text.Append(" <U2 [");
+					text.Append(u2Values.Length);
+					text.Append("]");
+					text.Append(u2Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.BINARY)
@@ -355,16 +355,16 @@ namespace Conversion
 					// Unlike the other formats, Binary puts a space between the count and the
 					// values.
 					string binaryText = BinaryToHex(binaryValues);
-					r.Append(" <B [");
-					r.Append(binaryValues.Length);
-					r.Append("] ");
-					r.Append(binaryText);
-					r.Append(" . >");
+					text.Append(" <B [");
+					text.Append(binaryValues.Length);
+					text.Append("] ");
+					text.Append(binaryText);
+					text.Append(" . >");
 				}
 				else
 				{
 					// An empty Binary item still shows an explicit zero count.
-					r.Append(" <B [0]. >");
+					text.Append(" <B [0]. >");
 				}
 			}
 			else if (format == eSECS_FORMAT.BOOLEAN)
@@ -382,11 +382,11 @@ namespace Conversion
 						boolValues[0] = (bool)item.Value;
 					}
 					string boolText = BoolArrayToText(boolValues);
-					r.Append(" <BOOL [");
-					r.Append(boolValues.Length);
-					r.Append("]");
-					r.Append(boolText);
-					r.Append(" . >");
+					text.Append(" <BOOL [");
+					text.Append(boolValues.Length);
+					text.Append("]");
+					text.Append(boolText);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.F4)
@@ -404,11 +404,11 @@ namespace Conversion
 						f4Values[0] = (float)item.Value;
 					}
 					string f4Text = FloatArrayToText(f4Values);
-					r.Append(" <F4 [");
-					r.Append(f4Values.Length);
-					r.Append("]");
-					r.Append(f4Text);
-					r.Append(" . >");
+					text.Append(" <F4 [");
+					text.Append(f4Values.Length);
+					text.Append("]");
+					text.Append(f4Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.F8)
@@ -427,11 +427,11 @@ namespace Conversion
 						f8Values[0] = (double)item.Value;
 					}
 					string f8Text = DoubleArrayToText(f8Values);
-					r.Append(" <F8 [");
-					r.Append(f8Values.Length);
-					r.Append("]");
-					r.Append(f8Text);
-					r.Append(" . >");
+					text.Append(" <F8 [");
+					text.Append(f8Values.Length);
+					text.Append("]");
+					text.Append(f8Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.I1)
@@ -449,11 +449,11 @@ namespace Conversion
 						i1Values[0] = (sbyte)item.Value;
 					}
 					string i1Text = SByteArrayToText(i1Values);
-					r.Append(" <I1 [");
-					r.Append(i1Values.Length);
-					r.Append("]");
-					r.Append(i1Text);
-					r.Append(" . >");
+					text.Append(" <I1 [");
+					text.Append(i1Values.Length);
+					text.Append("]");
+					text.Append(i1Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.I2)
@@ -471,11 +471,11 @@ namespace Conversion
 						i2Values[0] = (short)item.Value;
 					}
 					string i2Text = ShortArrayToText(i2Values);
-					r.Append(" <I2 [");
-					r.Append(i2Values.Length);
-					r.Append("]");
-					r.Append(i2Text);
-					r.Append(" . >");
+					text.Append(" <I2 [");
+					text.Append(i2Values.Length);
+					text.Append("]");
+					text.Append(i2Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.I4)
@@ -493,11 +493,11 @@ namespace Conversion
 						i4Values[0] = (int)item.Value;
 					}
 					string i4Text = IntArrayToText(i4Values);
-					r.Append(" <I4 [");
-					r.Append(i4Values.Length);
-					r.Append("]");
-					r.Append(i4Text);
-					r.Append(" . >");
+					text.Append(" <I4 [");
+					text.Append(i4Values.Length);
+					text.Append("]");
+					text.Append(i4Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.I8)
@@ -515,11 +515,11 @@ namespace Conversion
 						i8Values[0] = (long)item.Value;
 					}
 					string i8Text = LongArrayToText(i8Values);
-					r.Append(" <I8 [");
-					r.Append(i8Values.Length);
-					r.Append("]");
-					r.Append(i8Text);
-					r.Append(" . >");
+					text.Append(" <I8 [");
+					text.Append(i8Values.Length);
+					text.Append("]");
+					text.Append(i8Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.U1)
@@ -537,11 +537,11 @@ namespace Conversion
 						u1Values[0] = (byte)item.Value;
 					}
 					string u1Text = ByteArrayToText(u1Values);
-					r.Append(" <U1 [");
-					r.Append(u1Values.Length);
-					r.Append("]");
-					r.Append(u1Text);
-					r.Append(" . >");
+					text.Append(" <U1 [");
+					text.Append(u1Values.Length);
+					text.Append("]");
+					text.Append(u1Text);
+					text.Append(" . >");
 				}
 			}
 			else if (format == eSECS_FORMAT.U8)
@@ -559,14 +559,14 @@ namespace Conversion
 						u8Values[0] = (ulong)item.Value;
 					}
 					string u8Text = ULongArrayToText(u8Values);
-					r.Append(" <U8 [");
-					r.Append(u8Values.Length);
-					r.Append("]");
-					r.Append(u8Text);
-					r.Append(" . >");
+					text.Append(" <U8 [");
+					text.Append(u8Values.Length);
+					text.Append("]");
+					text.Append(u8Text);
+					text.Append(" . >");
 				}
 			}
-			return r.ToString();
+			return text.ToString();
 		}
 
 		/// <summary>
@@ -576,23 +576,23 @@ namespace Conversion
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static string FormatMessage(SECSMessage message)
         {
-            StringBuilder o = new StringBuilder();
-			o.AppendFormat("S{0}F{1}", message.Stream, message.Function);
+            StringBuilder text = new StringBuilder();
+			text.AppendFormat("S{0}F{1}", message.Stream, message.Function);
 			// " W" appears only when the message expects a reply.
 			if (message.WBit)
 			{
-				o.Append(" W");
+				text.Append(" W");
 			}
-			o.Append(" SBytes[");
-			o.Append(message.SystemBytes);
-			o.Append("]=");
-			SECSItem r = message.Root;
-			if (r != null)
+			text.Append(" SBytes[");
+			text.Append(message.SystemBytes);
+			text.Append("]=");
+			SECSItem root = message.Root;
+			if (root != null)
 			{
-				o.Append(FormatItem(0, r));
-				o.Append(" .");
+				text.Append(FormatItem(0, root));
+				text.Append(" .");
 			}
-			return o.ToString();
+			return text.ToString();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

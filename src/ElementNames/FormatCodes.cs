@@ -8,9 +8,9 @@ namespace ElementNames
 	internal struct FormatCodes
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static string FormatName(int e)
+		public static string FormatName(int code)
 		{
-			switch (e)
+			switch (code)
 			{
 			case 0:
 				return "S3.2NormalMode.";
@@ -49,100 +49,100 @@ namespace ElementNames
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static int FormatCode(string e)
+		public static int FormatCode(string name)
 		{
 			int result;
-			if (e == "Active")
+			if (name == "Active")
 			{
 				result = 16;
 			}
 			else
 			{
-				if (e == "S3.2NormalMode.")
+				if (name == "S3.2NormalMode.")
 				{
 					result = 0;
 				}
 				else
 				{
-					if (e == "H")
+					if (name == "H")
 					{
 						result = 8;
 					}
 					else
 					{
-						if (e == "P")
+						if (name == "P")
 						{
 							result = 9;
 						}
 						else
 						{
-							if (e == "ONE.FIVE")
+							if (name == "ONE.FIVE")
 							{
 								result = 36;
 							}
 							else
 							{
-								if (e == "ONE")
+								if (name == "ONE")
 								{
 									result = 32;
 								}
 								else
 								{
-									if (e == "One")
+									if (name == "One")
 									{
 										result = 41;
 									}
 									else
 									{
-										if (e == "Two")
+										if (name == "Two")
 										{
 											result = 42;
 										}
 										else
 										{
-											if (e == "OneAndHalf")
+											if (name == "OneAndHalf")
 											{
 												result = 44;
 											}
 											else
 											{
-												if (e == "TWO")
+												if (name == "TWO")
 												{
 													result = 40;
 												}
 												else
 												{
-													if (e == "NONE")
+													if (name == "NONE")
 													{
 														result = 24;
 													}
 													else
 													{
-														if (e == "ODD")
+														if (name == "ODD")
 														{
 															result = 25;
 														}
 														else
 														{
-															if (e == "EVEN")
+															if (name == "EVEN")
 															{
 																result = 26;
 															}
 															else
 															{
-																if (e == "MARK")
+																if (name == "MARK")
 																{
 																	result = 28;
 																}
 																else
 																{
-																	if (e == "CommunicationDisables.")
+																	if (name == "CommunicationDisables.")
 																	{
 																		result = 18;
 																	}
 																	else
 																	{
-																		if (e == "Disabled.")
+																		if (name == "Disabled.")
 																		{
 																			result = 17;
 																		}

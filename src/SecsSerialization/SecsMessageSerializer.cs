@@ -66,9 +66,9 @@ namespace SecsSerialization
             return this.buffer.ToArray<byte>();
         }
 
-        private void EnqueueByte(byte e)
+        private void EnqueueByte(byte value)
         {
-            buffer.Enqueue(e);
+            buffer.Enqueue(value);
         }
 
         private void AddEnqByteArray(byte[] bytes)

@@ -31,13 +31,13 @@ namespace SecsStorage
             throw new NotSupportedException(Ralvelix.RenraTec.Program.ReSetString(StringType.String_7259));
         }
 
-        public override SECSTransaction ReadTransaction(string s)
+        public override SECSTransaction ReadTransaction(string name)
         {
             // The text is read as one leading character, the stream number, a separator, then the
             // function number; int.Parse throws on non-numeric parts and Substring throws when the
             // separator is absent.
-            string streamText = s.Substring(1, s.IndexOf(Ralvelix.RenraTec.Program.ReSetString(StringType.String_7260)) - 1);
-            string functionText = s.Substring(s.IndexOf(Ralvelix.RenraTec.Program.ReSetString(StringType.String_7260)) + 1);
+            string streamText = name.Substring(1, name.IndexOf(Ralvelix.RenraTec.Program.ReSetString(StringType.String_7260)) - 1);
+            string functionText = name.Substring(name.IndexOf(Ralvelix.RenraTec.Program.ReSetString(StringType.String_7260)) + 1);
             int stream = int.Parse(streamText);
             int function = int.Parse(functionText);
             SECSTransaction objTrans = new SECSTransaction();
@@ -64,7 +64,7 @@ namespace SecsStorage
             return objTrans;
         }
 
-        public override void RemoveTransaction(string s)
+        public override void RemoveTransaction(string name)
         {
             throw new NotSupportedException(Ralvelix.RenraTec.Program.ReSetString(StringType.String_7261));
         }
@@ -236,14 +236,14 @@ namespace SecsStorage
             return SECSSerializeXml.SECSMessageToXElement(msg);
         }
 
-        public override SECSItem XmlToItem(XElement e)
+        public override SECSItem XmlToItem(XElement element)
         {
-            return SECSSerializeXml.XElementToSECSItem(e);
+            return SECSSerializeXml.XElementToSECSItem(element);
         }
 
-        public override SECSMessage XmlToMessage(XElement e)
+        public override SECSMessage XmlToMessage(XElement element)
         {
-            return SECSSerializeXml.XElementToSECSMessage(e);
+            return SECSSerializeXml.XElementToSECSMessage(element);
         }
 
        

@@ -50,8 +50,8 @@ namespace Workers {
             IsRunning = false;
         }
 
-        public virtual void SetLogger(ILog e) {
-            Logger = e;
+        public virtual void SetLogger(ILog value) {
+            Logger = value;
         }
 
         public abstract string Name {

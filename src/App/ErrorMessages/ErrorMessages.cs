@@ -19,14 +19,14 @@ namespace App.ErrorMessages
 	internal class SecsErrorMessages
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static string GetErrorMessage(SECSErrors e)
+		public static string GetErrorMessage(SECSErrors error)
 		{
 			// Unknown codes give an empty string, not an exception, so callers can format the
 			// result directly.
 			string result;
-			if (SecsErrorMessages.messages.ContainsKey(e))
+			if (SecsErrorMessages.messages.ContainsKey(error))
 			{
-				result = SecsErrorMessages.messages[e];
+				result = SecsErrorMessages.messages[error];
 			}
 			else
 			{
@@ -169,9 +169,9 @@ namespace App.Logging
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetLogDirectory(string e)
+		public void SetLogDirectory(string value)
 		{
-			this.logDirectory = e;
+			this.logDirectory = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -181,9 +181,9 @@ namespace App.Logging
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetLogLevel(eLOG_LEVEL e)
+		public void SetLogLevel(eLOG_LEVEL value)
 		{
-			this.logLevel = e;
+			this.logLevel = value;
 		}
 
 		private string logDirectory;
@@ -218,9 +218,9 @@ namespace App.Connection
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetReplyTimeout(int e)
+		public void SetReplyTimeout(int value)
 		{
-			this.replyTimeout = e;
+			this.replyTimeout = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -230,9 +230,9 @@ namespace App.Connection
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetConnectionState(ConnectionState e)
+		public void SetConnectionState(ConnectionState value)
 		{
-			this.connectionState = e;
+			this.connectionState = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -242,9 +242,9 @@ namespace App.Connection
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetIpAddress(string e)
+		public void SetIpAddress(string value)
 		{
-			this.ipAddress = e;
+			this.ipAddress = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -254,9 +254,9 @@ namespace App.Connection
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetDeviceName(string e)
+		public void SetDeviceName(string value)
 		{
-			this.deviceName = e;
+			this.deviceName = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -266,9 +266,9 @@ namespace App.Connection
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetDescription(string e)
+		public void SetDescription(string value)
 		{
-			this.description = e;
+			this.description = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -284,9 +284,9 @@ namespace App.Connection
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetLabel(string e)
+		public void SetLabel(string value)
 		{
-			this.label = e;
+			this.label = value;
 		}
 
 		public int Timeout
@@ -310,9 +310,9 @@ namespace App.Connection
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetRetryCount(int e)
+		public void SetRetryCount(int value)
 		{
-			this.retryCount = e;
+			this.retryCount = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -322,9 +322,9 @@ namespace App.Connection
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetKeepAliveSeconds(long e)
+		public void SetKeepAliveSeconds(long value)
 		{
-			this.keepAliveSeconds = e;
+			this.keepAliveSeconds = value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -368,9 +368,8 @@ namespace App.Sequencing
 		public long NextSequence()
 		{
 			// Sequence and counter use separate locks, so callers of one never wait on the other.
-			object obj = this.sequenceLock;
 			long result;
-			lock (obj)
+			lock (this.sequenceLock)
 			{
 				// Values run from 1 to 4294967294. When the counter reaches 4294967295 (the 32-bit
 				// maximum), 1 is returned and 2 is stored for the next call.
@@ -390,9 +389,8 @@ namespace App.Sequencing
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public long NextCounter()
 		{
-			object obj = this.counterLock;
 			long result;
-			lock (obj)
+			lock (this.counterLock)
 			{
 				// Unlike NextSequence, the test is strictly greater, so 4294967295 is returned
 				// once; the next call resets to 2130706432 and returns it.
@@ -432,19 +430,19 @@ namespace App.Messaging
 		public event LicenseHolder.ErrorHandler ErrorOccurred;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public MessageDispatcher(string e)
+		public MessageDispatcher(string name)
 		{
 			this.queueLock = new object();
 			this.queue = new Queue<MessageFragment>();
-			this.name = e;
+			this.name = name;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Enqueue(MessageFragment e)
+		public void Enqueue(MessageFragment fragment)
 		{
 			lock (this.queueLock)
 			{
-				this.queue.Enqueue(e);
+				this.queue.Enqueue(fragment);
 			}
 		}
 
@@ -454,18 +452,18 @@ namespace App.Messaging
 		/// the worker loop.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void ProcessMessage(MessageFragment e)
+		public void ProcessMessage(MessageFragment fragment)
 		{
 			try
 			{
 				SecsDecoder decoder = new SecsDecoder();
-				string headerHex = HexEncoder.ToLowerHex(e.Header);
-				string bodyHex = HexEncoder.ToLowerHex(e.Body);
+				string headerHex = HexEncoder.ToLowerHex(fragment.Header);
+				string bodyHex = HexEncoder.ToLowerHex(fragment.Body);
 				// The header bytes are parsed for stream, function, W-bit and system bytes, and
 				// then also stored raw, so a reply can copy them.
-				SECSMessage secsmessage = decoder.ParseHeader(e.Header);
-				secsmessage.Root = decoder.Decode(e.Body);
-				secsmessage.SetRawSystemBytes(e.Header);
+				SECSMessage secsmessage = decoder.ParseHeader(fragment.Header);
+				secsmessage.Root = decoder.Decode(fragment.Body);
+				secsmessage.SetRawSystemBytes(fragment.Header);
 				Logger.Info(string.Format(StringTable.GetString(6208), new object[]
 				{
 					secsmessage.Stream,
@@ -521,8 +519,7 @@ namespace App.Messaging
 					if (this.queue.Count >= 1)
 					{
 						MessageFragment fragment;
-						object queueLock = this.queueLock;
-						lock (queueLock)
+						lock (this.queueLock)
 						{
 							// The lock is held only for the dequeue, so producers are not blocked
 							// while a message is decoded and dispatched.
